@@ -1,0 +1,49 @@
+using CueDirector.Models;
+
+namespace CueDirector.Services;
+
+public static class DmxStateService
+{
+    public static string Key(int universe, int address) => $"{universe}:{address:D3}";
+
+    public static int AbsAddress(FixtureInstance fi, FixtureChannelDefinition ch)
+        => fi.StartAddress + ch.ChannelOffset - 1;
+
+    public static Dictionary<string, byte> ComputeEffectiveState(
+        IList<CompoundCue> cues, int upToIndex)
+    {
+        var state = new Dictionary<string, byte>(StringComparer.Ordinal);
+        for (int i = 0; i < upToIndex && i < cues.Count; i++)
+        {
+            var delta = cues[i].DmxDelta;
+            if (delta is { Count: > 0 })
+                foreach (var (k, v) in delta)
+                    state[k] = v;
+        }
+
+        return state;
+    }
+
+    public static (string? v1, string? v2, byte l1, byte l2, byte i1, byte i2) ComputeInheritedVideo(
+        IList<CompoundCue> cues, int upToIndex)
+    {
+        for (int i = upToIndex - 1; i >= 0; i--)
+        {
+            var cue = cues[i];
+            if (!string.IsNullOrWhiteSpace(cue.VideoFileName))
+                return (cue.VideoFileName, cue.VideoScreen2FileName,
+                        cue.VideoLoop1, cue.VideoLoop2,
+                        cue.VideoIntensity1, cue.VideoIntensity2);
+        }
+
+        return (null, null, 0, 0, 255, 255);
+    }
+
+    public static FixtureProfile? ResolveProfile(FixtureInstance fi)
+    {
+        return BuiltInFixtures.FindByName(fi.ProfileName)
+            ?? ((App)System.Windows.Application.Current).CustomFixtures
+                   .FirstOrDefault(p => string.Equals(p.Name, fi.ProfileName,
+                       StringComparison.OrdinalIgnoreCase));
+    }
+}

@@ -1,0 +1,3 @@
+namespace CueDirector.Models;
+
+public enum LightingFxType { Strobe = 0 }

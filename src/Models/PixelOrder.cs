@@ -1,0 +1,3 @@
+namespace CueDirector.Models;
+
+public enum PixelOrder { LeftToRight = 0, RightToLeft = 1 }

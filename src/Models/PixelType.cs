@@ -1,0 +1,3 @@
+namespace CueDirector.Models;
+
+public enum PixelType { Rgb = 0, Rgbw = 1 }
