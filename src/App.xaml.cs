@@ -184,7 +184,7 @@ public partial class App : Application
 
         if (!Settings.EulaAccepted)
         {
-            var eula = new EulaWindow(forceAccept: false);
+            var eula = new EulaWindow(viewOnly: false);
             eula.ShowDialog();
             if (!eula.Accepted) { Shutdown(); return; }
             Settings.EulaAccepted = true;

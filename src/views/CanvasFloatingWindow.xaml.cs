@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Markup;
-using CueDirector.Controls;
 
 namespace CueDirector.Views;
 
@@ -20,7 +19,7 @@ public partial class CanvasFloatingWindow : Window
 		if (Left < 0) Left = 20;
 		if (Top < 0) Top = 20;
 
-		FloatingCanvas.SetDetachButtonMode(detachMode: true);
+		FloatingCanvas.SetDetachButtonMode(detached: true);
 		FloatingCanvas.DetachToggleRequested += (_, _) => _mainWindow.DockCanvasPanel();
 		FloatingCanvas.ToolbarDragRequested += OnToolbarDrag;
 

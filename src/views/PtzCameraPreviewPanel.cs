@@ -1607,7 +1607,7 @@ public sealed class PtzCameraPreviewPanel : UserControl
             _ipLabel[i].Text = ip ?? "";
             // URL-based receiver for the source
             var url = NdiService.GetUrlForSource(cam.NdiSourceName);
-            var recv = new NdiVideoReceiver(cam.NdiSourceName, _images[i], httpUrl: url);
+            var recv = new NdiVideoReceiver(cam.NdiSourceName, _images[i], sourceUrl: url);
             _receivers[i] = recv;
 
             // Propagate live/disconnect state to SetStatus so the Live indicator

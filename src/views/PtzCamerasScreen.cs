@@ -951,7 +951,7 @@ namespace CueDirector.Views
                 int idx = i;
 
                 string? sourceUrl = NdiService.GetUrlForSource(cam.NdiSourceName);
-                var receiver = new NdiVideoReceiver(cam.NdiSourceName, _setupImages[i], sourceUrl, loopback: false);
+                var receiver = new NdiVideoReceiver(cam.NdiSourceName, _setupImages[i], sourceUrl, captureAudio: false);
                 _setupReceivers[i] = receiver;
 
                 receiver.ConnectionStateChanged += (connected) =>

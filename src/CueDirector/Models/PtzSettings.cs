@@ -33,3 +33,10 @@ public class PtzNdiSettings
     [JsonPropertyName("networkAdapterIp")] public string NetworkAdapterIp { get; set; } = "";
     [JsonPropertyName("cameras")] public List<PtzCameraConfig> Cameras { get; set; }
 }
+
+public class PtzPreset
+{
+    [JsonPropertyName("number")] public int Number { get; set; }
+    [JsonPropertyName("isSet")] public bool IsSet { get; set; }
+    [JsonPropertyName("speed")] public double Speed { get; set; } = 0.5;
+}

@@ -15,7 +15,6 @@ using System.Windows.Shapes;
 using CueDirector.Models;
 using CueDirector.Services;
 using CueDirector.Views.Controls;
-using CueDirector.Views.Dialogs;
 
 namespace CueDirector.Views
 {

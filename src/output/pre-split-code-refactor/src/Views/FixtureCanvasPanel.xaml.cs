@@ -601,7 +601,7 @@ public partial class FixtureCanvasPanel : UserControl
         // Lighting FX preview (strobe only)
         if (cue.LightingFxEnabled && cue.LightingFxDurationSeconds > 0 &&
             cue.LightingFixtureIds != null && cue.LightingFixtureIds.Count > 0 &&
-            cue.LightingFxType == LightingEffectType.Strobe)
+            cue.LightingFxType == LightingFxType.Strobe)
         {
             RunStrobeEffect(cue, targetState);
             return;
