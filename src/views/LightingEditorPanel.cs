@@ -155,7 +155,7 @@ public sealed class LightingEditorPanel : UserControl
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(160) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });
-        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(70) });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         if (fi is null)
             row.Children.Add(new TextBlock
@@ -185,7 +185,11 @@ public sealed class LightingEditorPanel : UserControl
             }
         }
 
-        var slider = new Slider { Minimum = 0, Maximum = 255, VerticalAlignment = VerticalAlignment.Center, IsMoveToPointEnabled = true };
+        var slider = new Slider
+        {
+            Minimum = 0, Maximum = 255, TickFrequency = 1, IsSnapToTickEnabled = true,
+            VerticalAlignment = VerticalAlignment.Center, IsMoveToPointEnabled = true,
+        };
         var value  = new TextBlock { Style = Res<Style>("MetaStyle"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
         slider.ValueChanged += (_, e) =>
         {
@@ -203,6 +207,7 @@ public sealed class LightingEditorPanel : UserControl
         {
             Content         = fi is null ? "Colour…" : null,
             Style           = fi is null ? Res<Style>("SecondaryButtonStyle") : null,
+            MinWidth        = 44,
             Margin          = new Thickness(6, 6, 4, 6),
             BorderBrush     = Res<Brush>("BorderDefaultBrush"),
             ToolTip         = "Pick colour",
