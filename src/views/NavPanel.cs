@@ -252,6 +252,7 @@ public partial class NavPanel : UserControl
             "DmxMapping"     => new DmxMappingScreen(),
             "DmxOutput"      => new DmxOutputScreen(),
             "StagePlot"      => new StagePlotScreen(),
+            "Props"          => new PropsScreen(),
             "AudioLibrary"   => new MediaLibrariesScreen(),
             "ShowPackage"    => new ShowPackageScreen(),
             "VideoCapture"   => new VideoCaptureScreen(),
