@@ -865,6 +865,7 @@ public partial class FixtureCanvasPanel : UserControl
                     : System.Windows.Media.Brushes.White;
         }
 
+        state = App.Current.DmxOverride.ApplyTo(state);
         App.Current.Sacn.SendState(state);
         App.Current.ArtNet.SendState(state);
         App.Current.Enttec.SendState(state);
