@@ -17,8 +17,8 @@ namespace CueDirector.Views
 {
     public partial class MediaSelectorPanel : UserControl
     {
-        private static readonly string[] AudioExtensions = { ".mp3", ".wav", ".aac", ".flac", ".ogg", ".m4a", ".aiff" };
-        private static readonly string[] VideoExtensions = { ".mp4", ".mov", ".avi", ".mkv", ".wmv" };
+        internal static readonly string[] AudioExtensions = { ".mp3", ".wav", ".aac", ".flac", ".ogg", ".m4a", ".aiff" };
+        internal static readonly string[] VideoExtensions = { ".mp4", ".mov", ".avi", ".mkv", ".wmv" };
 
         private static readonly SolidColorBrush BrushUnplayed = new(Color.FromRgb(0x3A, 0x3A, 0x3A));
         private static readonly SolidColorBrush BrushPlayed = new(Color.FromRgb(0x36, 0x7F, 0xFF));
@@ -297,7 +297,7 @@ namespace CueDirector.Views
 
         private static int ExtractNumericPrefix(string nameNoExt)
         {
-            var (_, number) = MediaFileItem.ParseName(nameNoExt);
+            var (_, number, _, _) = MediaFileItem.ParseName(nameNoExt);
             return number;
         }
 
