@@ -449,11 +449,12 @@ public partial class MainWindow : Window
             {
                 var editor = new LightingEditorPanel();
                 editor.LoadCue(cue);
+                // Preview each change live; the cue is saved once, when the editor closes.
                 editor.CueLightingUpdated += c =>
                 {
                     ActiveCanvas.ShowCueLightingState(c);
                     ActiveCanvas.ShowCuePixelState(c);
-                    CueEdited(c);
+                    Script.RefreshFlagIcons(c);
                 };
                 editor.DoneEditing += (_, _) => CloseEditor();
                 _closeEditor = () =>

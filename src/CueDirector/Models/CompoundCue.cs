@@ -67,7 +67,7 @@ public sealed class CompoundCue
 
     // ── Mics (X32) ──────────────────────────────────────────────────────
     [JsonPropertyName("fxActive")] public bool                     FxActive { get; set; }
-    [JsonPropertyName("micDelta")] public Dictionary<string, bool> MicDelta { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    [JsonPropertyName("micDelta"), JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)] public Dictionary<string, bool> MicDelta { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     // ── PTZ ─────────────────────────────────────────────────────────────
     [JsonPropertyName("ptzActive")]  public bool                  PtzActive  { get; set; }

@@ -43,8 +43,8 @@ public partial class CueFlagControl : UserControl
 
     private static Brush BuildFlagBrush(CompoundCue cue)
     {
-        bool hasLighting  = cue.LightingAction != null;
-        bool hasAudio     = cue.AudioAction != null;
+        bool hasLighting  = cue.LightsActive || cue.LightingAction != null;
+        bool hasAudio     = cue.AudioActive  || cue.AudioAction != null;
         bool hasStagePlayer = cue.StagePlayerAction != null;
 
         var colors = new List<Color>();
