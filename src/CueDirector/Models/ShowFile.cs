@@ -61,8 +61,12 @@ public static class ShowFileSerializer
     public static async Task<ShowFile> LoadAsync(string path)
     {
         await using var stream = File.OpenRead(path);
-        return await JsonSerializer.DeserializeAsync<ShowFile>(stream, JsonOptions)
-               ?? throw new InvalidDataException($"{Path.GetFileName(path)} is not a show file.");
+        var show = await JsonSerializer.DeserializeAsync<ShowFile>(stream, JsonOptions)
+                   ?? throw new InvalidDataException($"{Path.GetFileName(path)} is not a show file.");
+        // A relative script path (the bundled demo show's) is relative to the show file's folder.
+        if (!string.IsNullOrEmpty(show.ScriptPath) && !Path.IsPathRooted(show.ScriptPath))
+            show.ScriptPath = Path.GetFullPath(show.ScriptPath, Path.GetDirectoryName(Path.GetFullPath(path))!);
+        return show;
     }
 
     /// <summary>Writes to a temp file, then replaces the target, so a failed save never truncates the show.</summary>
