@@ -459,14 +459,17 @@ public partial class MainWindow : Window
                 editor.DoneEditing += (_, _) => CloseEditor();
                 _closeEditor = () =>
                 {
-                    if (cue.DmxDelta.Count == 0 && cue.PixelDelta.Count == 0) vm.ForceLightsActiveOff();
+                    // A cue left with no lighting data drops its Lights part (and the row's chip with it).
+                    var wasOn = cue.LightsActive;
+                    CueLightingService.UpdateActive(cue);
+                    if (wasOn && !cue.LightsActive) { cue.LightsActive = true; vm.ForceLightsActiveOff(); }
                 };
                 ShowEditor(editor);
                 break;
             }
             case "AudioActive":
             {
-                var media = NewMediaEditor(vm, () => string.IsNullOrWhiteSpace(cue.AudioFileName), vm.ClearAudio);
+                var media = NewMediaEditor(() => string.IsNullOrWhiteSpace(cue.AudioFileName), vm.ClearAudio, null);
                 media.AudioFileSelected += (name, loop, overlay, volume, advance, advanceSeconds, fadeOut) =>
                 {
                     vm.SetAudioFile(name);
@@ -485,14 +488,16 @@ public partial class MainWindow : Window
             case "VideoActive":
             {
                 var before = (cue.VideoFileName, cue.VideoScreen2FileName, cue.VideoScreen1Blackout, cue.VideoScreen2Blackout);
-                var media = NewMediaEditor(vm, () => string.IsNullOrWhiteSpace(cue.VideoFileName) && string.IsNullOrWhiteSpace(cue.VideoScreen2FileName),
+                var media = NewMediaEditor(
+                    () => string.IsNullOrWhiteSpace(cue.VideoFileName) && string.IsNullOrWhiteSpace(cue.VideoScreen2FileName)
+                          && !cue.VideoScreen1Blackout && !cue.VideoScreen2Blackout,
+                    vm.ClearVideo,
                     () =>
                     {
                         // Cancel puts back the files the sliders changed while browsing.
                         vm.SetVideoFile(before.VideoFileName);
                         vm.SetVideo2File(before.VideoScreen2FileName);
                         (cue.VideoScreen1Blackout, cue.VideoScreen2Blackout) = (before.VideoScreen1Blackout, before.VideoScreen2Blackout);
-                        if (string.IsNullOrWhiteSpace(cue.VideoFileName) && !cue.VideoScreen1Blackout) vm.ClearVideo();
                     });
                 // A slider on a number with no file blacks that screen out; 0 / 255 leaves it to earlier cues.
                 media.VideoFileSelected += (name, ignore) =>
@@ -538,6 +543,7 @@ public partial class MainWindow : Window
                     editor.SyncGlobalState(MicStateService.ComputeEffectiveState(show.Cues, show.Cues.IndexOf(cue)));
                 editor.CueMicUpdated += CueEdited;
                 editor.DoneEditing += (_, _) => CloseEditor();
+                _closeEditor = () => { if (cue.MicDelta.Count == 0) vm.ClearFx(); };
                 ShowEditor(editor);
                 break;
             }
@@ -567,13 +573,14 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>A media picker for the audio or video part; Cancel with nothing chosen clears the part.</summary>
-    private MediaSelectorPanel NewMediaEditor(CueListItemVm vm, Func<bool> nothingChosen, Action onCancel)
+    /// <summary>A media picker for the audio or video part; closing it with nothing chosen clears the part.</summary>
+    private MediaSelectorPanel NewMediaEditor(Func<bool> nothingChosen, Action clearPart, Action? undo)
     {
         var media = new MediaSelectorPanel();
         media.SetEmbeddedMode();
-        media.DoneEditing += (_, _) => { if (nothingChosen()) onCancel(); CloseEditor(); };
-        media.Cancelled += (_, _) => { onCancel(); CloseEditor(); };
+        _closeEditor = () => { if (nothingChosen()) clearPart(); };
+        media.DoneEditing += (_, _) => CloseEditor();
+        media.Cancelled += (_, _) => { undo?.Invoke(); CloseEditor(); };
         ShowEditor(media);
         return media;
     }
