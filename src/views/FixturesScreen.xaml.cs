@@ -340,6 +340,8 @@ public partial class FixturesScreen : UserControl
     [
         new(FixtureType.ParCan,         "Par Can"),
         new(FixtureType.LedPar,         "LED Par"),
+        new(FixtureType.RGBPar,         "RGB Par"),   // grandMA2 imports give RGB Par / Spot:
+        new(FixtureType.Spot,           "Spot"),      // listed so editing keeps the type
         new(FixtureType.StripLight,     "Strip Light"),
         new(FixtureType.MovingHeadSpot, "Moving Head Spot"),
         new(FixtureType.MovingHeadWash, "Moving Head Wash"),
