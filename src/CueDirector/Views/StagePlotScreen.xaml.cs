@@ -335,6 +335,7 @@ public partial class StagePlotScreen : UserControl
                 IsPlaced     = fi.CanvasX != 0 || fi.CanvasY != 0,
             });
         }
+        FixtureList.ItemsSource = null;   // same list refilled: reset so the ListBox re-reads it
         FixtureList.ItemsSource = _rows;
     }
 
@@ -415,6 +416,7 @@ public partial class StagePlotScreen : UserControl
                 IsPlaced     = ps.CanvasX != 0 || ps.CanvasY != 0,
             });
         }
+        PixelStrandListBox.ItemsSource = null;   // same list refilled: reset so the ListBox re-reads it
         PixelStrandListBox.ItemsSource = _pixelRows;
     }
 
