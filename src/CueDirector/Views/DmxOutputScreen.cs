@@ -602,7 +602,7 @@ public class DmxOutputScreen : UserControl
                   : _universeRows;
         foreach (var row in rows)
         {
-            int uni = int.TryParse(row.NumBox.Text, out var n) ? Math.Clamp(n, 1, 63999) : row.DmxUniverse;
+            int uni = row.DmxUniverse;   // the outputs key by DMX universe, not by the sACN / Art-Net number
             for (int ch = 1; ch <= 512; ch++)
                 state[$"{uni}:{ch:D3}"] = 255;
         }

@@ -366,6 +366,8 @@ public sealed class SacnLoopbackWindow : Window
 
     private void StartBtn_Click(object sender, RoutedEventArgs e)
     {
+        if (!App.Current.IsLicensed)
+        { _statusLine.Text = "Unlicensed — output is disabled until a valid license key is entered."; return; }
         ResetCells();
         StartReceiver();
         _startBtn.IsEnabled = false;
@@ -433,6 +435,8 @@ public sealed class SacnLoopbackWindow : Window
 
     private async Task RunTestAsync(CancellationToken ct)
     {
+        // SacnService keys its state by DMX universe: probe the DMX universes patched to these sACN numbers.
+        int d1 = DmxUniverseOf(_u1Num), d2 = DmxUniverseOf(_u2Num);
         try
         {
             for (int ch = 1; ch <= 512 && !ct.IsCancellationRequested; ch++)
@@ -451,16 +455,16 @@ public sealed class SacnLoopbackWindow : Window
                 byte v = (byte)(((ch - 1) % 10) + 1);
                 var probeState = new Dictionary<string, byte>
                 {
-                    [$"{_u1Num}:{ch:D3}"] = v,
-                    [$"{_u2Num}:{ch:D3}"] = v,
+                    [$"{d1}:{ch:D3}"] = v,
+                    [$"{d2}:{ch:D3}"] = v,
                 };
                 App.Current.Sacn.SendState(probeState);
                 await Task.Delay(500, ct);
 
                 var offState = new Dictionary<string, byte>
                 {
-                    [$"{_u1Num}:{ch:D3}"] = 0,
-                    [$"{_u2Num}:{ch:D3}"] = 0,
+                    [$"{d1}:{ch:D3}"] = 0,
+                    [$"{d2}:{ch:D3}"] = 0,
                 };
                 App.Current.Sacn.SendState(offState);
             }
@@ -508,6 +512,9 @@ public sealed class SacnLoopbackWindow : Window
             });
         }
     }
+
+    private static int DmxUniverseOf(int sacnNum) =>
+        App.Current.Settings.SacnUniverses.FirstOrDefault(u => u.SacnUniverseNumber == sacnNum)?.DmxUniverse ?? sacnNum;
 
     // States a cell shows during a test pass.
     private enum CellState { Idle, Sending, Received, Missed }
