@@ -27,7 +27,8 @@ public static class DmxPatchExporter
 
     private static DmxPatchExport BuildExport(IEnumerable<FixtureProfile> allProfiles)
     {
-        var profileMap = allProfiles.ToDictionary(p => p.Name, StringComparer.OrdinalIgnoreCase);
+        // Profiles may share a name (grandMA2 modes): the first wins, as the patch list resolves it.
+        var profileMap = allProfiles.DistinctBy(p => p.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(p => p.Name, StringComparer.OrdinalIgnoreCase);
 
         var fixtures = App.Current.Settings.Fixtures.Select(fi =>
         {
