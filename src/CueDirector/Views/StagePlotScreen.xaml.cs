@@ -242,6 +242,7 @@ public partial class StagePlotScreen : UserControl
             BtnToggleGrid.BorderBrush     = new SolidColorBrush(Color.FromRgb(100, 160, 255));
             BtnToggleGrid.BorderThickness = new Thickness(2);
             DrawGrid();
+            Refresh();   // nothing else fills the lists and stage when the screen opens
         };
     }
 
