@@ -13,7 +13,7 @@ public sealed class ShowFileTests : IDisposable
     {
         var strand = Guid.NewGuid();
         var show = ShowFileSerializer.CreateNew("Hamlet");
-        show.ScriptPath = "hamlet.pdf";
+        show.ScriptPath = Path.Combine(_dir, "hamlet.pdf");
         show.StartPage = 3;
         show.X32Mics = X32MicChannel.CreateDefaultList();
         show.X32Mics[0].Active = true;
@@ -34,7 +34,7 @@ public sealed class ShowFileTests : IDisposable
         await ShowFileSerializer.SaveAsync(show, path);
         var loaded = await ShowFileSerializer.LoadAsync(path);
 
-        Assert.Equal(("Hamlet", "hamlet.pdf", 3), (loaded.Name, loaded.ScriptPath, loaded.StartPage));
+        Assert.Equal(("Hamlet", show.ScriptPath, 3), (loaded.Name, loaded.ScriptPath, loaded.StartPage));
         Assert.True(loaded.X32Mics[0].Active);
         Assert.Equal(show.Credits.Sections.Count, loaded.Credits!.Sections.Count);
         var cue = Assert.Single(loaded.Cues);
