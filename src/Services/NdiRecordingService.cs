@@ -26,6 +26,7 @@ public sealed partial class NdiRecordingService : IDisposable
     private string _encoderLog = "";
     private Thread? _writer;
     private volatile bool _stopping;
+    private bool _processing;
     private long _framesWritten;
 
     private WaveInEvent? _waveIn;
@@ -45,6 +46,11 @@ public sealed partial class NdiRecordingService : IDisposable
     public bool Start(string showName)
     {
         if (IsRecording) return true;
+        if (_processing)
+        {
+            LastError = "The last recording is still being processed; try again when it is saved.";
+            return false;
+        }
         LastError = null;
         var ffmpeg = FindFfmpeg();
         if (ffmpeg == null)
@@ -212,35 +218,42 @@ public sealed partial class NdiRecordingService : IDisposable
 
     /// <summary>
     /// Ends the capture, then muxes video and audio into the final MP4, reporting the processing
-    /// pass in percent. Returns the file's path, or null (see <see cref="LastError"/>); on failure the
+    /// pass in percent (a new recording can't start until it is done). Returns the file's path, or null (see <see cref="LastError"/>); on failure the
     /// temp files stay in the ".incomplete" folder so nothing is lost.
     /// </summary>
     public async Task<string?> StopAsync(IProgress<int>? progress)
     {
         if (!IsRecording) return null;
-        var videoOk = await Task.Run(FinishCapture);
-        if (!videoOk)
+        _processing = true;
+        try
         {
-            LastError ??= "ffmpeg could not write the video: " + _encoderLog;
-            return null;
-        }
-        var ffmpeg = FindFfmpeg();
-        if (ffmpeg == null) { LastError = FfmpegMissingHint; return null; }
+            var videoOk = await Task.Run(FinishCapture);
+            var (video, audio, final) = (_videoTemp!, _audioTemp, _finalPath!);
+            var total = TimeSpan.FromSeconds(_framesWritten / (double)Fps);
+            if (!videoOk)
+            {
+                LastError ??= "ffmpeg could not write the video: " + _encoderLog;
+                return null;
+            }
+            var ffmpeg = FindFfmpeg();
+            if (ffmpeg == null) { LastError = FfmpegMissingHint; return null; }
 
-        bool hasAudio = _audioTemp != null && File.Exists(_audioTemp) && new FileInfo(_audioTemp).Length > 44;
-        var args = new List<string> { "-i", _videoTemp! };
-        if (hasAudio) args.AddRange(new[] { "-i", _audioTemp!, "-map", "0:v", "-map", "1:a", "-c:a", "aac", "-b:a", "192k" });
-        args.AddRange(new[] { "-c:v", "copy", "-movflags", "+faststart", _finalPath! });
+            bool hasAudio = audio != null && File.Exists(audio) && new FileInfo(audio).Length > 44;
+            var args = new List<string> { "-i", video };
+            if (hasAudio) args.AddRange(new[] { "-i", audio!, "-map", "0:v", "-map", "1:a", "-c:a", "aac", "-b:a", "192k" });
+            args.AddRange(new[] { "-c:v", "copy", "-movflags", "+faststart", final });
 
-        var error = await RunFfmpegAsync(ffmpeg, args, TimeSpan.FromSeconds(_framesWritten / (double)Fps), progress);
-        if (error != null)
-        {
-            LastError = "Processing failed: " + error;
-            return null;
+            var error = await RunFfmpegAsync(ffmpeg, args, total, progress);
+            if (error != null)
+            {
+                LastError = "Processing failed: " + error;
+                return null;
+            }
+            TryDelete(video);
+            TryDelete(audio);
+            return final;
         }
-        TryDelete(_videoTemp);
-        TryDelete(_audioTemp);
-        return _finalPath;
+        finally { _processing = false; }
     }
 
     /// <summary>Stops the writer, the audio and the encoder; true when the temp video was written.</summary>
