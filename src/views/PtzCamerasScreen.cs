@@ -384,7 +384,7 @@ namespace CueDirector.Views
             _ndiSourceCombo[i].SelectionChanged += (_, _) =>
             {
                 if (_suppressSelectionChanged) return;
-                if (_ndiSourceCombo[capturedIdx].SelectedItem is string sel && !string.IsNullOrEmpty(sel))
+                if (_ndiSourceCombo[capturedIdx].SelectedItem is string sel && !string.IsNullOrEmpty(sel) && sel != _placeholderText)
                 {
                     _namebox[capturedIdx].Text = sel;
                     ApplySourceChange(capturedIdx, sel);
@@ -1003,6 +1003,9 @@ namespace CueDirector.Views
                     combo.Items.Add(_placeholderText);
                     foreach (var s in sources)
                         combo.Items.Add(s);
+                    // Keep a camera that isn't discovered right now, so Save doesn't clear it
+                    if (!string.IsNullOrEmpty(saved) && !sources.Contains(saved))
+                        combo.Items.Add(saved);
 
                     var match = combo.Items.OfType<string>().FirstOrDefault(s => s == saved && s != _placeholderText);
                     combo.SelectedItem = match ?? _placeholderText;

@@ -10,6 +10,11 @@ public class X32MicChannel
     [JsonPropertyName("active")]    public bool   Active    { get; set; }
     [JsonPropertyName("ensemble")]  public bool   Ensemble  { get; set; }
     [JsonPropertyName("iconIndex")] public int    IconIndex { get; set; } = 1;
+    [JsonPropertyName("backupChannelId")] public string? BackupChannelId { get; set; }
+
+    /// <summary>The strip as the console names it: "Ch 01", "Aux 1".</summary>
+    [JsonIgnore] public string Label => ChannelId.StartsWith("auxin/") && int.TryParse(ChannelId[6..], out var aux)
+        ? $"Aux {aux}" : ChannelId.StartsWith("ch/") ? "Ch " + ChannelId[3..] : ChannelId;
 
     /// <summary>Every input strip of the console, all inactive.</summary>
     public static List<X32MicChannel> CreateDefaultList() =>

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -312,8 +313,9 @@ namespace CueDirector.Views
                     {
                         // Copy CueDirector user folder
                         string docsDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "CueDirector");
+                        // (less the backup folder itself, which by default lives inside it)
                         if (Directory.Exists(docsDir))
-                            CopyDirectory(docsDir, Path.Combine(tmp, "Documents_CueDirector"));
+                            CopyDirectory(docsDir, Path.Combine(tmp, "Documents_CueDirector"), Path.GetFullPath(destBase));
 
                         // Copy Show Files folder
                         string showDir = App.Current.Settings.ShowFilesFolder;
@@ -437,6 +439,8 @@ namespace CueDirector.Views
                                    ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Show Files");
                 string appData   = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CueDirector");
                 string? currentLicenseKey = App.Current.Settings.LicenseKey;
+                string settingsFile = Path.Combine(docsDir, "Settings", "settings.config");
+                bool settingsRestored = false;
 
                 await Task.Run(() =>
                 {
@@ -482,6 +486,7 @@ namespace CueDirector.Views
                         {
                             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                             entry.ExtractToFile(dest, overwrite: true);
+                            settingsRestored |= string.Equals(dest, settingsFile, StringComparison.OrdinalIgnoreCase);
 
                             // Re-apply this installation's own license key over whatever the
                             // archived settings.config contained, so a restore never moves a
@@ -506,6 +511,14 @@ namespace CueDirector.Views
                         }
                     }
                 });
+
+                // Take the restored settings in memory too, or the settings save on exit writes the old ones back.
+                if (settingsRestored)
+                {
+                    var restored = await AppSettingsSerializer.LoadAsync(settingsFile);
+                    foreach (var p in typeof(AppSettings).GetProperties().Where(p => p.CanWrite))
+                        p.SetValue(App.Current.Settings, p.GetValue(restored));
+                }
 
                 btn.Content = "✓ Restored";
                 MessageBox.Show("Restore complete. Restart CueDirector to load the restored data.",
@@ -542,7 +555,7 @@ namespace CueDirector.Views
             return full.StartsWith(rootWithSep, StringComparison.OrdinalIgnoreCase) ? full : null;
         }
 
-        private static void CopyDirectory(string source, string dest)
+        private static void CopyDirectory(string source, string dest, string? skipDir = null)
         {
             Directory.CreateDirectory(dest);
             foreach (var file in Directory.GetFiles(source))
@@ -550,8 +563,8 @@ namespace CueDirector.Views
             foreach (var dir in Directory.GetDirectories(source))
             {
                 var name = Path.GetFileName(dir);
-                if (name is "bin" or "obj" or ".git") continue;
-                CopyDirectory(dir, Path.Combine(dest, name));
+                if (name is "bin" or "obj" or ".git" || string.Equals(Path.GetFullPath(dir), skipDir?.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)) continue;
+                CopyDirectory(dir, Path.Combine(dest, name), skipDir);
             }
         }
     }

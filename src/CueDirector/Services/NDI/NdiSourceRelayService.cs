@@ -126,7 +126,7 @@ public sealed class NdiSourceRelayService : IDisposable
                 DiscardOnBufferOverflow = true,
                 BufferDuration = TimeSpan.FromSeconds(2)
             };
-            _waveOut = new WaveOutEvent();
+            _waveOut = new WaveOutEvent { DeviceNumber = AudioDevices.PlaybackDeviceNumber };
             _waveOut.Init(_waveProvider);
             _waveOut.Play();
         }
