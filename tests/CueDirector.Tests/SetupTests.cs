@@ -70,33 +70,37 @@ public class ViscaTests
     private sealed class FakeCamera : IDisposable
     {
         private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
-        private readonly CancellationTokenSource _cts = new();
         public int Port => ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
         public List<byte[]> Commands { get; } = [];
+        private volatile bool _closed;
 
-        public FakeCamera(ushort pan, ushort tilt, ushort zoom)
+        // Its own thread: the thread pool may be busy with the client's blocking receives.
+        public FakeCamera(ushort pan, ushort tilt, ushort zoom) => new Thread(() =>
         {
-            _ = Task.Run(async () =>
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            while (!_closed)
             {
-                while (!_cts.IsCancellationRequested)
+                try
                 {
-                    var r = await _udp.ReceiveAsync(_cts.Token);
-                    byte[] reply = r.Buffer switch
+                    var packet = _udp.Receive(ref from);
+                    if (packet is [0x81, 0x01, ..]) lock (Commands) Commands.Add(packet);
+                    byte[] reply = packet switch
                     {
                         [0x81, 0x09, 0x06, 0x12, 0xFF] => [0x90, 0x50, .. Nibbles(pan), .. Nibbles(tilt), 0xFF],
                         [0x81, 0x09, 0x04, 0x47, 0xFF] => [0x90, 0x50, .. Nibbles(zoom), 0xFF],
-                        _ => [0x90, 0x41, 0xFF],
+                        [0x81, 0x01, ..] => [0x90, 0x41, 0xFF],
+                        _ => [],
                     };
-                    if (r.Buffer[1] == 0x01) lock (Commands) Commands.Add(r.Buffer);
-                    await _udp.SendAsync(reply, r.RemoteEndPoint);
+                    if (reply.Length > 0) _udp.Send(reply, reply.Length, from);
                 }
-            });
-        }
+                catch (Exception) when (_closed) { }
+            }
+        }) { IsBackground = true }.Start();
 
         private static byte[] Nibbles(ushort v) =>
             [(byte)(v >> 12 & 0xF), (byte)(v >> 8 & 0xF), (byte)(v >> 4 & 0xF), (byte)(v & 0xF)];
 
-        public void Dispose() { _cts.Cancel(); _udp.Dispose(); }
+        public void Dispose() { _closed = true; _udp.Dispose(); }
     }
 
     [Fact]
