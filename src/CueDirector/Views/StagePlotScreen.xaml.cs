@@ -242,6 +242,7 @@ public partial class StagePlotScreen : UserControl
             BtnToggleGrid.BorderBrush     = new SolidColorBrush(Color.FromRgb(100, 160, 255));
             BtnToggleGrid.BorderThickness = new Thickness(2);
             DrawGrid();
+            Refresh();   // nothing else fills the lists and stage when the screen opens
         };
     }
 
@@ -335,6 +336,7 @@ public partial class StagePlotScreen : UserControl
                 IsPlaced     = fi.CanvasX != 0 || fi.CanvasY != 0,
             });
         }
+        FixtureList.ItemsSource = null;   // same list refilled: reset so the ListBox re-reads it
         FixtureList.ItemsSource = _rows;
     }
 
@@ -415,6 +417,7 @@ public partial class StagePlotScreen : UserControl
                 IsPlaced     = ps.CanvasX != 0 || ps.CanvasY != 0,
             });
         }
+        PixelStrandListBox.ItemsSource = null;   // same list refilled: reset so the ListBox re-reads it
         PixelStrandListBox.ItemsSource = _pixelRows;
     }
 
