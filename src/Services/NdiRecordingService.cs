@@ -39,10 +39,6 @@ public sealed partial class NdiRecordingService : IDisposable
     public bool IsPaused { get; private set; }
     public string? LastError { get; private set; }
 
-    /// <summary>Names of the audio input devices as Windows reports them (WinMM keeps 31 characters).</summary>
-    public static List<string> GetInputDeviceNames() =>
-        Enumerable.Range(0, WaveIn.DeviceCount).Select(i => WaveIn.GetCapabilities(i).ProductName).ToList();
-
     public bool Start(string showName)
     {
         if (IsRecording) return true;
@@ -88,7 +84,8 @@ public sealed partial class NdiRecordingService : IDisposable
             _encoder.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) _encoderLog = e.Data; };
             _encoder.BeginErrorReadLine();
 
-            StartAudio(settings.RecordingAudioDeviceName);
+            // The recording input falls back to the input chosen in Audio Settings.
+            StartAudio(settings.RecordingAudioDeviceName is { Length: > 0 } chosen ? chosen : settings.AudioInputDeviceName);
 
             lock (_frameLock) _latest = null;
             _framesWritten = 0;
@@ -111,7 +108,7 @@ public sealed partial class NdiRecordingService : IDisposable
     /// with no input device at all the recording has no sound.</summary>
     private void StartAudio(string deviceName)
     {
-        var names = GetInputDeviceNames();
+        var names = AudioDevices.InputNames();
         if (names.Count == 0) { _audioTemp = null; return; }
 
         int device = -1; // WAVE_MAPPER: the Windows default input

@@ -73,7 +73,7 @@ public sealed class VideoCaptureScreen : UserControl
         // ── Audio input ───────────────────────────────────────────────────────
         var device = MakeCombo();
         device.Items.Add(DefaultDevice);
-        foreach (var name in NdiRecordingService.GetInputDeviceNames()) device.Items.Add(name);
+        foreach (var name in AudioDevices.InputNames()) device.Items.Add(name);
         var saved = settings.RecordingAudioDeviceName;
         if (!string.IsNullOrWhiteSpace(saved) && !device.Items.Contains(saved))
             device.Items.Add(saved); // keep showing a device that is unplugged right now

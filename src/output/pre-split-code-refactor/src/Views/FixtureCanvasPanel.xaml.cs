@@ -690,7 +690,7 @@ public partial class FixtureCanvasPanel : UserControl
 
         var micState = MicStateService.ComputeEffectiveState(show.Cues, cueIndex);
         var delta = cue.MicDelta;
-        if (delta != null && delta.Count > 0)
+        if (cue.FxActive && delta != null && delta.Count > 0)
         {
             foreach (var (key, val) in cue.MicDelta)
                 micState[key] = val;
