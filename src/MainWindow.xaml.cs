@@ -29,6 +29,7 @@ public partial class MainWindow : Window
     private Action? _closeEditor;
     private readonly Dictionary<string, bool> _globalMicState = new(StringComparer.OrdinalIgnoreCase);
     private bool _presentationLightsOn;
+    private bool _reselecting;
     private readonly NdiRecordingService _recorder = new();
 
     private FixtureCanvasPanel ActiveCanvas => _floating?.FloatingCanvas ?? DockedCanvas;
@@ -76,6 +77,7 @@ public partial class MainWindow : Window
         // ── Cue list ──────────────────────────────────────────────────
         CueListPanel.CueSelected += (_, cue) =>
         {
+            if (_reselecting) return; // a rebuild putting the selection back must not scroll the script away
             Script.ScrollToCue(cue);
             Script.HighlightCue(cue);
         };
@@ -98,6 +100,11 @@ public partial class MainWindow : Window
         // ── Canvas (docked instance) and patch list ───────────────────
         WireCanvas(DockedCanvas);
         DockedCanvas.DetachToggleRequested += (_, _) => DetachCanvasPanel();
+        LowerTabs.SelectionChanged += (_, _) =>
+        {
+            StagePane.Visibility = LowerTabs.SelectedItem == StageTab ? Visibility.Visible : Visibility.Hidden;
+            PtzPanel.Visibility = LowerTabs.SelectedItem == CamerasTab ? Visibility.Visible : Visibility.Hidden;
+        };
         Loaded += (_, _) => PatchList.Refresh();
 
         // ── PTZ cameras: REC, intermission, program feed ──────────────
@@ -185,6 +192,7 @@ public partial class MainWindow : Window
         App.Current.CloseShow();
         CueListPanel.Clear();
         Nav.SetScriptLoaded(false);
+        Nav.SetPreviewMode();
         ActiveCanvas.StopAllAudio();
         ActiveCanvas.ClearVideo();
         PtzPanel.StopPreviews();
@@ -200,6 +208,7 @@ public partial class MainWindow : Window
         if (login.AuthenticatedUser is not { } user) return;
         App.Current.SetCurrentUser(user);
         Nav.ApplyUserRole(user.Role);
+        Nav.SetPreviewMode(); // leave Add Cues and any setup screen, which an operator may not use
     }
 
     public void ToggleScreenStream() => ActiveCanvas.ToggleScreenStream();
@@ -303,7 +312,9 @@ public partial class MainWindow : Window
             show.Cues[i].Number = (i + 1).ToString();
         var selected = CueListPanel.SelectedVm?.Cue.Id;
         CueListPanel.RebuildList(show.Cues);
+        _reselecting = true;
         if (selected is Guid id) CueListPanel.SelectCue(id);
+        _reselecting = false;
         CueListPanel.SetActiveCue(_activeCue);
         Script.RefreshFlagNumbers();
         _ = App.Current.SilentSaveAsync();
@@ -356,9 +367,10 @@ public partial class MainWindow : Window
         canvas.PlayCueMedia(cue);
         if (cue.PtzActive && cue.PtzChanges.Count > 0)
         {
-            // Once only: relative moves would run twice on two executors.
-            if (_ptzThumbnails != null) _ptzThumbnails.ExecutePtzChanges(cue.PtzChanges);
-            else PtzPanel.ExecutePtzChanges(cue.PtzChanges);
+            // The panel moves the cameras and switches the recorded output; the preview window only
+            // follows the output and REC changes (relative moves must not run twice).
+            PtzPanel.ExecutePtzChanges(cue.PtzChanges);
+            _ptzThumbnails?.ExecutePtzChanges(cue.PtzChanges.Where(c => c.CameraIndex < 0).ToList());
         }
 
         CueListPanel.SelectCue(cue.Id);
@@ -416,6 +428,8 @@ public partial class MainWindow : Window
         if (App.Current.CurrentShow is not { } show || show == before) return;
         CloseEditor();
         Script.CloseScript();
+        ActiveCanvas.StopAllAudio(); // else the old cue's auto-advance would GO in the new show
+        ActiveCanvas.ClearVideo();
         ShowLoaded(show, loadScript: true);
     }
 
@@ -538,9 +552,9 @@ public partial class MainWindow : Window
             case "FxActive":
             {
                 var editor = new MicAssignmentPanel(_globalMicState);
-                editor.LoadCue(cue);
                 if (App.Current.CurrentShow is { } show)
                     editor.SyncGlobalState(MicStateService.ComputeEffectiveState(show.Cues, show.Cues.IndexOf(cue)));
+                editor.LoadCue(cue);
                 editor.CueMicUpdated += CueEdited;
                 editor.DoneEditing += (_, _) => CloseEditor();
                 _closeEditor = () => { if (cue.MicDelta.Count == 0) vm.ClearFx(); };
@@ -577,7 +591,6 @@ public partial class MainWindow : Window
     private MediaSelectorPanel NewMediaEditor(Func<bool> nothingChosen, Action clearPart, Action? undo)
     {
         var media = new MediaSelectorPanel();
-        media.SetEmbeddedMode();
         _closeEditor = () => { if (nothingChosen()) clearPart(); };
         media.DoneEditing += (_, _) => CloseEditor();
         media.Cancelled += (_, _) => { undo?.Invoke(); CloseEditor(); };
@@ -621,6 +634,8 @@ public partial class MainWindow : Window
         canvas.Screen2ImageStateChanged += Nav.SetScreen2ImageActive;
         canvas.VideoLoadingProgress += Nav.SetLoadingProgress;
         canvas.VideoLoadingFileChanged += Nav.SetLoadingFile;
+        // Its preload senders exist only once it is loaded (again after docking), so warm the show from then on.
+        canvas.Loaded += (_, _) => { if (App.Current.CurrentShow is { } show) canvas.PreloadShowMedia(show); };
     }
 
     private void SaveCanvasViewSoon(FixtureCanvasPanel canvas)
@@ -653,7 +668,6 @@ public partial class MainWindow : Window
         window.Closing += (_, _) => _floatingClosing = true;
         _floating = window;
         WireCanvas(window.FloatingCanvas);
-        if (App.Current.CurrentShow is { } show) window.FloatingCanvas.PreloadShowMedia(show);
         ConnectScreenPreview();
         window.Show();
     }
@@ -667,7 +681,6 @@ public partial class MainWindow : Window
         if (!_floatingClosing) window.Close();
         if (DockedCanvas.Parent == null) CanvasHost.Children.Add(DockedCanvas);
         DockedCanvas.SetDetachButtonMode(false);
-        if (App.Current.CurrentShow is { } show) DockedCanvas.PreloadShowMedia(show);
         ConnectScreenPreview();
     }
 

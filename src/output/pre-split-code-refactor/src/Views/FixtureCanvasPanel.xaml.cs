@@ -159,10 +159,16 @@ public partial class FixtureCanvasPanel : UserControl
         {
             Refresh();
             InitNdiSenders();
+            App.NdiSettingsChanged += InitNdiSenders;
         };
         Unloaded += (_, _) =>
         {
             App.NdiSettingsChanged -= InitNdiSenders;
+            // The stream, relay and images end with the senders: say so, as InitNdiSenders does.
+            if (_screenStream?.IsStreaming == true) ScreenStreamStateChanged?.Invoke(false);
+            if (_ndiSourceRelay?.IsRelaying == true) NdiSourceRelayStateChanged?.Invoke(false);
+            if (_screen1ImagePath != null) { _screen1ImagePath = null; Screen1ImageStateChanged?.Invoke(false); }
+            if (_screen2ImagePath != null) { _screen2ImagePath = null; Screen2ImageStateChanged?.Invoke(false); }
             _screenStream?.Dispose(); _screenStream = null;
             _ndiSourceRelay?.Dispose(); _ndiSourceRelay = null;
             _ndiSender1?.Dispose(); _ndiSender1 = null;
@@ -170,7 +176,6 @@ public partial class FixtureCanvasPanel : UserControl
             _ndiAuditorium?.Dispose(); _ndiAuditorium = null;
             _ndiBackstage?.Dispose(); _ndiBackstage = null;
         };
-        App.NdiSettingsChanged += InitNdiSenders;
     }
 
     // NDI video senders
