@@ -9,6 +9,7 @@ namespace CueDirector.Services;
 public static class NdiService
 {
     private static bool _initialized;
+    private static bool _resolverSet;
     private static IntPtr _findInstance;
     private static Thread? _discoveryThread;
     private static volatile bool _running;
@@ -48,8 +49,10 @@ public static class NdiService
     {
         if (_initialized) return;
 
-        // Set DLL import resolver so .NET finds the NDI runtime in the right location
-        NativeLibrary.SetDllImportResolver(typeof(NdiService).Assembly, ResolveDll);
+        // Set DLL import resolver so .NET finds the NDI runtime in the right location.
+        // Once only: a second set throws, and Initialize is retried while NDI is missing.
+        if (!_resolverSet) NativeLibrary.SetDllImportResolver(typeof(NdiService).Assembly, ResolveDll);
+        _resolverSet = true;
 
         try
         {
