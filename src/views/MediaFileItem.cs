@@ -1,9 +1,10 @@
+using System.ComponentModel;
 using System.IO;
 using System.Text.RegularExpressions;
 
 namespace CueDirector.Views;
 
-public sealed class MediaFileItem
+public sealed class MediaFileItem : INotifyPropertyChanged
 {
     public string FilePath { get; }
     public string Name { get; }
@@ -31,6 +32,42 @@ public sealed class MediaFileItem
         };
     
     public string DisplayLabel { get; }
+
+    // ── Row display in MediaSelectorPanel's file list ─────────────────
+    public string FileType => Path.GetExtension(FilePath).TrimStart('.').ToUpperInvariant();
+    public string NumberDisplay => HasNumber ? Number.ToString("D3") : "—";
+    public string TypeBadge => IsImage ? "IMG" : Category switch
+    {
+        MediaCategory.Music => "MUS",
+        MediaCategory.SoundEffects => "SFX",
+        _ => FileType,
+    };
+    public string TypeBadgeFg => IsImage ? "#C792EA" : Category switch
+    {
+        MediaCategory.Music => "#82AAFF",
+        MediaCategory.SoundEffects => "#FFCB6B",
+        _ => "#8992A3",
+    };
+
+    /// <summary>Length as m:ss once <see cref="SetVerified"/> has read the file.</summary>
+    public string Duration { get; private set; } = "";
+    /// <summary>Null until the file has been opened; then whether it decodes.</summary>
+    public bool? Verified { get; private set; }
+    public string VerificationIcon => Verified switch { true => "✓", false => "⚠", null => "…" };
+    public string VerificationIconColor => Verified switch { true => "#4CAF50", false => "#FFA726", null => "#8992A3" };
+    public string VerificationTooltip { get; private set; } = "Checking…";
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    /// <summary>Records what opening the file for playback gave: its length, or why it failed.</summary>
+    public void SetVerified(TimeSpan? length, string? error)
+    {
+        Verified = error == null;
+        Duration = length is { } t ? $"{(int)t.TotalMinutes}:{t.Seconds:D2}" : "";
+        VerificationTooltip = error ?? "Ready to play";
+        foreach (var name in new[] { nameof(Duration), nameof(VerificationIcon), nameof(VerificationIconColor), nameof(VerificationTooltip) })
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    }
 
     // numbers + lexography for file name. 
     private static readonly Regex NumberedNameRegex = new(

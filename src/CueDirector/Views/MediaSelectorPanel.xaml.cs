@@ -366,6 +366,7 @@ namespace CueDirector.Views
 
             EmptyStatePanel.Visibility = Visibility.Collapsed;
             FileListView.Visibility = Visibility.Visible;
+            _ = VerifyFilesAsync(_allItems);
 
             if (tab == TabMode.Audio)
             {
@@ -390,6 +391,21 @@ namespace CueDirector.Views
                 BtnPlayPause.Content = "▶";
                 TimeElapsed.Text = "0:00";
                 TimeRemaining.Text = "-:--";
+            }
+        }
+
+        // Opens each listed file off the UI thread for its length; a file that won't decode is flagged in its row.
+        private static async Task VerifyFilesAsync(List<MediaFileItem> items)
+        {
+            foreach (var item in items)
+            {
+                var (length, error) = await Task.Run<(TimeSpan?, string?)>(() =>
+                {
+                    if (item.IsImage) return (null, null);
+                    try { using var reader = new MediaFoundationReader(item.FilePath); return (reader.TotalTime, null); }
+                    catch (Exception ex) { return (null, ex.Message); }
+                });
+                item.SetVerified(length, error);
             }
         }
 
