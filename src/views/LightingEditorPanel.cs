@@ -108,6 +108,28 @@ public sealed class LightingEditorPanel : UserControl
             SetColor(Selected(), c.R, c.G, c.B, c.W);
         });
 
+        // Save the look, the selection or a colour for other cues (scenes light the room when no script is open).
+        Section("Save");
+        var save = new WrapPanel();
+        save.Children.Add(SaveButton("Save as Scene", s.LightingScenes, name => new LightingPreset
+        {
+            Name = name,
+            FixtureIds = Selected().Select(f => f.Id).ToList(),
+            ChannelSnapshot = (Selected() is { Count: > 0 } sel ? sel : s.Fixtures)
+                .SelectMany(f => _channels[f.Id]).DistinctBy(c => c.Key)
+                .ToDictionary(c => c.Key, c => CueLightingService.Value(cue, _inherited, c.Key)),
+        }));
+        save.Children.Add(SaveButton("Save Group", s.LightingGroups, name => new LightingPreset
+        {
+            Name = name, FixtureIds = Selected().Select(f => f.Id).ToList(),
+        }));
+        save.Children.Add(SaveButton("Save Colour", s.LightingColors, name =>
+            Selected().FirstOrDefault(f => CueLightingService.HasColor(_channels[f.Id])) is not { } first ? null :
+            CueLightingService.Color(cue, _inherited, _channels[first.Id]) is var (r, g, b, w)
+                ? new LightingColor { Name = name, R = r, G = g, B = b, W = w, FixtureIds = Selected().Select(f => f.Id).ToList() }
+                : null));
+        _body.Children.Add(save);
+
         if (s.PixelStrands.Count > 0)
         {
             Section("Pixel looks");
@@ -265,6 +287,26 @@ public sealed class LightingEditorPanel : UserControl
             wrap.Children.Add(btn);
         }
         _body.Children.Add(wrap);
+    }
+
+    private Button SaveButton<T>(string text, List<T> list, Func<string, T?> make) where T : class
+    {
+        var btn = new Button { Content = text, Style = Res<Style>("SecondaryButtonStyle"), Margin = new Thickness(0, 0, 6, 6) };
+        btn.Click += async (_, _) =>
+        {
+            var prompt = new SimpleTextPromptWindow(text, "Name", "") { Owner = Window.GetWindow(this) };
+            if (prompt.ShowDialog() != true || string.IsNullOrWhiteSpace(prompt.Value)) return;
+            if (make(prompt.Value.Trim()) is not { } item)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Select a colour fixture first.", text, MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+            list.Add(item);
+            await App.Current.SaveSettingsAsync();
+            App.RaiseLightingScenesChanged();
+            Rebuild();
+        };
+        return btn;
     }
 
     // A strand's look: "No change" leaves the strand on its inherited look (no PixelDelta entry).

@@ -85,6 +85,7 @@ public sealed class PtzCameraPreviewPanel : UserControl
 
     public void UpdateRecordingStatus(bool isRecording, bool isPaused)
     {
+        _isRecording = isRecording; // so a cue's "Rec Off" also stops a recording started by hand
         if (_recordToggleBtn != null)
         {
             _recordToggleBtn.Content = isRecording ? "Stop Recording" : "Start Recording";
