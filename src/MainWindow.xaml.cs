@@ -662,6 +662,7 @@ public partial class MainWindow : Window
     private void DetachCanvasPanel()
     {
         if (_floating != null) return;
+        DockedCanvas.StopAllAudio(); // the canvas that leaves must not play on or auto-advance
         CanvasHost.Children.Remove(DockedCanvas);
         _floatingClosing = false;
         var window = new CanvasFloatingWindow(this);
@@ -678,6 +679,7 @@ public partial class MainWindow : Window
         if (_floating is not { } window) return;
         _floating = null;
         ShowDockOverlay(false);
+        window.FloatingCanvas.StopAllAudio();
         if (!_floatingClosing) window.Close();
         if (DockedCanvas.Parent == null) CanvasHost.Children.Add(DockedCanvas);
         DockedCanvas.SetDetachButtonMode(false);
