@@ -107,7 +107,8 @@ public sealed partial class NdiRecordingService
             try { await p.WaitForExitAsync(cancel); }
             catch (OperationCanceledException)
             {
-                try { p.Kill(true); } catch { }
+                // Kill returns before the process is gone; wait so the caller can delete its output.
+                try { p.Kill(true); p.WaitForExit(5000); } catch { }
                 throw;
             }
             if (p.ExitCode == 0) { progress?.Report(100); return null; }
