@@ -55,7 +55,7 @@ public sealed class EnttecService : IDisposable
 				catch
 				{
 					// Missing, busy or unplugged device: drop the handle and retry next send.
-					cfg.Serial?.Dispose();
+					Close(cfg.Serial);
 					cfg.Serial = null;
 				}
 			}
@@ -64,8 +64,14 @@ public sealed class EnttecService : IDisposable
 
 	private void DisposePorts()
 	{
-		foreach (var cfg in _ports) cfg.Serial?.Dispose();
+		foreach (var cfg in _ports) Close(cfg.Serial);
 		_ports.Clear();
+	}
+
+	// Closing a port whose USB device was pulled throws (IOException / UnauthorizedAccessException).
+	private static void Close(SerialPort? port)
+	{
+		try { port?.Dispose(); } catch { }
 	}
 
 	public void Dispose()
