@@ -10,28 +10,12 @@ namespace CueDirector.Views;
 /// Picks the audio playback and input devices by name (AppSettings.AudioPlaybackDeviceName /
 /// AudioInputDeviceName). Works without a show open.
 /// </summary>
-public class AudioSettingsScreen : UserControl
+public class AudioSettingsScreen : SetupScreenBase
 {
     private const string DefaultDeviceText = "System default";
 
-    public AudioSettingsScreen()
+    public AudioSettingsScreen() : base("Audio Settings")
     {
-        Background = (Brush)Application.Current.Resources["AppBackgroundBrush"];
-
-        var root = new Grid();
-        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-
-        var header = new Border
-        {
-            Background = (Brush)Application.Current.Resources["SubtleSurfaceBrush"],
-            BorderBrush = (Brush)Application.Current.Resources["BorderDefaultBrush"],
-            BorderThickness = new Thickness(0, 0, 0, 1),
-            Padding = new Thickness(32, 20, 32, 20),
-            Child = new TextBlock { Text = "Audio Settings", Style = (Style)Application.Current.Resources["HeadingStyle"] },
-        };
-        Grid.SetRow(header, 0);
-
         var content = new StackPanel
         {
             MaxWidth = 700,
@@ -51,31 +35,11 @@ public class AudioSettingsScreen : UserControl
             AudioDevices.InputNames(), settings.AudioInputDeviceName,
             name => settings.AudioInputDeviceName = name));
 
-        var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = content };
-        Grid.SetRow(scroll, 1);
-
-        root.Children.Add(header);
-        root.Children.Add(scroll);
-        Content = root;
+        SetBody(content);
     }
 
     private static StackPanel MakeCard(string heading, string description, List<string> devices, string saved, Action<string> store)
     {
-        var panel = new StackPanel { Margin = new Thickness(0, 0, 0, 24) };
-        panel.Children.Add(new TextBlock
-        {
-            Text = heading,
-            Style = (Style)Application.Current.Resources["CardHeadingStyle"],
-            Margin = new Thickness(0, 0, 0, 4),
-        });
-        panel.Children.Add(new TextBlock
-        {
-            Text = description,
-            Style = (Style)Application.Current.Resources["LabelStyle"],
-            TextWrapping = TextWrapping.Wrap,
-            Margin = new Thickness(0, 0, 0, 12),
-        });
-
         var combo = new ComboBox
         {
             Width = 360,
@@ -99,7 +63,6 @@ public class AudioSettingsScreen : UserControl
             await App.Current.SaveSettingsAsync();
         };
 
-        panel.Children.Add(combo);
-        return panel;
+        return Card(heading, description, combo);
     }
 }

@@ -13,7 +13,7 @@ namespace CueDirector.Views;
 /// Console changes arrive through X32Service events (UDP thread); local changes are
 /// written to the console and echoed to connected phones.
 /// </summary>
-public class MixerScreen : UserControl
+public class MixerScreen : SetupScreenBase
 {
     private static readonly SolidColorBrush MutedBrush = new(Color.FromRgb(0xCC, 0x33, 0x33));
 
@@ -30,24 +30,8 @@ public class MixerScreen : UserControl
     private readonly TextBlock _statusLabel;
     private bool _syncing; // set while a fader follows the console, so it isn't written back
 
-    public MixerScreen()
+    public MixerScreen() : base("Mixer")
     {
-        Background = (Brush)Application.Current.Resources["AppBackgroundBrush"];
-
-        var outer = new Grid();
-        outer.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        outer.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-
-        var header = new Border
-        {
-            Background = (Brush)Application.Current.Resources["SubtleSurfaceBrush"],
-            BorderBrush = (Brush)Application.Current.Resources["BorderDefaultBrush"],
-            BorderThickness = new Thickness(0, 0, 0, 1),
-            Padding = new Thickness(32, 20, 32, 20),
-            Child = new TextBlock { Text = "Mixer", Style = (Style)Application.Current.Resources["HeadingStyle"] },
-        };
-        Grid.SetRow(header, 0);
-
         var body = new StackPanel { Margin = new Thickness(32, 24, 32, 32) };
         _statusLabel = new TextBlock
         {
@@ -63,17 +47,7 @@ public class MixerScreen : UserControl
         strips.Children.Add(BuildStrip(X32Service.MainChannelId, "Main"));
         body.Children.Add(strips);
 
-        var scroll = new ScrollViewer
-        {
-            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-            Content = body,
-        };
-        Grid.SetRow(scroll, 1);
-
-        outer.Children.Add(header);
-        outer.Children.Add(scroll);
-        Content = outer;
+        SetBody(body);
 
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;

@@ -11,7 +11,7 @@ namespace CueDirector.Views;
 /// duration, and a tag (Practice / Production) kept in recording-tags.json beside them. Each can be
 /// played (in the system's video player), deleted, or published through <see cref="PublishWizardWindow"/>.
 /// </summary>
-public sealed class RecordingsScreen : UserControl
+public sealed class RecordingsScreen : SetupScreenBase
 {
     private static readonly string[] VideoExtensions = { ".mp4", ".mov", ".mkv", ".avi" };
 
@@ -19,36 +19,12 @@ public sealed class RecordingsScreen : UserControl
     private readonly StackPanel _list = new();
 
     public RecordingsScreen()
+        : base(App.Current.CurrentShow is { } show ? $"Recordings — {show.Name}" : "Recordings")
     {
-        Background = (Brush)Application.Current.Resources["AppBackgroundBrush"];
-
-        var root = new Grid();
-        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-
-        var show = App.Current.CurrentShow;
-        var header = new Border
-        {
-            Background      = (Brush)Application.Current.Resources["SubtleSurfaceBrush"],
-            BorderBrush     = (Brush)Application.Current.Resources["BorderDefaultBrush"],
-            BorderThickness = new Thickness(0, 0, 0, 1),
-            Padding         = new Thickness(32, 20, 32, 20),
-            Child           = new TextBlock
-            {
-                Text  = show == null ? "Recordings" : $"Recordings — {show.Name}",
-                Style = (Style)Application.Current.Resources["HeadingStyle"],
-            },
-        };
-        Grid.SetRow(header, 0);
-        root.Children.Add(header);
-
         _list.MaxWidth = 900;
         _list.HorizontalAlignment = HorizontalAlignment.Left;
         _list.Margin = new Thickness(32, 24, 32, 24);
-        var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _list };
-        Grid.SetRow(scroll, 1);
-        root.Children.Add(scroll);
-        Content = root;
+        SetBody(_list);
 
         Refresh();
     }

@@ -10,31 +10,14 @@ namespace CueDirector.Views;
 /// Exports the current show as one zip: its .cue, its PDF script and the media its cues use,
 /// in the backup layout, so Media Libraries → Restore unpacks it on another computer.
 /// </summary>
-public sealed class ShowPackageScreen : UserControl
+public sealed class ShowPackageScreen : SetupScreenBase
 {
     private readonly TextBlock _summary;
     private readonly TextBlock _status;
     private readonly Button _exportBtn;
 
-    public ShowPackageScreen()
+    public ShowPackageScreen() : base("Show Package")
     {
-        Background = (Brush)Application.Current.Resources["AppBackgroundBrush"];
-
-        var root = new Grid();
-        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-
-        var header = new Border
-        {
-            Background      = (Brush)Application.Current.Resources["SubtleSurfaceBrush"],
-            BorderBrush     = (Brush)Application.Current.Resources["BorderDefaultBrush"],
-            BorderThickness = new Thickness(0, 0, 0, 1),
-            Padding         = new Thickness(32, 20, 32, 20),
-            Child           = new TextBlock { Text = "Show Package", Style = (Style)Application.Current.Resources["HeadingStyle"] },
-        };
-        Grid.SetRow(header, 0);
-        root.Children.Add(header);
-
         var content = new StackPanel
         {
             MaxWidth            = 700,
@@ -80,10 +63,7 @@ public sealed class ShowPackageScreen : UserControl
         };
         content.Children.Add(_status);
 
-        var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = content };
-        Grid.SetRow(scroll, 1);
-        root.Children.Add(scroll);
-        Content = root;
+        SetBody(content);
 
         _ = ShowSummaryAsync();
     }

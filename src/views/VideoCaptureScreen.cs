@@ -11,30 +11,14 @@ namespace CueDirector.Views;
 /// (which does the encoding) was found. Recording itself starts from the cue list's REC button
 /// or the PTZ panel, and records the PTZ Main Output. Each change is saved at once.
 /// </summary>
-public sealed class VideoCaptureScreen : UserControl
+public sealed class VideoCaptureScreen : SetupScreenBase
 {
     private const string DefaultDevice = "Default input device";
     private static readonly string[] Qualities = { "Low", "Medium", "High" };
 
-    public VideoCaptureScreen()
+    public VideoCaptureScreen() : base("Video Capture")
     {
-        Background = (Brush)Application.Current.Resources["AppBackgroundBrush"];
         var settings = App.Current.Settings;
-
-        var root = new Grid();
-        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-
-        var header = new Border
-        {
-            Background      = (Brush)Application.Current.Resources["SubtleSurfaceBrush"],
-            BorderBrush     = (Brush)Application.Current.Resources["BorderDefaultBrush"],
-            BorderThickness = new Thickness(0, 0, 0, 1),
-            Padding         = new Thickness(32, 20, 32, 20),
-            Child           = new TextBlock { Text = "Video Capture", Style = (Style)Application.Current.Resources["HeadingStyle"] },
-        };
-        Grid.SetRow(header, 0);
-        root.Children.Add(header);
 
         var content = new StackPanel
         {
@@ -45,7 +29,7 @@ public sealed class VideoCaptureScreen : UserControl
 
         // ── FFmpeg ────────────────────────────────────────────────────────────
         var ffmpeg = NdiRecordingService.FindFfmpeg();
-        content.Children.Add(MakeCard("FFmpeg",
+        content.Children.Add(Card("FFmpeg",
             "Recording and publishing use ffmpeg, a free program installed separately from CueDirector.",
             new TextBlock
             {
@@ -66,7 +50,7 @@ public sealed class VideoCaptureScreen : UserControl
             settings.RecordingQuality = (string)quality.SelectedItem;
             await App.Current.SaveSettingsAsync();
         };
-        content.Children.Add(MakeCard("Quality",
+        content.Children.Add(Card("Quality",
             "Low makes the smallest files, High the sharpest picture (and the largest files). Recordings are 1920×1080 at 30 fps.",
             quality));
 
@@ -84,7 +68,7 @@ public sealed class VideoCaptureScreen : UserControl
             settings.RecordingAudioDeviceName = name == DefaultDevice ? string.Empty : name;
             await App.Current.SaveSettingsAsync();
         };
-        content.Children.Add(MakeCard("Audio Input",
+        content.Children.Add(Card("Audio Input",
             "The sound recorded with the video, e.g. a feed from the mixer. A device that is not connected falls back to the default input.",
             device));
 
@@ -123,34 +107,11 @@ public sealed class VideoCaptureScreen : UserControl
         Grid.SetColumn(browse, 1);
         folderRow.Children.Add(folderBox);
         folderRow.Children.Add(browse);
-        content.Children.Add(MakeCard("Recordings Folder",
+        content.Children.Add(Card("Recordings Folder",
             "Where recordings are saved. The Recordings page lists the current show's recordings from here.",
             folderRow));
 
-        var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = content };
-        Grid.SetRow(scroll, 1);
-        root.Children.Add(scroll);
-        Content = root;
-    }
-
-    private static StackPanel MakeCard(string heading, string description, UIElement body)
-    {
-        var panel = new StackPanel { Margin = new Thickness(0, 0, 0, 24) };
-        panel.Children.Add(new TextBlock
-        {
-            Text   = heading,
-            Style  = (Style)Application.Current.Resources["CardHeadingStyle"],
-            Margin = new Thickness(0, 0, 0, 4),
-        });
-        panel.Children.Add(new TextBlock
-        {
-            Text         = description,
-            Style        = (Style)Application.Current.Resources["LabelStyle"],
-            TextWrapping = TextWrapping.Wrap,
-            Margin       = new Thickness(0, 0, 0, 12),
-        });
-        panel.Children.Add(body);
-        return panel;
+        SetBody(content);
     }
 
     private static ComboBox MakeCombo() => new()
