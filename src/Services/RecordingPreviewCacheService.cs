@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
-
 namespace CueDirector.Services;
 
 /// <summary>
@@ -41,13 +38,6 @@ public static class RecordingPreviewCacheService
         return (cachePath, null);
     }
 
-    static string CachePathFor(string videoPath)
-    {
-        DateTime modified;
-        try { modified = File.GetLastWriteTimeUtc(videoPath); }
-        catch { modified = DateTime.MinValue; }
-        var key = $"{videoPath}|{modified:O}";
-        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)));
-        return Path.Combine(CacheDir, hash + ".mp4");
-    }
+    static string CachePathFor(string videoPath) =>
+        Path.Combine(CacheDir, VideoThumbnailService.CacheKey(videoPath) + ".mp4");
 }

@@ -104,13 +104,15 @@ public static class VideoThumbnailService
         }
     }
 
-    static string CachePathFor(string videoPath)
+    static string CachePathFor(string videoPath) => Path.Combine(CacheDir, CacheKey(videoPath) + ".png");
+
+    /// <summary>A cache file name for a video: its path and last write time, hashed.</summary>
+    internal static string CacheKey(string videoPath)
     {
         DateTime modified;
         try { modified = File.GetLastWriteTimeUtc(videoPath); }
         catch { modified = DateTime.MinValue; }
         var key = $"{videoPath}|{modified:O}";
-        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)));
-        return Path.Combine(CacheDir, hash + ".png");
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)));
     }
 }
