@@ -493,7 +493,6 @@ public partial class MainWindow : Window
                     cue.AudioAdvanceEnabled = advance;
                     cue.AudioAdvanceSeconds = advanceSeconds;
                     cue.AudioFadeOutEnabled = fadeOut;
-                    CueEdited(cue);
                 };
                 media.ShowAudio(!string.IsNullOrWhiteSpace(cue.AudioFileName), cue.AudioLoop, cue.AudioOverlay,
                     cue.AudioVolume, cue.AudioFileName, cue.AudioAdvanceEnabled, cue.AudioAdvanceSeconds, cue.AudioFadeOutEnabled);
@@ -539,7 +538,7 @@ public partial class MainWindow : Window
             {
                 var editor = new TimelineEditorPanel();
                 editor.LoadCue(cue);
-                editor.CueTimelineUpdated += c => { vm.NotifyTimelineActive(); CueEdited(c); };
+                editor.CueTimelineUpdated += _ => vm.NotifyTimelineActive();
                 editor.DoneEditing += (_, _) => CloseEditor();
                 _closeEditor = () =>
                 {
@@ -555,7 +554,6 @@ public partial class MainWindow : Window
                 if (App.Current.CurrentShow is { } show)
                     editor.SyncGlobalState(MicStateService.ComputeEffectiveState(show.Cues, show.Cues.IndexOf(cue)));
                 editor.LoadCue(cue);
-                editor.CueMicUpdated += CueEdited;
                 editor.DoneEditing += (_, _) => CloseEditor();
                 _closeEditor = () => { if (cue.MicDelta.Count == 0) vm.ClearFx(); };
                 ShowEditor(editor);
@@ -569,7 +567,6 @@ public partial class MainWindow : Window
                 {
                     cue.PtzChanges = changes;
                     cue.PtzActive = true;
-                    CueEdited(cue);
                 }
                 void OnDone(object? s, EventArgs e) => CloseEditor();
                 PtzPanel.CueChangesRequested += OnChanges;
@@ -614,6 +611,7 @@ public partial class MainWindow : Window
         EditorHost.Content = null;
         EditorHost.Visibility = Visibility.Collapsed;
         CueListPanel.LockCueTypeToggle(null, null);
+        // Every editor writes the cue before it raises DoneEditing: the cue is saved once, here.
         CueEdited(open.Cue);
     }
 
