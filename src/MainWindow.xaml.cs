@@ -63,6 +63,7 @@ public partial class MainWindow : Window
             CuesChanged(show);
         };
         Script.CueDeleted += (_, cue) => RemoveCue(cue);
+        Script.CueEditRequested += (_, cue) => EditCue(cue);
         Script.CueMoved += (_, _) =>
         {
             if (App.Current.CurrentShow is { } show) CuesChanged(show);
@@ -584,6 +585,15 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>A flag's Edit Cue: selects the cue and opens the editor of its first part that is on, as its toggle does.</summary>
+    private void EditCue(CompoundCue cue)
+    {
+        CueListPanel.SelectCue(cue.Id);
+        var parts = new (bool On, string Part)[] { (cue.LightsActive, "LightsActive"), (cue.AudioActive, "AudioActive"),
+            (cue.VideoActive, "VideoActive"), (cue.TimelineActive, "TimelineActive"), (cue.FxActive, "FxActive"), (cue.PtzActive, "PtzActive") };
+        if (parts.FirstOrDefault(p => p.On).Part is { } part) OpenEditor(part);
+    }
+
     /// <summary>A media picker for the audio or video part; closing it with nothing chosen clears the part.</summary>
     private MediaSelectorPanel NewMediaEditor(Func<bool> nothingChosen, Action clearPart, Action? undo)
     {
@@ -632,8 +642,16 @@ public partial class MainWindow : Window
         canvas.Screen2ImageStateChanged += Nav.SetScreen2ImageActive;
         canvas.VideoLoadingProgress += Nav.SetLoadingProgress;
         canvas.VideoLoadingFileChanged += Nav.SetLoadingFile;
-        // Its preload senders exist only once it is loaded (again after docking), so warm the show from then on.
-        canvas.Loaded += (_, _) => { if (App.Current.CurrentShow is { } show) canvas.PreloadShowMedia(show); };
+        // Its preload senders exist only once it is loaded (again after docking), so warm the show from then on;
+        // a canvas that arrives by detach or dock takes over the running cue's lights, pixels and video (not its audio).
+        canvas.Loaded += (_, _) =>
+        {
+            if (App.Current.CurrentShow is { } show) canvas.PreloadShowMedia(show);
+            if (_activeCue is not { } cue) return;
+            canvas.ShowCueLightingState(cue);
+            canvas.ShowCuePixelState(cue);
+            canvas.ShowCueVideo(cue);
+        };
     }
 
     private void SaveCanvasViewSoon(FixtureCanvasPanel canvas)
@@ -721,6 +739,9 @@ public partial class MainWindow : Window
         {
             if (!_recorder.Start(App.Current.CurrentShow?.Name ?? "Show"))
             {
+                // Nothing records: the panel (a cue's Rec On) and the preview window must not think otherwise.
+                PtzPanel.UpdateRecordingStatus(false, false);
+                _ptzThumbnails?.SetRecording(false, outputIndex);
                 MessageBox.Show(this, _recorder.LastError ?? "Recording could not start.", "Record",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;

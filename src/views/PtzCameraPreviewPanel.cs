@@ -1469,7 +1469,9 @@ public sealed class PtzCameraPreviewPanel : UserControl
             }
             else
             {
-                if (row.Action != "–") allChanges.Add(new PtzCameraChange { CameraIndex = row.CameraIndex, Field = "Action", Value = row.Action });
+                // A VISCA move loaded back from the cue (LoadCueForEditing) is stored as the move it was.
+                if (row.Action.StartsWith("VISCA ")) allChanges.Add(new PtzCameraChange { CameraIndex = row.CameraIndex, Field = "ViscaPosition", Value = row.Action[6..] });
+                else if (row.Action != "–") allChanges.Add(new PtzCameraChange { CameraIndex = row.CameraIndex, Field = "Action", Value = row.Action });
                 if (row.XYPosition != "–") allChanges.Add(new PtzCameraChange { CameraIndex = row.CameraIndex, Field = "X/Y", Value = row.XYPosition });
                 if (row.Zoom != "–") allChanges.Add(new PtzCameraChange { CameraIndex = row.CameraIndex, Field = "Zoom", Value = row.Zoom });
                 if (row.Exposure    != "–") allChanges.Add(new PtzCameraChange { CameraIndex = row.CameraIndex, Field = "Exposure",      Value = row.Exposure });

@@ -386,6 +386,7 @@ namespace CueDirector.Views
 
         public event EventHandler<CompoundCue> CueAdded;
         public event EventHandler<CompoundCue> CueDeleted;
+        public event EventHandler<CompoundCue> CueEditRequested;
         public event EventHandler<CompoundCue> CueMoved;
         public event EventHandler<ShowFile> ScriptOpened;
 
@@ -495,6 +496,7 @@ namespace CueDirector.Views
             square.MouseLeftButtonDown      += (_, e) => BeginDragCue(cue, e);
             flagControl.MouseLeftButtonDown += (_, e) => BeginDragCue(cue, e);
 
+            flagControl.EditRequested += (_, editedCue) => CueEditRequested?.Invoke(this, editedCue);
             flagControl.DeleteRequested += (_, deletedCue) =>
             {
                 if (_flagControls.TryGetValue(deletedCue.Id, out var entry2))

@@ -28,6 +28,9 @@ public partial class CueFlagControl : UserControl
     /// <summary>Raised when the operator clicks Delete and confirms.</summary>
     public event EventHandler<CompoundCue>? DeleteRequested;
 
+    /// <summary>Raised when the operator clicks Edit Cue.</summary>
+    public event EventHandler<CompoundCue>? EditRequested;
+
     public void RefreshColor()
     {
         ApplyColor(Cue);
@@ -72,14 +75,7 @@ public partial class CueFlagControl : UserControl
         return brush;
     }
 
-    private void EditCue_Click(object sender, RoutedEventArgs e)
-    {
-        MessageBox.Show(
-            $"Cue editor coming in M7.\n\nCue: {Cue.Number} — {Cue.Label}",
-            "Edit Cue",
-            MessageBoxButton.OK,
-            MessageBoxImage.Information);
-    }
+    private void EditCue_Click(object sender, RoutedEventArgs e) => EditRequested?.Invoke(this, Cue);
 
     private void DeleteCue_Click(object sender, RoutedEventArgs e)
     {

@@ -871,6 +871,10 @@ public partial class FixtureCanvasPanel : UserControl
         }
 
         state = App.Current.DmxOverride.ApplyTo(state);
+        // Patched channels that no cue up to here sets go out at 0, as the canvas paints them.
+        foreach (var fi in App.Current.Settings.Fixtures)
+            foreach (var ch in DmxStateService.ResolveProfile(fi)?.Channels ?? [])
+                state.TryAdd(DmxStateService.Key(fi.Universe, DmxStateService.AbsAddress(fi, ch)), 0);
         App.Current.Sacn.SendState(state);
         App.Current.ArtNet.SendState(state);
         App.Current.Enttec.SendState(state);
@@ -1431,6 +1435,9 @@ public partial class FixtureCanvasPanel : UserControl
                 AdvanceLookAhead(ci + 1);
         }
     }
+
+    /// <summary>Shows the cue's video (its own or inherited) without a fade, and none of its audio.</summary>
+    public void ShowCueVideo(CompoundCue cue) => PlayVideoForCue(cue, allowFade: false);
 
     private void PlayAudioForCue(CompoundCue cue)
     {
