@@ -543,6 +543,27 @@ public partial class App : Application
         }
     }
 
+    /// <summary>
+    /// Takes settings read back by a restore. While the training show is open its demo rig stays in
+    /// use and the restored rig is the real one kept aside, so it is what is saved and what comes back.
+    /// </summary>
+    public void TakeRestoredSettings(AppSettings restored)
+    {
+        if (_isTrainingContentActive)
+        {
+            (_realFixtures, restored.Fixtures) = (restored.Fixtures, Settings.Fixtures);
+            (_realPlotElements, restored.PlotElements) = (restored.PlotElements, Settings.PlotElements);
+            (_realLightingScenes, restored.LightingScenes) = (restored.LightingScenes, Settings.LightingScenes);
+            (_realLightingGroups, restored.LightingGroups) = (restored.LightingGroups, Settings.LightingGroups);
+            (_realLightingColors, restored.LightingColors) = (restored.LightingColors, Settings.LightingColors);
+            (_realLightingStates, restored.LightingStates) = (restored.LightingStates, Settings.LightingStates);
+            (_realPropLocations, restored.PropLocations) = (restored.PropLocations, Settings.PropLocations);
+            (_realPropItems, restored.PropItems) = (restored.PropItems, Settings.PropItems);
+        }
+        foreach (var p in typeof(AppSettings).GetProperties().Where(p => p.CanWrite))
+            p.SetValue(Settings, p.GetValue(restored));
+    }
+
     private async Task SaveSettingsCoreAsync()
     {
         var appDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CueDirector");

@@ -198,6 +198,7 @@ public partial class MainWindow : Window
         ActiveCanvas.ClearVideo();
         PtzPanel.StopPreviews();
         _activeCue = null;
+        OnPatchUpdated(this, EventArgs.Empty); // closing the training show brings the real rig back
         UpdatePresentationSceneAvailable();
         PushCueList();
     }

@@ -65,6 +65,16 @@ namespace CueDirector.Models
         [JsonPropertyName("sacnUniverses")]
         public List<SacnUniverseEntry> SacnUniverses { get; set; } = new();
 
+        /// <summary>
+        /// The sACN universes to send (and to list on DMX Output): the per-universe list,
+        /// or while it is empty the older universe 1 / 2 fields.
+        /// </summary>
+        public List<SacnUniverseEntry> EffectiveSacnUniverses() => SacnUniverses.Count > 0 ? SacnUniverses :
+        [
+            new() { DmxUniverse = 1, SacnUniverseNumber = SacnUniverse1Number, IpAddress = SacnUniverse1IpAddress },
+            new() { DmxUniverse = 2, SacnUniverseNumber = SacnUniverse2Number, IpAddress = SacnUniverse2IpAddress },
+        ];
+
         // ── Art-Net output ──────────────────────────────────────────────────
 
         /// <summary>Network interface to bind Art-Net sockets to.</summary>

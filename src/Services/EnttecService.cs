@@ -62,6 +62,13 @@ public sealed class EnttecService : IDisposable
 		}
 	}
 
+	/// <summary>Write a blackout frame to each configured device (all channels = 0).</summary>
+	public void SendBlackout()
+	{
+		lock (_ports) _dmxState.Clear();
+		SendState(new());
+	}
+
 	private void DisposePorts()
 	{
 		foreach (var cfg in _ports) Close(cfg.Serial);

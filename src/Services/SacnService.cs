@@ -29,8 +29,8 @@ public sealed class SacnService : IDisposable
 
 	/// <summary>
 	/// Apply AppSettings. Rebuilds one UDP socket per sACN universe entry
-	/// (DMX universe → sACN universe number 1-63999, optional unicast IP).
-	/// Without entries the legacy universe 1 / 2 fields are used.
+	/// (DMX universe → sACN universe number 1-63999, optional unicast IP), as
+	/// AppSettings.EffectiveSacnUniverses gives them.
 	/// </summary>
 	public void Configure(AppSettings settings)
 	{
@@ -46,12 +46,7 @@ public sealed class SacnService : IDisposable
 			if (!string.IsNullOrWhiteSpace(settings.SacnNetworkAdapter))
 				IPAddress.TryParse(settings.SacnNetworkAdapter.Trim(), out localNic);
 
-			var entries = settings.SacnUniverses.Count > 0 ? settings.SacnUniverses :
-			[
-				new() { DmxUniverse = 1, SacnUniverseNumber = settings.SacnUniverse1Number, IpAddress = settings.SacnUniverse1IpAddress },
-				new() { DmxUniverse = 2, SacnUniverseNumber = settings.SacnUniverse2Number, IpAddress = settings.SacnUniverse2IpAddress },
-			];
-			foreach (var entry in entries)
+			foreach (var entry in settings.EffectiveSacnUniverses())
 			{
 				var cfg = BuildUniverse(entry, localNic);
 				if (cfg is not null) _universes.Add(cfg);

@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using CueDirector.Models;
 
 namespace CueDirector.Services;
@@ -71,15 +73,29 @@ public static class ShowPackageService
         return (files, missing);
     }
 
-    /// <summary>Writes the zip (through a temp file, so a failed export leaves no half package).</summary>
+    /// <summary>
+    /// Writes the zip (through a temp file, so a failed export leaves no half package). The packed show
+    /// names its script relative to itself, as Restore lays them out, so it finds it on any computer.
+    /// </summary>
     public static void Export(IEnumerable<PackageFile> files, string zipPath)
     {
         var tempPath = zipPath + ".tmp";
+        var script = files.FirstOrDefault(f => f.EntryName.StartsWith("PDF Scripts/"));
         try
         {
             using (var zip = ZipFile.Open(tempPath, ZipArchiveMode.Create))
                 foreach (var f in files)
-                    zip.CreateEntryFromFile(f.SourcePath, f.EntryName, CompressionLevel.Fastest);
+                {
+                    if (script == null || !f.EntryName.StartsWith("Show Files/"))
+                    {
+                        zip.CreateEntryFromFile(f.SourcePath, f.EntryName, CompressionLevel.Fastest);
+                        continue;
+                    }
+                    var show = JsonNode.Parse(File.ReadAllText(f.SourcePath))!;
+                    show["scriptPath"] = "../" + script.EntryName;
+                    using var writer = new StreamWriter(zip.CreateEntry(f.EntryName, CompressionLevel.Fastest).Open());
+                    writer.Write(show.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+                }
             File.Move(tempPath, zipPath, overwrite: true);
         }
         finally

@@ -138,7 +138,7 @@ public partial class FixturesScreen : UserControl
         var picked = dlg.SelectedHex;
         row.Instance.GelColor = picked == "#FFFFFF" ? null : picked;
         if (_selectedProfile is not null) RefreshGelList(_selectedProfile.Name);
-        _ = App.Current.SaveShowAsync();
+        _ = App.Current.SaveSettingsAsync();
     }
 
     private void ShowEditView(FixtureProfile? existingProfile)

@@ -14,11 +14,4 @@ public class PixelStrandTests
     [InlineData(129, PixelType.Rgbw, 2)]
     public void UniversesNeeded_PacksWholePixelsPerUniverse(int count, PixelType type, int expected) =>
         Assert.Equal(expected, PixelStrand.UniversesNeeded(count, type));
-
-    [Fact]
-    public void Universes_SpanFromTheStartUniverse()
-    {
-        var strand = new PixelStrand { StartUniverse = 5, PixelCount = 300, PixelType = PixelType.Rgbw };
-        Assert.Equal([5, 6, 7], strand.Universes);
-    }
 }

@@ -57,6 +57,8 @@ public sealed class RecordingTests : IDisposable
         Assert.Equal(fromPath, NdiRecordingService.FindFfmpeg(app, "nowhere" + Path.PathSeparator + onPath));
         var bundledBeside = Touch("app", "ffmpeg", exe);
         Assert.Equal(bundledBeside, NdiRecordingService.FindFfmpeg(app, onPath));
+        var inAppFolder = Touch("bin", exe); // another app folder: on Linux its "ffmpeg" would be the ffmpeg folder's name
+        Assert.Equal(inAppFolder, NdiRecordingService.FindFfmpeg(Path.GetDirectoryName(inAppFolder)!, onPath));
     }
 
     [Fact]
@@ -101,7 +103,7 @@ public sealed class RecordingTests : IDisposable
     }
 
     [Fact]
-    public void ShowPackage_PacksShowScriptAndNamedMedia_InTheRestoreLayout()
+    public async Task ShowPackage_PacksShowScriptAndNamedMedia_InTheRestoreLayout()
     {
         var settings = new AppSettings
         {
@@ -133,6 +135,8 @@ public sealed class RecordingTests : IDisposable
             ],
         };
 
+        await ShowFileSerializer.SaveAsync(show, showPath);
+
         var (files, missing) = ShowPackageService.Plan(show, showPath, settings);
         var zipPath = Path.Combine(_dir, "Hamlet.zip");
         ShowPackageService.Export(files, zipPath);
@@ -143,5 +147,22 @@ public sealed class RecordingTests : IDisposable
                     "Show Files/Hamlet.cue", "Video Library/Ghost.mov", "Video Screen 1/001 Castle.mp4", "Video Screen 2/Sky.png" },
             zip.Entries.Select(e => e.FullName).Order(StringComparer.Ordinal));
         Assert.Equal(["Lost"], missing);
+    }
+
+    [Fact]
+    public async Task ShowPackage_RestoredOnAnotherComputer_FindsItsScript()
+    {
+        var settings = new AppSettings { PdfScriptsFolder = Path.Combine(_dir, "pdf") };
+        var showPath = Path.Combine(_dir, "shows", "Hamlet.cue");
+        var show = new ShowFile { ScriptPath = Touch("pdf", "Acts", "Hamlet.pdf") };
+        await ShowFileSerializer.SaveAsync(show, showPath);
+        var zipPath = Path.Combine(_dir, "Hamlet.zip");
+        ShowPackageService.Export(ShowPackageService.Plan(show, showPath, settings).Files, zipPath);
+
+        // Restore unpacks "Show Files/" and "PDF Scripts/" into the other computer's folders of those names.
+        var other = Path.Combine(_dir, "other");
+        ZipFile.ExtractToDirectory(zipPath, other);
+        var restored = await ShowFileSerializer.LoadAsync(Path.Combine(other, "Show Files", "Hamlet.cue"));
+        Assert.Equal(Path.Combine(other, "PDF Scripts", "Acts", "Hamlet.pdf"), restored.ScriptPath);
     }
 }

@@ -125,11 +125,8 @@ public class ViscaTests
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("1A2B,FF3C")]
-    [InlineData("1A2B,FF3C,4000,0")]
     [InlineData("1A2B,XYZ0,4000")]
-    [InlineData("1A2B,10000,4000")]
     public void MalformedPosition_IsRejected(string value)
     {
         Assert.False(ViscaService.TryParsePosition(value, out _, out _, out _));

@@ -60,11 +60,7 @@ public static class AppSettingsSerializer
         }
 
         // Migrate old 2-universe fields into the unified list
-        if (settings.SacnUniverses.Count == 0)
-        {
-            settings.SacnUniverses.Add(new SacnUniverseEntry { DmxUniverse = 1, SacnUniverseNumber = settings.SacnUniverse1Number, IpAddress = settings.SacnUniverse1IpAddress });
-            settings.SacnUniverses.Add(new SacnUniverseEntry { DmxUniverse = 2, SacnUniverseNumber = settings.SacnUniverse2Number, IpAddress = settings.SacnUniverse2IpAddress });
-        }
+        settings.SacnUniverses = settings.EffectiveSacnUniverses();
 
         return settings;
     }

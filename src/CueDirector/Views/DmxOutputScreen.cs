@@ -180,7 +180,7 @@ public class DmxOutputScreen : UserControl
         _universesPanel = new StackPanel();
         sacnBody.Children.Add(_universesPanel);
 
-        foreach (var ue in s.SacnUniverses)
+        foreach (var ue in s.EffectiveSacnUniverses())
             AddUniverseRow(ue.DmxUniverse, ue.SacnUniverseNumber, ue.IpAddress);
 
         var addUniverseBtn = new Button
@@ -597,22 +597,21 @@ public class DmxOutputScreen : UserControl
     private void TestBtn_Click(object sender, RoutedEventArgs e)
     {
         var state = new Dictionary<string, byte>();
-        var rows  = _enabledCb.IsChecked == true ? _universeRows
-                  : _artNetEnabledCb.IsChecked == true ? _artNetRows
-                  : _universeRows;
-        foreach (var row in rows)
+        // Every output's DMX universes: the sACN and Art-Net rows, and the Enttec devices' universes 1 and 2.
+        foreach (int uni in _universeRows.Concat(_artNetRows).Select(r => r.DmxUniverse).Concat([1, 2]).Distinct())
         {
-            int uni = row.DmxUniverse;   // the outputs key by DMX universe, not by the sACN / Art-Net number
+            // the outputs key by DMX universe, not by the sACN / Art-Net number
             for (int ch = 1; ch <= 512; ch++)
                 state[$"{uni}:{ch:D3}"] = 255;
         }
 
         App.Current.Sacn.SendState(state);
         App.Current.ArtNet.SendState(state);
+        App.Current.Enttec.SendState(state);
         ShowStatus("Test flash sent");
 
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
-        timer.Tick += (_, _) => { timer.Stop(); App.Current.Sacn.SendBlackout(); App.Current.ArtNet.SendBlackout(); };
+        timer.Tick += (_, _) => { timer.Stop(); App.Current.Sacn.SendBlackout(); App.Current.ArtNet.SendBlackout(); App.Current.Enttec.SendBlackout(); };
         timer.Start();
     }
 

@@ -515,9 +515,7 @@ namespace CueDirector.Views
                 // Take the restored settings in memory too, or the settings save on exit writes the old ones back.
                 if (settingsRestored)
                 {
-                    var restored = await AppSettingsSerializer.LoadAsync(settingsFile);
-                    foreach (var p in typeof(AppSettings).GetProperties().Where(p => p.CanWrite))
-                        p.SetValue(App.Current.Settings, p.GetValue(restored));
+                    App.Current.TakeRestoredSettings(await AppSettingsSerializer.LoadAsync(settingsFile));
                 }
 
                 btn.Content = "✓ Restored";

@@ -327,7 +327,7 @@ namespace CueDirector.Views
             // Summary of what will be included
             root.Children.Add(MakeSummaryLine(titleFound ? "✓ Title card found" : "— No title card (will be skipped)", titleFound));
             root.Children.Add(MakeSummaryLine(sponsorsFound ? "✓ Sponsors card found" : "— No sponsors card (will be skipped)", sponsorsFound));
-            root.Children.Add(MakeSummaryLine($"Show segment: {showDuration:mm\\:ss} (trimmed)", true));
+            root.Children.Add(MakeSummaryLine($"Show segment: {showDuration.ToString(showDuration.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss")} (trimmed)", true));
             root.Children.Add(MakeSummaryLine(
                 sectionCount > 0 ? $"Credits: {sectionCount} section(s), {roleCount} role(s) with people" : "— No credits (all roles empty, will be skipped)",
                 sectionCount > 0));

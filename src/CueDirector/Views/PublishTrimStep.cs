@@ -16,7 +16,7 @@ namespace CueDirector.Views;
 /// so the producer dials in the publish range visually rather than typing decimals.
 ///
 /// Exposes the chosen <see cref="TrimIn"/> / <see cref="TrimOut"/>. The in/out readouts
-/// are in mm:ss.f format.
+/// are in mm:ss.f format (h:mm:ss.f from an hour on).
 /// </summary>
 public sealed class PublishTrimStep : UserControl
 {
@@ -248,7 +248,7 @@ public sealed class PublishTrimStep : UserControl
         _outLabel.Text = Format(TrimOut);
     }
 
-    private static string Format(TimeSpan t) => t.ToString(@"mm\:ss\.f");
+    private static string Format(TimeSpan t) => t.ToString(t.TotalHours >= 1 ? @"h\:mm\:ss\.f" : @"mm\:ss\.f");
 
     private static Path BuildPlayIcon()
     {
