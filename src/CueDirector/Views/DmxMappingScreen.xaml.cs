@@ -402,6 +402,7 @@ namespace CueDirector.Views
         private void UniverseCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             _currentUniverse = UniverseCombo.SelectedIndex + 1;
+            _selectedPlacedId = null;
             RefreshCellsForUniverse(_currentUniverse);
             RecalculateConflicts();
         }

@@ -644,6 +644,7 @@ public partial class StagePlotScreen : UserControl
 
         if (_selectedIds.Contains(id))
         {
+            PushUndo();
             _draggingId = id;
             _dragOffset = e.GetPosition(token);
             var mousePos = e.GetPosition(StageCanvas);
@@ -748,23 +749,19 @@ public partial class StagePlotScreen : UserControl
         if (!_tokens.TryGetValue(draggedId, out var draggedToken)) return;
         draggedToken.ReleaseMouseCapture();
 
-        if (App.Current.CurrentShow != null)
+        foreach (var id in _selectedIds)
         {
-            PushUndo();
-            foreach (var id in _selectedIds)
+            if (_tokens.TryGetValue(id, out var token))
             {
-                if (_tokens.TryGetValue(id, out var token))
+                var fi = App.Current.Settings.Fixtures.FirstOrDefault(f => f.Id == id);
+                if (fi != null)
                 {
-                    var fi = App.Current.Settings.Fixtures.FirstOrDefault(f => f.Id == id);
-                    if (fi != null)
-                    {
-                        fi.CanvasX = Canvas.GetLeft(token) + CircleRadius;
-                        fi.CanvasY = Canvas.GetTop(token)  + CircleRadius;
-                    }
+                    fi.CanvasX = Canvas.GetLeft(token) + CircleRadius;
+                    fi.CanvasY = Canvas.GetTop(token)  + CircleRadius;
                 }
             }
-            SaveAll();
         }
+        SaveAll();
         UpdateSelectionVisuals();
 
         if (_mixedDrag)
@@ -1165,8 +1162,9 @@ public partial class StagePlotScreen : UserControl
             var allProfiles = CueDirector.Models.BuiltInFixtures.All.Concat(App.Current.CustomFixtures).ToList();
             await CueDirector.Services.DmxPatchExporter.ExportAsync(allProfiles);
         }
-        catch { }
-        try { await App.Current.SaveSettingsAsync(); } catch { }
+        catch (Exception ex) { (Application.Current.MainWindow as MainWindow)?.SetSaveStatus($"Patch export failed: {ex.Message}", true); }
+        try { await App.Current.SaveSettingsAsync(); }
+        catch (Exception ex) { (Application.Current.MainWindow as MainWindow)?.SetSaveStatus($"Settings save failed: {ex.Message}", true); }
     }
 
     // ── Selection visuals ──

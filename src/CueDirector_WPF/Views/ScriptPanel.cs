@@ -239,7 +239,14 @@ namespace CueDirector.Views
                 int pageIndex = i;
                 RenderingLabel.Text = $"Rendering page {i + 1} of {_pdf.PageCount}…";
 
-                var bitmap = await Task.Run(() => _pdf.RenderPage(pageIndex, targetWidth));
+                BitmapSource bitmap;
+                try { bitmap = await Task.Run(() => _pdf.RenderPage(pageIndex, targetWidth)); }
+                catch (Exception ex) when (token == _loadToken)
+                {
+                    RenderingOverlay.Visibility = Visibility.Collapsed;
+                    MessageBox.Show($"Could not render page {pageIndex + 1} of the script:\n{ex.Message}", "Script", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
 
                 if (token != _loadToken) return;
 
@@ -691,7 +698,7 @@ namespace CueDirector.Views
             if (File.Exists(showSavePath))
             {
                 try { newShow = Task.Run(() => ShowFileSerializer.LoadAsync(showSavePath)).GetAwaiter().GetResult(); }
-                catch { newShow = ShowFileSerializer.CreateNew(name); }
+                catch (Exception ex) { MessageBox.Show($"Could not open the show file {System.IO.Path.GetFileName(showSavePath)}:\n{ex.Message}", "Open Script", MessageBoxButton.OK, MessageBoxImage.Error); return; }
             }
             else
             {

@@ -175,6 +175,8 @@ public partial class FixtureCanvasPanel : UserControl
             _ndiSender2?.Dispose(); _ndiSender2 = null;
             _ndiAuditorium?.Dispose(); _ndiAuditorium = null;
             _ndiBackstage?.Dispose(); _ndiBackstage = null;
+            _preloadSender1?.Dispose(); _preloadSender1 = null;
+            _preloadSender2?.Dispose(); _preloadSender2 = null;
         };
     }
 
@@ -334,6 +336,8 @@ public partial class FixtureCanvasPanel : UserControl
             }
             else
             {
+                var matched = Array.Find(s_plotTypes, t => t.Key == el.TypeKey);
+                visual.Width = visual.Height = (matched == default ? 64 : matched.Size) * el.Scale;
                 ApplyPlotTransform(visual, el);
             }
 
@@ -529,9 +533,8 @@ public partial class FixtureCanvasPanel : UserControl
             bool any = false;
             if (!blackout && state != null)
             {
-                // Sample addresses starting at the fixture's StartAddress
-                for (int addr = fi.StartAddress; addr < fi.StartAddress + Math.Max(1, fi.StartAddress - 0 + 1) &&
-                                                 addr < fi.StartAddress + Math.Max(1, fi.StartAddress); addr++)
+                // Sample the fixture's channels, starting at its StartAddress
+                for (int addr = fi.StartAddress; addr < fi.StartAddress + Math.Max(1, DmxStateService.ResolveProfile(fi)?.ChannelCount ?? 1); addr++)
                 {
                     var key = $"{fi.Universe}:{addr:D3}";
                     if (state.ChannelValues.TryGetValue(key, out var v) && v > 0) { any = true; break; }
@@ -1418,6 +1421,8 @@ public partial class FixtureCanvasPanel : UserControl
         };
         sender.CachingProgressChanged += handler;
         watchdog.Start();
+        // End this item as the cancel comes, before a new queue plays on the same sender.
+        ct.Register(() => handler(0));
         sender.Play(path, displaySetting, false, 255);
     }
 
