@@ -215,8 +215,10 @@ public sealed class CreditsEditorPanel : UserControl
 		};
 		nameBox.LostFocus += (_, _) =>
 		{
+			bool renamed = section.Name != nameBox.Text;
 			section.Name = nameBox.Text;
 			NotifyChanged();
+			if (renamed && ReferenceEquals(_selectedSection, section)) RebuildForm();
 		};
 		Grid.SetColumn(nameBox, 0);
 		headerRow.Children.Add(nameBox);
@@ -258,8 +260,10 @@ public sealed class CreditsEditorPanel : UserControl
 			Padding = new Thickness(8, 5, 4, 5),
 			Margin = new Thickness(0, 0, 0, 2),
 			Cursor = System.Windows.Input.Cursors.Hand,
+			Focusable = true,
 		};
-		border.MouseLeftButtonDown += (_, _) => SelectRole(section, role);
+		// Taking focus first commits a category name still being edited (its LostFocus).
+		border.MouseLeftButtonDown += (_, _) => { border.Focus(); SelectRole(section, role); };
 
 		var row = new Grid();
 		row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });

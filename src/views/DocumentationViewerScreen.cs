@@ -493,23 +493,24 @@ public class DocumentationViewerScreen : UserControl
         }
 
         // ActualHeight is not affected by the LayoutTransform, so the summed
-        // page heights are scaled by the zoom level to get the scroll offset.
+        // page heights (plus each page's 1px border top and bottom and 16px gap)
+        // are scaled by the zoom level; the panel's own margin is not scaled.
         double offset = 0;
         for (int i = 0; i < pageIndex; i++)
-            offset += _pageImages[i].ActualHeight + 16;
+            offset += _pageImages[i].ActualHeight + 2 + 16;
 
-        _viewerScroll.ScrollToVerticalOffset(offset * _zoomLevel);
+        _viewerScroll.ScrollToVerticalOffset(_pagesPanel.Margin.Top + offset * _zoomLevel);
     }
 
     private void UpdateCurrentPageLabel()
     {
         if (_pageImages.Count == 0) return;
 
-        double scrollOffset = _viewerScroll.VerticalOffset / _zoomLevel;
+        double scrollOffset = (_viewerScroll.VerticalOffset - _pagesPanel.Margin.Top) / _zoomLevel;
         double accumulated = 0;
         for (int i = 0; i < _pageImages.Count; i++)
         {
-            double pageHeight = _pageImages[i].ActualHeight + 16;
+            double pageHeight = _pageImages[i].ActualHeight + 2 + 16;
             if (scrollOffset < accumulated + pageHeight || i == _pageImages.Count - 1)
             {
                 if (_currentVisiblePage != i)

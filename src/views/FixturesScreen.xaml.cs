@@ -395,13 +395,13 @@ public partial class FixturesScreen : UserControl
         private int _rangeStart;
         public int RangeStart { get => _rangeStart; set { _rangeStart = value; Notify(); Notify(nameof(HasCustomRange)); Notify(nameof(RangeStartDisplay)); } }
         private int _rangeEnd;
-        public int RangeEnd { get => _rangeEnd; set { _rangeEnd = value; Notify(); Notify(nameof(HasCustomRange)); Notify(nameof(RangeEndDisplay)); } }
+        public int RangeEnd { get => _rangeEnd; set { _rangeEnd = value; Notify(); Notify(nameof(HasCustomRange)); Notify(nameof(RangeEndDisplay)); Notify(nameof(CanAddRange)); } }
         // Master row shows its own start/end; when sub-ranges exist those carry the real per-range
         // values, so the master reads "---" rather than 0 →255 (which is just a placeholder).
         public string RangeStartDisplay => ValueRanges.Count > 0 ? "---" : _rangeStart.ToString();
         public string RangeEndDisplay => ValueRanges.Count > 0 ? "---" : _rangeEnd.ToString();
         public bool HasCustomRange => _rangeStart != 0 || _rangeEnd != 255 || ValueRanges.Count > 0;
-        public bool CanAddRange => ValueRanges.Count == 0 || ValueRanges.Max(r => r.End) < 255;
+        public bool CanAddRange => ValueRanges.Count == 0 || ValueRanges.Max(r => r.End) < Math.Min(_rangeEnd, 255);
 
         public System.Collections.ObjectModel.ObservableCollection<ValueRangeEditRow> ValueRanges { get; } = new();
 

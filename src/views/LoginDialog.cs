@@ -152,11 +152,12 @@ namespace CueDirector.Views
             loginBtn.Click += Login_Click;
 
             var hoverTemplate = new ControlTemplate(typeof(Button));
-            var cornerBorder  = new FrameworkElementFactory(typeof(Border));
+            var cornerBorder  = new FrameworkElementFactory(typeof(Border), "Bd");
+            cornerBorder.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
             cornerBorder.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
             cornerBorder.SetValue(Border.PaddingProperty, new Thickness(0));
             var hoverTrigger  = new Trigger { Property = IsMouseOverProperty, Value = true };
-            hoverTrigger.Setters.Add(new Setter(Border.BackgroundProperty, Brush(0x00, 0x66, 0xDD)));
+            hoverTrigger.Setters.Add(new Setter(Border.BackgroundProperty, Brush(0x00, 0x66, 0xDD), "Bd"));
             var cpFactory     = new FrameworkElementFactory(typeof(ContentPresenter));
             cpFactory.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
             cpFactory.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);

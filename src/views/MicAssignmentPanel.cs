@@ -318,6 +318,8 @@ public sealed class MicAssignmentPanel : UserControl
             _workingDelta[m.ChannelId] = false;
             _globalState[m.ChannelId]  = false;
         }
+        foreach (var id in _workingDelta.Keys.ToList())   // mics since disabled in settings, still listed
+            _globalState[id] = _workingDelta[id] = false;
         _saveBtn.IsEnabled = _cue is not null;
         RebuildList();
     }

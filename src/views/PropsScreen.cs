@@ -209,6 +209,8 @@ public sealed class PropsScreen : UserControl
         del.Click += delegate
         {
             App.Current.Settings.PropLocations.Remove(loc);
+            foreach (var prop in App.Current.Settings.PropItems)
+                if (prop.LocationName == loc.Name) prop.LocationName = "";
             _ = App.Current.SaveSettingsAsync();
             RebuildLocationList();
             RebuildPropList();  // update combos

@@ -65,7 +65,8 @@ namespace CueDirector.Views
         {
             try
             {
-                var color = (Color)ColorConverter.ConvertFromString(hex);
+                hex = hex.Trim();
+                var color = (Color)ColorConverter.ConvertFromString(hex.StartsWith('#') ? hex : "#" + hex);
                 HexPreview.Background = new SolidColorBrush(color);
             }
             catch { }
@@ -77,15 +78,21 @@ namespace CueDirector.Views
             {
                 if (!string.IsNullOrWhiteSpace(HexBox.Text))
                 {
-                    ColorConverter.ConvertFromString(HexBox.Text); // validate
-                    SelectedHex = NormaliseHex(HexBox.Text);
+                    string hex = HexBox.Text.Trim();
+                    ColorConverter.ConvertFromString(hex.StartsWith('#') ? hex : "#" + hex); // validate
+                    SelectedHex = NormaliseHex(hex);
                 }
                 else
                 {
                     SelectedHex = null;
                 }
             }
-            catch { }
+            catch
+            {
+                MessageBox.Show(this, "Enter the colour as hex, e.g. #FF9900.", "Gel Color",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             DialogResult = true;
         }

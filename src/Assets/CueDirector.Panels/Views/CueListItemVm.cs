@@ -164,6 +164,7 @@ public sealed class CueListItemVm : INotifyPropertyChanged
         // Clear blackout when loading a real video — the operator loaded a file
         // because they want video content; blackout should start off.
         Cue.VideoBlackout = false;
+        RefreshNotesDisplay();
         DataChanged?.Invoke();
     }
 
