@@ -24,6 +24,8 @@ public partial class App : Application
     // Tracks the in-flight settings save so concurrent callers chain behind each
     // other instead of racing on the same settings file.
     private Task? _pendingSettingsSave;
+    // Set when settings.config exists but could not be read at start: it is then kept, not overwritten.
+    private bool _settingsFileUnreadable;
 
     public ShowFile? CurrentShow { get; private set; }
     public string? CurrentShowPath { get; private set; }
@@ -75,7 +77,7 @@ public partial class App : Application
             if (File.Exists(canonicalSettingsPath))
             {
                 try { Settings = Task.Run(() => AppSettingsSerializer.LoadAsync(canonicalSettingsPath)).GetAwaiter().GetResult(); }
-                catch { }
+                catch { _settingsFileUnreadable = true; }
             }
         }
 
@@ -572,6 +574,8 @@ public partial class App : Application
             var docsBase = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "CueDirector", "Settings");
             Directory.CreateDirectory(docsBase);
             var settingsPath = Path.Combine(docsBase, "settings.config");
+            if (_settingsFileUnreadable)
+                throw new IOException($"{settingsPath} could not be read at start, so it is not overwritten.");
             await AppSettingsSerializer.SaveAsync(Settings, settingsPath);
 
             // Write pointer so next startup can always find it regardless of show location
@@ -663,9 +667,12 @@ public partial class App : Application
     {
         try
         {
-            Task.WhenAll(_pendingShowSave ?? Task.CompletedTask,
-                Task.Run(() => SaveSettingsAsync())
-            ).Wait(TimeSpan.FromSeconds(5));
+            // The saves are chained on this (UI) thread, so keep it pumping while waiting for them.
+            var frame = new System.Windows.Threading.DispatcherFrame();
+            Task.WhenAny(Task.WhenAll(_pendingShowSave ?? Task.CompletedTask, SaveSettingsAsync()),
+                Task.Delay(TimeSpan.FromSeconds(5))
+            ).ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+            System.Windows.Threading.Dispatcher.PushFrame(frame);
         }
         catch { }
         Sacn.Dispose();

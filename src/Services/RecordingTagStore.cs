@@ -17,8 +17,8 @@ public static class RecordingTagStore
         Converters = { new JsonStringEnumConverter() },
     };
 
-    /// <summary>The folder's tags; none when the file is missing or unreadable.</summary>
-    public static Dictionary<string, RecordingTag> Load(string folder)
+    /// <summary>The folder's tags; none when the file is missing or (unless <paramref name="throwIfUnreadable"/>) unreadable.</summary>
+    public static Dictionary<string, RecordingTag> Load(string folder, bool throwIfUnreadable = false)
     {
         try
         {
@@ -26,13 +26,13 @@ public static class RecordingTagStore
                 File.ReadAllText(Path.Combine(folder, FileName)), JsonOptions);
             return new(tags ?? new(), StringComparer.OrdinalIgnoreCase);
         }
-        catch { return new(StringComparer.OrdinalIgnoreCase); }
+        catch when (!throwIfUnreadable || !File.Exists(Path.Combine(folder, FileName))) { return new(StringComparer.OrdinalIgnoreCase); }
     }
 
     /// <summary>Sets one recording's tag; None removes its entry (also used when a recording is deleted).</summary>
     public static void Set(string folder, string recordingFileName, RecordingTag tag)
     {
-        var tags = Load(folder);
+        var tags = Load(folder, throwIfUnreadable: true); // never write over tags it could not read
         if (tag == RecordingTag.None) tags.Remove(recordingFileName);
         else tags[recordingFileName] = tag;
         File.WriteAllText(Path.Combine(folder, FileName), JsonSerializer.Serialize(tags, JsonOptions));

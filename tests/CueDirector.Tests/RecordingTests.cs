@@ -100,6 +100,12 @@ public sealed class RecordingTests : IDisposable
         Assert.Equal(RecordingTag.Production, tags["show 1.mp4"]);
         Assert.False(tags.ContainsKey("Show 2.mp4"));
         Assert.Empty(RecordingTagStore.Load(Path.Combine(_dir, "none")));
+
+        // A tag file it can't read (here a tag it doesn't know) is not written over with one tag.
+        var file = Path.Combine(_dir, RecordingTagStore.FileName);
+        File.WriteAllText(file, """{ "Show 1.mp4": "Production", "Show 3.mp4": "Rehearsal" }""");
+        Assert.ThrowsAny<Exception>(() => RecordingTagStore.Set(_dir, "Show 4.mp4", RecordingTag.Practice));
+        Assert.Contains("Show 3.mp4", File.ReadAllText(file));
     }
 
     [Fact]

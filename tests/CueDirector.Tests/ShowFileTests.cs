@@ -80,6 +80,7 @@ public sealed class ShowFileTests : IDisposable
         var settings = await AppSettingsSerializer.LoadAsync(path);
         Assert.Equal(2, settings.SacnUniverses.Count);
         Assert.Equal(8080, settings.StagePlayerPort);
+        Assert.Equal("{ not json", File.ReadAllText(path + ".unreadable")); // kept aside, not lost to the next save
     }
 
     [Fact]

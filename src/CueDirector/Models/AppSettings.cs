@@ -55,6 +55,9 @@ public static class AppSettingsSerializer
             }
             catch
             {
+                // Keep the unreadable file aside, so saving these defaults over it loses nothing;
+                // a file that can't even be copied throws, and the caller keeps it as it is.
+                File.Copy(path, path + ".unreadable", overwrite: true);
                 settings = new AppSettings();
             }
         }

@@ -25,7 +25,12 @@ public static class FixtureLibraryService
             return JsonSerializer.Deserialize<List<FixtureProfile>>(
                 File.ReadAllText(FilePath), JsonOptions) ?? [];
         }
-        catch { return []; }
+        catch
+        {
+            // Keep the unreadable library aside, so the next save over it loses nothing.
+            try { File.Copy(FilePath, FilePath + ".unreadable", overwrite: true); } catch { }
+            return [];
+        }
     }
 
     /// <summary>Exports a specific fixture list to an arbitrary path (band library).</summary>

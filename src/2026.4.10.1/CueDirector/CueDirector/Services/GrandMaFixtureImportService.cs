@@ -48,9 +48,8 @@ public static class GrandMaFixtureImportService
         attribute.Equals("DIM",     StringComparison.OrdinalIgnoreCase) ||
         attribute.StartsWith("COLORRGB",   StringComparison.OrdinalIgnoreCase) ||
         attribute.StartsWith("COLORADD_",  StringComparison.OrdinalIgnoreCase) ||
-        attribute == "PAN" || attribute == "TILT" ||
-        attribute == "PANFINE" || attribute == "TILTFINE" ||
-        attribute == "FOCUS" || attribute == "ZOOM";
+        attribute.ToUpperInvariant() is "PAN" or "TILT" or
+            "PANFINE" or "TILTFINE" or "FOCUS" or "ZOOM";
 
     public static List<FixtureProfile> Import(string path)
     {
