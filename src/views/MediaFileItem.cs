@@ -95,10 +95,10 @@ public sealed class MediaFileItem : INotifyPropertyChanged
     public static (bool hasNumber, int number, string suffix, string titleNoNum) ParseName(string nameNoExt)
     {
         var m = NumberedNameRegex.Match(nameNoExt);
-        if (!m.Success || m.Groups[1].Value.Length == 0)
+        // A digit run too long for a number (a date-time stamp) is part of the name.
+        if (!m.Success || m.Groups[1].Value.Length == 0 || !int.TryParse(m.Groups[1].Value, out var num))
             return (false, 0, "", nameNoExt);
 
-        var num = int.Parse(m.Groups[1].Value);
         var suf = m.Groups[2].Value;
         var title = m.Groups[3].Value.Trim();
         if (title.Length == 0) title = nameNoExt;

@@ -1406,9 +1406,10 @@ public sealed class PtzCameraPreviewPanel : UserControl
         _debugStoreResults.Clear();
         var allChanges = new List<PtzCameraChange>();
 
-        foreach (var row in _pendingChanges)
+        // A copy: the list can change while a position query below is awaited.
+        foreach (var row in _pendingChanges.ToList())
         {
-            if (row.CameraIndex >= 0 && (row.Action == "Camera Movement" ||
+            if (row.CameraIndex >= 0 && row.CameraIndex < App.Current.Settings.Ptz.Cameras.Count && (row.Action == "Camera Movement" ||
                 (row.Zoom != "–" && !row.Action.StartsWith("Preset"))))
             {
                 var cam = App.Current.Settings.Ptz.Cameras[row.CameraIndex];
@@ -1448,6 +1449,8 @@ public sealed class PtzCameraPreviewPanel : UserControl
                 {
                     int slot = cam.NextAutoPreset;
                     if (slot > 15) slot = 0;
+                    // Pass over slots holding a preset made with Create Preset.
+                    for (int n = 0; n < 16 && cam.Presets.Any(p => p.Number == slot && p.IsSet); n++) slot = (slot + 1) % 16;
                     bool ok = NdiService.NDIlib_recv_ptz_store_preset(recvCam.RecvHandle, slot);
                     cam.NextAutoPreset = slot + 1;
                     App.Current.SaveSettingsAsync();
@@ -1643,6 +1646,7 @@ public sealed class PtzCameraPreviewPanel : UserControl
         {
             var recv = _receivers[i];
             _receivers[i] = null;
+            _isLive[i] = false;
             _images[i].Source = null;
             SetStatus(i, "", StatusColor.Muted);
             _ipLabel[i].Text = "";

@@ -292,13 +292,27 @@ namespace CueDirector.Views
                 NdiService.SourcesChanged -= OnNdiSourcesChanged;
                 StopSetupPreviews();
             };
-            Loaded += (_, _) => StartSetupPreviews();
+            Loaded += (_, _) =>
+            {
+                // Back after Unloaded: subscribe again (removing first, so the first Loaded doesn't subscribe twice).
+                NdiService.SourcesChanged -= OnNdiSourcesChanged;
+                NdiService.SourcesChanged += OnNdiSourcesChanged;
+                RefreshSourceDropdowns();
+                RefreshRelaySourceDropdown();
+                StartSetupPreviews();
+            };
 
             if (Application.Current.MainWindow is MainWindow relayMw)
             {
                 UpdateRelayUi(relayMw.IsNdiSourceRelayActive);
                 relayMw.NdiSourceRelayStateChanged += UpdateRelayUi;
                 Unloaded += (_, _) => relayMw.NdiSourceRelayStateChanged -= UpdateRelayUi;
+                Loaded += (_, _) =>
+                {
+                    relayMw.NdiSourceRelayStateChanged -= UpdateRelayUi;
+                    relayMw.NdiSourceRelayStateChanged += UpdateRelayUi;
+                    UpdateRelayUi(relayMw.IsNdiSourceRelayActive);
+                };
             }
 
             // Restart the preview receivers whenever settings are applied
@@ -1039,8 +1053,8 @@ namespace CueDirector.Views
             if (_relaySourceCombo.IsDropDownOpen) return;
 
             var sources = NdiService.Sources;
-            string current = _relaySourceCombo.SelectedItem as string
-                             ?? App.Current.Settings.Ptz.ExternalRelaySourceName;
+            string current = _relaySourceCombo.SelectedItem is string sel && sel != _relayPlaceholderText
+                             ? sel : App.Current.Settings.Ptz.ExternalRelaySourceName;
 
             _relaySourceCombo.Items.Clear();
             _relaySourceCombo.Items.Add(_relayPlaceholderText);

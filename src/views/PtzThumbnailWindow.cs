@@ -186,7 +186,7 @@ public sealed class PtzThumbnailWindow : Window
 
         // ── Output preview ───────────────────────────────────────────────────
         var outCamIdx = App.Current.Settings.Ptz.OutputCameraIndex;
-        var outCamConfig = App.Current.Settings.Ptz.Cameras.Count > outCamIdx
+        var outCamConfig = outCamIdx >= 0 && App.Current.Settings.Ptz.Cameras.Count > outCamIdx
             ? App.Current.Settings.Ptz.Cameras[outCamIdx]
             : null;
         var outCamName = outCamConfig?.DisplayName ?? $"Camera {outCamIdx + 1}";

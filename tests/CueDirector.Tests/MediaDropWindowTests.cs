@@ -32,11 +32,12 @@ public sealed class MediaDropWindowTests : IDisposable
             Source("003 Song.mp4"),   // same file again → keeps its number, replaces it
             Source("Backdrop.PNG"),   // no number → next free (4)
             Source("010 Finale.mp4"), // free number → kept
+            Source("20240517193000 Clip.mp4"), // date-time stamp, too long for a number → next free (5)
             Source("notes.txt"),      // wrong type → skipped
         ]);
 
-        Assert.Equal((4, 1), result);
-        Assert.Equal(["001 Intro.mp4", "002 Other.mp4", "003 Song.mp4", "004 Backdrop.PNG", "010 Finale.mp4"], Library(folder));
+        Assert.Equal((5, 1), result);
+        Assert.Equal(["001 Intro.mp4", "002 Other.mp4", "003 Song.mp4", "004 Backdrop.PNG", "005 20240517193000 Clip.mp4", "010 Finale.mp4"], Library(folder));
         Assert.Equal("003 Song.mp4", File.ReadAllText(Path.Combine(folder, "003 Song.mp4")));
     }
 

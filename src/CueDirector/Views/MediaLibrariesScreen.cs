@@ -341,6 +341,7 @@ namespace CueDirector.Views
                         ArchiveCopy(App.Current.Settings.VideoScreen2Folder,    "Video Screen 2");
                         ArchiveCopy(App.Current.Settings.PresentationFolder,    "Presentation Files");
                         ArchiveCopy(App.Current.Settings.VideoRecordingsFolder, "Video Recordings");
+                        ArchiveCopy(App.Current.Settings.CreditFolder,          "Credit Art");
 
                         // Copy AppData folder (settings, suggestions, etc.)
                         string appData = Path.Combine(
@@ -389,9 +390,17 @@ namespace CueDirector.Views
             // Peek at what's in the archive and ask what to restore.
             string archivePath = openDialog.FileName;
             var entries = new List<string>();
-            using (var arch = System.IO.Compression.ZipFile.OpenRead(archivePath))
-                foreach (var e in arch.Entries)
-                    if (!string.IsNullOrEmpty(e.Name)) entries.Add(e.FullName);
+            try
+            {
+                using (var arch = System.IO.Compression.ZipFile.OpenRead(archivePath))
+                    foreach (var e in arch.Entries)
+                        if (!string.IsNullOrEmpty(e.Name)) entries.Add(e.FullName);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Restore failed:\n{ex.Message}", "Restore Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
 
             bool hasStagePlotImage = entries.Any(e => e.Contains("Stage Plot Image/") || e.Contains("Stage Plot Image\\"));
             bool hasSettings = entries.Any(e =>
@@ -401,7 +410,8 @@ namespace CueDirector.Views
                 e.StartsWith("Video Screen 1/") || e.StartsWith("Video Screen 1\\") ||
                 e.StartsWith("Video Screen 2/") || e.StartsWith("Video Screen 2\\") ||
                 e.StartsWith("Presentation Files/") || e.StartsWith("Presentation Files\\") ||
-                e.StartsWith("Video Recordings/") || e.StartsWith("Video Recordings\\"))
+                e.StartsWith("Video Recordings/") || e.StartsWith("Video Recordings\\") ||
+                e.StartsWith("Credit Art/") || e.StartsWith("Credit Art\\"))
                 || entries.Any(e => e.Contains("Documents_CueDirector/") || e.Contains("Documents_CueDirector\\")
                     || e.StartsWith("CueDirector/") || e.StartsWith("CueDirector\\"))
                 || hasStagePlotImage;
@@ -481,6 +491,8 @@ namespace CueDirector.Views
                             dest = CombineInside(App.Current.Settings.PresentationFolder ?? Path.Combine(docsDir, "Presentation"), rel);
                         else if (restoreSettings && TryStripPrefix(entryPath, "Video Recordings/", out rel))
                             dest = CombineInside(App.Current.Settings.VideoRecordingsFolder ?? Path.Combine(docsDir, "Recordings"), rel);
+                        else if (restoreSettings && TryStripPrefix(entryPath, "Credit Art/", out rel))
+                            dest = CombineInside(App.Current.Settings.CreditFolder ?? Path.Combine(docsDir, "Credit Art"), rel);
 
                         if (dest is not null)
                         {

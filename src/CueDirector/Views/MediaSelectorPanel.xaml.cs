@@ -135,6 +135,12 @@ namespace CueDirector.Views
             // Suppress preview reload while setting slider values from saved data
             _suppressSync = true;
 
+            // No media until the saved files below set it, so a cue without one doesn't keep the last cue's.
+            Scr1MediaSlider.Value = 0;
+            Scr1MediaBox.Text = "0";
+            Scr2MediaSlider.Value = 0;
+            Scr2MediaBox.Text = "0";
+
             // ── Screen 1 ──
             Scr1LoopBtn.IsChecked = loop1 <= 127;
             Scr1StopBtn.IsChecked = loop1 > 127;
@@ -413,6 +419,7 @@ namespace CueDirector.Views
         {
             StopMedia();
             _peaks = null;
+            _currentFile = null;
             ClearWaveform();
 
             if (_activeTab == TabMode.Audio)

@@ -200,6 +200,9 @@ public sealed class PublishTrimStep : UserControl
             }
         };
         _tickTimer.Start();
+        // Stopped while the wizard shows another step (and after it closes), started again on Back.
+        Unloaded += (_, _) => _tickTimer.Stop();
+        Loaded   += (_, _) => _tickTimer.Start();
 
         _ = LoadAsync(recordingPath);
     }
