@@ -174,6 +174,7 @@ public static class ViscaService
             tcp.ReceiveTimeout = 1500;
             using var cts = new CancellationTokenSource(2000);
             await tcp.ConnectAsync(IPAddress.Parse(ip), port, cts.Token);
+            cts.CancelAfter(1500); // the reply reads too: async reads ignore ReceiveTimeout
 
             var stream = tcp.GetStream();
             await stream.WriteAsync(viscaPayload);
@@ -181,7 +182,7 @@ public static class ViscaService
 
             var buf = new byte[64];
             int total = 0;
-            int r = await stream.ReadAsync(buf.AsMemory(0, buf.Length));
+            int r = await stream.ReadAsync(buf.AsMemory(0, buf.Length), cts.Token);
             if (r == 0) return (null, "TCP connected but 0 bytes received");
             total = r;
 
@@ -192,7 +193,7 @@ public static class ViscaService
             {
                 try
                 {
-                    var r2 = await stream.ReadAsync(buf.AsMemory(total, buf.Length - total));
+                    var r2 = await stream.ReadAsync(buf.AsMemory(total, buf.Length - total), cts.Token);
                     if (r2 > 0)
                     {
                         total += r2;
@@ -207,7 +208,7 @@ public static class ViscaService
         }
         catch (OperationCanceledException)
         {
-            return (null, "TCP connect timeout");
+            return (null, "TCP timeout (connect or reply)");
         }
         catch (SocketException sockEx)
         {
@@ -313,8 +314,8 @@ public static class ViscaService
 
     /// <summary>
     /// Send a control command over VISCA-over-IP: raw UDP first, then UDP with
-    /// packet type 0x0100, then raw TCP. Waits at most briefly for an ACK, whose
-    /// content is ignored.
+    /// packet type 0x0100, then raw TCP. A UDP try counts only when an ACK (whose
+    /// content is ignored) comes back within a brief wait.
     /// </summary>
     static async Task<bool> SendCommandAsync(string ip, int port, byte[] viscaPayload)
     {
@@ -325,15 +326,15 @@ public static class ViscaService
             var ep = new IPEndPoint(IPAddress.Parse(ip), port);
             await udp.SendAsync(viscaPayload, viscaPayload.Length, ep);
 
-            // Short (300 ms) check for any immediate ACK.
+            // Short (300 ms) check for any immediate ACK; without one, try the next transport.
             try
             {
                 udp.Client.ReceiveTimeout = 300;
                 var remote = new IPEndPoint(IPAddress.Any, 0);
                 udp.Receive(ref remote); // ignore ACK — we're commanding, not coresponding
+                return true;
             }
             catch { }
-            return true;
         }
         catch { }
 
@@ -349,9 +350,9 @@ public static class ViscaService
                 udp.Client.ReceiveTimeout = 300;
                 var remote = new IPEndPoint(IPAddress.Any, 0);
                 udp.Receive(ref remote);
+                return true;
             }
             catch { }
-            return true;
         }
         catch { }
 
@@ -370,11 +371,12 @@ public static class ViscaService
             var stream = tcp.GetStream();
             await stream.WriteAsync(viscaPayload);
             await stream.FlushAsync();
-            // Read ACK (30 41 FF) without blocking indefinitely
+            // Read ACK (30 41 FF) without blocking indefinitely (async reads ignore ReceiveTimeout)
             try
             {
                 var buf = new byte[64];
-                await stream.ReadAsync(buf.AsMemory(0, buf.Length));
+                using var cts = new CancellationTokenSource(1000);
+                await stream.ReadAsync(buf.AsMemory(0, buf.Length), cts.Token);
             }
             catch { }
             return true;
@@ -444,10 +446,11 @@ public static class ViscaService
             var stream = tcp.GetStream();
             await stream.WriteAsync(viscaPayload);
             await stream.FlushAsync();
+            using var cts = new CancellationTokenSource(1500); // async reads ignore ReceiveTimeout
 
             var buf = new byte[64];
             int total = 0;
-            int r = await stream.ReadAsync(buf.AsMemory(0, buf.Length));
+            int r = await stream.ReadAsync(buf.AsMemory(0, buf.Length), cts.Token);
             if (r == 0) return null;
             total = r;
 
@@ -460,7 +463,7 @@ public static class ViscaService
             {
                 try
                 {
-                    var r2 = await stream.ReadAsync(buf.AsMemory(total, buf.Length - total));
+                    var r2 = await stream.ReadAsync(buf.AsMemory(total, buf.Length - total), cts.Token);
                     if (r2 > 0)
                     {
                         total += r2;

@@ -80,7 +80,7 @@ namespace CueDirector.Services
             _listenCts = null;
             _udp?.Dispose();
             _udp = null;
-            _lastSentMuteState.Clear();
+            lock (_lastSentMuteState) _lastSentMuteState.Clear();
             ConnectionStateChanged?.Invoke(false);
         }
 
@@ -113,18 +113,22 @@ namespace CueDirector.Services
         // ── OSC Command Methods ───────────────────────────────────────────────
 
         // Tracks last on state sent or received per channel — for duplicate detection.
+        // Locked on itself: the listener thread writes it too.
         private readonly Dictionary<string, bool> _lastSentMuteState =
             new(StringComparer.OrdinalIgnoreCase);
 
         public void ApplyMuteState(IReadOnlyDictionary<string, bool> onState)
         {
             if (!IsConnected || !App.Current.IsLicensed) return;
-            foreach (var (channelId, muted) in onState)
+            lock (_lastSentMuteState)
             {
-                if (!_lastSentMuteState.TryGetValue(channelId, out var last) || last != muted)
+                foreach (var (channelId, muted) in onState)
                 {
-                    SendInt($"/{channelId}/mix/on", muted ? 1 : 0);
-                    _lastSentMuteState[channelId] = muted;
+                    if (!_lastSentMuteState.TryGetValue(channelId, out var last) || last != muted)
+                    {
+                        SendInt($"/{channelId}/mix/on", muted ? 1 : 0);
+                        _lastSentMuteState[channelId] = muted;
+                    }
                 }
             }
         }
@@ -134,7 +138,7 @@ namespace CueDirector.Services
         {
             if (!IsConnected || !App.Current.IsLicensed) return;
             SendInt($"/{channelId}/mix/on", !muted ? 1 : 0);
-            _lastSentMuteState[channelId] = !muted;
+            lock (_lastSentMuteState) _lastSentMuteState[channelId] = !muted;
         }
 
         public void SetFader(string channelId, float value)
@@ -339,7 +343,7 @@ namespace CueDirector.Services
                 {
                     int val = DecodeOscInt32BE(data, ref offset);
                     bool muted = val == 0;
-                    _lastSentMuteState[chM] = !muted; // keep state in sync
+                    lock (_lastSentMuteState) _lastSentMuteState[chM] = !muted; // keep state in sync
                     MuteChanged?.Invoke(chM, muted);
                 }
                 // Meter blob — response to our /meters subscription.

@@ -29,6 +29,18 @@ public sealed class PixelRulesTests
     }
 
     [Fact]
+    public void Scroll_MovesBandsTheWayItsNameSays()
+    {
+        // Red, green, blue bands 20 px wide; half a second at Speed 100 is 15 px of travel.
+        var strand = new PixelStrand { PixelType = PixelType.Rgb, PixelCount = 60 };
+        PixelLook Look(PixelEffectMode mode) => new() { Mode = mode, Speed = 100, ColorWidth = 20, Colors = ["#FF0000", "#00FF00", "#0000FF"] };
+
+        // The green band that began at pixel index 20 now begins at 5 (left) or 35 (right).
+        Assert.Equal(new byte[] { 0, 255, 0 }, PixelEffectRenderer.Render(strand, Look(PixelEffectMode.ScrollLeft), 0.5)[15..18]);
+        Assert.Equal(new byte[] { 0, 255, 0 }, PixelEffectRenderer.Render(strand, Look(PixelEffectMode.ScrollRight), 0.5)[105..108]);
+    }
+
+    [Fact]
     public void UnparsableColours_RenderBlack()
     {
         var strand = new PixelStrand { PixelType = PixelType.Rgb, PixelCount = 2 };

@@ -66,7 +66,7 @@ public class NdiAdapterConfigTests : IDisposable
 public class ViscaTests
 {
     /// <summary>A VISCA-over-IP camera on loopback UDP: answers the pan/tilt and zoom inquiries
-    /// with its position and records the commands it is sent.</summary>
+    /// with its position and records the commands it is sent (if wrappedOnly, only those in the 8-byte header).</summary>
     private sealed class FakeCamera : IDisposable
     {
         private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
@@ -75,7 +75,7 @@ public class ViscaTests
         private volatile bool _closed;
 
         // Its own thread: the thread pool may be busy with the client's blocking receives.
-        public FakeCamera(ushort pan, ushort tilt, ushort zoom) => new Thread(() =>
+        public FakeCamera(ushort pan, ushort tilt, ushort zoom, bool wrappedOnly = false) => new Thread(() =>
         {
             var from = new IPEndPoint(IPAddress.Any, 0);
             while (!_closed)
@@ -83,6 +83,7 @@ public class ViscaTests
                 try
                 {
                     var packet = _udp.Receive(ref from);
+                    if (wrappedOnly) { if (packet is not [0x01, ..]) continue; packet = packet[8..]; }
                     if (packet is [0x81, 0x01, ..]) lock (Commands) Commands.Add(packet);
                     byte[] reply = packet switch
                     {
@@ -122,6 +123,32 @@ public class ViscaTests
             Assert.Equal(new byte[] { 0x81, 0x01, 0x06, 0x02, 12, 12, 1, 0xA, 2, 0xB, 0xF, 0xF, 3, 0xC, 0xFF }, camera.Commands[0]);
             Assert.Equal(new byte[] { 0x81, 0x01, 0x04, 0x47, 4, 0, 0, 0, 0xFF }, camera.Commands[1]);
         }
+    }
+
+    [Fact]
+    public async Task Move_ReachesACameraThatOnlyAnswersWrappedPackets_AndFailsWhenNoneAnswers()
+    {
+        using (var camera = new FakeCamera(0, 0, 0, wrappedOnly: true))
+        {
+            Assert.True(await ViscaService.DirectZoomAsync("127.0.0.1", 0x4000, camera.Port));
+            lock (camera.Commands) Assert.Equal(new byte[] { 0x81, 0x01, 0x04, 0x47, 4, 0, 0, 0, 0xFF }, Assert.Single(camera.Commands));
+        }
+
+        using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        Assert.False(await ViscaService.DirectZoomAsync("127.0.0.1", 0x4000, ((IPEndPoint)silent.Client.LocalEndPoint!).Port));
+    }
+
+    [Fact]
+    public async Task PositionQueries_GiveUp_OnATcpCameraThatNeverReplies()
+    {
+        using var tcp = new TcpListener(IPAddress.Loopback, 0);
+        tcp.Start();
+        int port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+
+        Assert.Null(await ViscaService.QueryPositionStringAsync("127.0.0.1", port).WaitAsync(TimeSpan.FromSeconds(10)));
+        var (position, diagnostics) = await ViscaService.QueryPositionDiagnosticAsync("127.0.0.1", port).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Null(position);
+        Assert.Contains("TCP timeout", diagnostics);
     }
 
     [Theory]

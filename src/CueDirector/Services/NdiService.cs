@@ -13,6 +13,7 @@ namespace CueDirector.Services;
 public sealed class NdiVideoSender : IDisposable
 {
     private IntPtr _sendInstance;
+    private readonly object _sendLock = new(); // held by each frame send and by Dispose's destroy, so no send outlives the instance
     private volatile bool _disposed;
 
     // ── L190: MediaPlayer playback ────────────────────────────────────────────────
@@ -268,7 +269,7 @@ public sealed class NdiVideoSender : IDisposable
                         p_metadata           = IntPtr.Zero,
                         timestamp            = 0L,
                     };
-                    NdiService.NDIlib_send_send_video_v2(inst, ref frame);
+                    lock (_sendLock) if (_sendInstance != IntPtr.Zero) NdiService.NDIlib_send_send_video_v2(inst, ref frame);
                 }
                 finally { handle.Free(); }
             }
@@ -314,7 +315,7 @@ public sealed class NdiVideoSender : IDisposable
                         p_metadata           = IntPtr.Zero,
                         timestamp            = 0L,
                     };
-                    NdiService.NDIlib_send_send_video_v2(inst, ref frame);
+                    lock (_sendLock) if (_sendInstance != IntPtr.Zero) NdiService.NDIlib_send_send_video_v2(inst, ref frame);
                 }
                 finally { handle.Free(); }
             }
@@ -589,7 +590,7 @@ public sealed class NdiVideoSender : IDisposable
                         p_metadata             = IntPtr.Zero,
                         timestamp              = 0L,
                     };
-                    NdiService.NDIlib_send_send_video_v2(inst, ref frame);
+                    lock (_sendLock) if (_sendInstance != IntPtr.Zero) NdiService.NDIlib_send_send_video_v2(inst, ref frame);
                 }
                 finally { handle.Free(); }
             }
@@ -615,10 +616,13 @@ public sealed class NdiVideoSender : IDisposable
         if (_disposed) return;
         _disposed = true;
         StopMedia();
-        if (_sendInstance != IntPtr.Zero)
+        lock (_sendLock)
         {
-            NdiService.NDIlib_send_destroy(_sendInstance);
-            _sendInstance = IntPtr.Zero;
+            if (_sendInstance != IntPtr.Zero)
+            {
+                NdiService.NDIlib_send_destroy(_sendInstance);
+                _sendInstance = IntPtr.Zero;
+            }
         }
     }
 }

@@ -58,8 +58,8 @@ public static class PixelEffectRenderer
             case PixelEffectMode.ScrollRight:
             {
                 double offset = elapsedSeconds * (look.Speed / 100.0) * MaxScrollPixelsPerSecond;
-                // ScrollRight negates the offset so the bands travel the opposite way along the strand.
-                if (look.Mode == PixelEffectMode.ScrollRight) offset = -offset;
+                // ScrollLeft negates the offset so the bands travel toward pixel 1 (leftmost); ScrollRight away from it.
+                if (look.Mode == PixelEffectMode.ScrollLeft) offset = -offset;
                 int width = Math.Max(1, look.ColorWidth);
                 for (int i = 0; i < count; i++)
                     WritePixel(buf, i, bpp, BandColor(i - offset, width, colors));

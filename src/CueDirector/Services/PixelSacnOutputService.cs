@@ -22,7 +22,7 @@ public sealed class PixelSacnOutputService : IDisposable
 
     private readonly Guid _cid = Guid.NewGuid();
     private readonly string _sourceName = "CueDirector Pixels";
-    private readonly Dictionary<Guid, List<UniverseSocket>> _strandSockets = new();
+    private readonly Dictionary<Guid, List<UniverseSocket?>> _strandSockets = new();
     private byte _seq;
 
     /// <summary>
@@ -37,14 +37,15 @@ public sealed class PixelSacnOutputService : IDisposable
         {
             if (!IPAddress.TryParse(strand.NetworkAdapterIp?.Trim(), out var localNic)) continue;
 
-            var sockets = new List<UniverseSocket>();
+            // A universe whose socket fails keeps its slot (null), so each later chunk stays on its own universe.
+            var sockets = new List<UniverseSocket?>();
             foreach (var universeNum in strand.Universes)
             {
                 var sock = BuildUniverseSocket(universeNum, localNic);
-                if (sock != null) sockets.Add(sock);
+                sockets.Add(sock);
             }
 
-            if (sockets.Count > 0) _strandSockets[strand.Id] = sockets;
+            if (sockets.Any(s => s != null)) _strandSockets[strand.Id] = sockets;
         }
     }
 
@@ -84,6 +85,7 @@ public sealed class PixelSacnOutputService : IDisposable
     private static UniverseSocket? BuildUniverseSocket(int universeNum, IPAddress localNic)
     {
         if (universeNum < 1 || universeNum > 63999) return null;
+        UdpClient? sock = null;
         try
         {
             byte hi = (byte)(universeNum >> 8);
@@ -91,8 +93,8 @@ public sealed class PixelSacnOutputService : IDisposable
             var multicast = new IPAddress(new byte[] { 239, 255, hi, lo });
             var target = new IPEndPoint(multicast, SacnPort);
 
-            var sock = new UdpClient(new IPEndPoint(localNic, 0));
-            sock.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, 1);
+            sock = new UdpClient(new IPEndPoint(localNic, 0));
+            sock.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 1);
             sock.JoinMulticastGroup(multicast, localNic);
             sock.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface,
                 localNic.GetAddressBytes());
@@ -101,12 +103,14 @@ public sealed class PixelSacnOutputService : IDisposable
         }
         catch
         {
+            sock?.Dispose();
             return null;
         }
     }
 
-    private void SendUniverse(UniverseSocket cfg, byte[] dmx512)
+    private void SendUniverse(UniverseSocket? cfg, byte[] dmx512)
     {
+        if (cfg == null) return;
         var packet = BuildPacket(cfg.SacnUniverse, dmx512, _seq++);
         try { cfg.Socket.SendAsync(packet, packet.Length, cfg.Target); }
         catch { }
@@ -152,7 +156,7 @@ public sealed class PixelSacnOutputService : IDisposable
     private void DisposeAll()
     {
         foreach (var sockets in _strandSockets.Values)
-            foreach (var s in sockets) s.Socket.Dispose();
+            foreach (var s in sockets) s?.Socket.Dispose();
         _strandSockets.Clear();
     }
 

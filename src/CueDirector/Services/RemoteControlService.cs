@@ -60,6 +60,9 @@ public sealed class RemoteControlService : IDisposable
     private volatile bool _running;
 
     private readonly ConcurrentDictionary<Guid, ClientConnection> _clients = new();
+    private readonly object _authLock = new();
+    private int _failedAuths;
+    private DateTime _authBlockedUntil;
 
     private sealed class ClientConnection
     {
@@ -187,7 +190,7 @@ public sealed class RemoteControlService : IDisposable
             }
         }
 
-        _running = false;
+        if (!ct.IsCancellationRequested) _running = false; // a Stop already cleared it, and a later Start may have set it again
     }
 
     private async Task HandleConnectionAsync(TcpClient tcpClient, CancellationToken ct)
@@ -371,6 +374,7 @@ public sealed class RemoteControlService : IDisposable
         {
             _clients.TryRemove(id, out _);
             client.SendLock.Dispose();
+            ws.Dispose();
             ClientCountChanged?.Invoke(_clients.Count);
         }
     }
@@ -439,7 +443,19 @@ public sealed class RemoteControlService : IDisposable
 
         if (msg.Type == "auth")
         {
-            bool ok = !string.IsNullOrEmpty(App.Current.Settings.RemotePin) && msg.Pin == App.Current.Settings.RemotePin;
+            bool ok;
+            lock (_authLock)
+            {
+                // Five wrong PINs (from any connection) refuse every PIN for 30 s, so the short PIN can't be brute-forced.
+                ok = DateTime.UtcNow >= _authBlockedUntil &&
+                     !string.IsNullOrEmpty(App.Current.Settings.RemotePin) && msg.Pin == App.Current.Settings.RemotePin;
+                _failedAuths = ok ? 0 : _failedAuths + 1;
+                if (_failedAuths >= 5)
+                {
+                    _failedAuths = 0;
+                    _authBlockedUntil = DateTime.UtcNow.AddSeconds(30);
+                }
+            }
             client.Authed = ok;
             _ = SendAsync(client, new AuthResultMsg("authResult", ok));
             if (ok) ClientAuthenticated?.Invoke();
@@ -995,7 +1011,8 @@ nav { display: flex; flex-direction: column; gap: 6px; }
 
     var hasContent = !!stagePlot.backgroundUrl ||
       (stagePlot.elements && stagePlot.elements.length) ||
-      (stagePlot.fixtures && stagePlot.fixtures.length);
+      (stagePlot.fixtures && stagePlot.fixtures.length) ||
+      (stagePlot.pixelStrands && stagePlot.pixelStrands.length);
     empty.style.display = hasContent ? 'none' : 'flex';
     if (!hasContent) return;
 

@@ -70,7 +70,7 @@ public static class NdiService
     public static void Shutdown()
     {
         _running = false;
-        _discoveryThread?.Join(2000);
+        _discoveryThread?.Join(); // the finder must outlive the loop's wait, or it is destroyed mid-call
         if (_findInstance != IntPtr.Zero)
         {
             try { NDIlib_find_destroy(_findInstance); } catch { }
@@ -88,7 +88,7 @@ public static class NdiService
         if (!_initialized) return;
         // Recreate the finder with new filter
         _running = false;
-        _discoveryThread?.Join(2000);
+        _discoveryThread?.Join(); // the finder must outlive the loop's wait, or it is destroyed mid-call
         if (_findInstance != IntPtr.Zero)
         {
             try { NDIlib_find_destroy(_findInstance); } catch { }
@@ -144,7 +144,7 @@ public static class NdiService
     {
         while (_running && _findInstance != IntPtr.Zero)
         {
-            NDIlib_find_wait_for_sources(_findInstance, 5000);
+            NDIlib_find_wait_for_sources(_findInstance, 1000); // short, so a refresh or shutdown waits at most this long
             if (!_running) break;
 
             var sourcePtr = NDIlib_find_get_current_sources(_findInstance, out var count);
@@ -211,6 +211,7 @@ public static class NdiService
     private const string NdiDll = "Processing.NDI.Lib.x64";
 
     [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_initialize")]
+    [return: MarshalAs(UnmanagedType.I1)]
     private static extern bool NDIlib_initialize();
 
     [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_destroy")]
