@@ -65,8 +65,7 @@ namespace CueDirector.Views
         {
             try
             {
-                hex = hex.Trim();
-                var color = (Color)ColorConverter.ConvertFromString(hex.StartsWith('#') ? hex : "#" + hex);
+                var color = (Color)ColorConverter.ConvertFromString(WithHash(hex));
                 HexPreview.Background = new SolidColorBrush(color);
             }
             catch { }
@@ -78,9 +77,8 @@ namespace CueDirector.Views
             {
                 if (!string.IsNullOrWhiteSpace(HexBox.Text))
                 {
-                    string hex = HexBox.Text.Trim();
-                    ColorConverter.ConvertFromString(hex.StartsWith('#') ? hex : "#" + hex); // validate
-                    SelectedHex = NormaliseHex(hex);
+                    ColorConverter.ConvertFromString(WithHash(HexBox.Text)); // validate
+                    SelectedHex = NormaliseHex(HexBox.Text);
                 }
                 else
                 {
@@ -111,14 +109,20 @@ namespace CueDirector.Views
         private static string NormaliseHex(string hex)
         {
             if (string.IsNullOrWhiteSpace(hex)) return "#FFFFFF";
-            hex = hex.Trim();
-            if (!hex.StartsWith('#')) hex = "#" + hex;
+            hex = WithHash(hex);
             try
             {
                 ColorConverter.ConvertFromString(hex);
                 return hex.ToUpperInvariant();
             }
             catch { return "#FFFFFF"; }
+        }
+
+        // Typed hex may leave out the leading '#'.
+        private static string WithHash(string hex)
+        {
+            hex = hex.Trim();
+            return hex.StartsWith('#') ? hex : "#" + hex;
         }
 
         public sealed record GelSwatch(string Name, string Hex, SolidColorBrush Brush);
