@@ -16,7 +16,7 @@ public sealed class NdiVideoSender : IDisposable
     private readonly object _sendLock = new(); // held by each frame send and by Dispose's destroy, so no send outlives the instance
     private volatile bool _disposed;
 
-    // ── L190: MediaPlayer playback ────────────────────────────────────────────────
+    // ── MediaPlayer playback ──────────────────────────────────────────────────────
     private MediaPlayer?              _player;
     private DispatcherTimer?          _timer;
     private RenderTargetBitmap?       _rtb;
@@ -38,7 +38,7 @@ public sealed class NdiVideoSender : IDisposable
     private bool    _isImage;
     private byte[]? _imageFrame;
 
-    // ── L191: First-loop frame caching ───────────────────────────────────────────
+    // ── First-loop frame caching ─────────────────────────────────────────────────
     private byte[][]? _cachedFrames;
     private int       _captureCount;
     private bool      _capturingFirstLoop;
@@ -145,7 +145,7 @@ public sealed class NdiVideoSender : IDisposable
         _intensity    = intensity / 255f;
         _intensityBuf = _intensity < 0.999f ? new byte[_height * _stride] : null;
 
-        // ── Warm cache lookup (Feature 1: on-demand, no pre-warm loop) ──────────
+        // ── Warm cache lookup (on-demand, no pre-warm loop) ─────────────────────
         _isImage     = s_imageExts.Contains(Path.GetExtension(filePath));
         _currentFilePath  = filePath;
         _currentResolution = resolution;
@@ -334,7 +334,7 @@ public sealed class NdiVideoSender : IDisposable
             CachingProgressChanged?.Invoke(1.0);
         }
 
-        // Save warm entry so subsequent Play calls for this clip skip MF decoding (L323).
+        // Save warm entry so subsequent Play calls for this clip skip MF decoding.
         if (!string.IsNullOrEmpty(_currentFilePath))
         {
             string key = WarmKey(_currentFilePath, _currentResolution);
