@@ -109,7 +109,7 @@ public static class PixelEffectRenderer
                 // All pixels at Colors[0], brightness modulated by a triangle wave whose frequency
                 // scales with Speed.
                 for (int i = 0; i < count; i++) WritePixel(buf, i, bpp, colors[0]);
-                double cyclesPerSec = 2.0 * (look.Speed / 100.0);
+                double cyclesPerSec = MaxPulseCyclesPerSecond * (look.Speed / 100.0);
                 double phase = cyclesPerSec > 0.0
                     ? (elapsedSeconds * cyclesPerSec) % 1.0
                     : 0.0;

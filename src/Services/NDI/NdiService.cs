@@ -210,23 +210,23 @@ public static class NdiService
 
     private const string NdiDll = "Processing.NDI.Lib.x64";
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_initialize")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_initialize")]
     [return: MarshalAs(UnmanagedType.I1)]
     private static extern bool NDIlib_initialize();
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_destroy")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_destroy")]
     private static extern void NDIlib_destroy();
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_find_create_v2")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_find_create_v2")]
     private static extern IntPtr NDIlib_find_create_v2(ref NDIlib_find_create_t settings);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_find_destroy")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_find_destroy")]
     private static extern void NDIlib_find_destroy(IntPtr instance);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_find_wait_for_sources")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_find_wait_for_sources")]
     private static extern bool NDIlib_find_wait_for_sources(IntPtr instance, uint timeout_ms);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_find_get_current_sources")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_find_get_current_sources")]
     private static extern IntPtr NDIlib_find_get_current_sources(IntPtr instance, out uint no_sources);
 
     // ── NDI structs (must match SDK exactly) ─────────────────
@@ -313,13 +313,13 @@ public static class NdiService
 
     // ── NDI Receive ────────────────────────────────────────────
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_create_v3")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_create_v3")]
     public static extern IntPtr NDIlib_recv_create_v3(ref NDIlib_recv_create_v3_t create_settings);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_destroy")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_destroy")]
     public static extern void NDIlib_recv_destroy(IntPtr instance);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_capture_v3")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_capture_v3")]
     public static extern int NDIlib_recv_capture_v3(
         IntPtr instance,
         ref NDIlib_video_frame_v2_t video_frame,
@@ -327,12 +327,12 @@ public static class NdiService
         IntPtr metadata_frame,
         uint timeout_ms);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_free_video_v2")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_free_video_v2")]
     public static extern void NDIlib_recv_free_video_v2(
         IntPtr instance,
         ref NDIlib_video_frame_v2_t video_frame);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_capture_v3")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_capture_v3")]
     public static extern int NDIlib_recv_capture_v3_with_audio(
         IntPtr instance,
         ref NDIlib_video_frame_v2_t video_frame,
@@ -340,56 +340,56 @@ public static class NdiService
         IntPtr metadata_frame,
         uint timeout_ms);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_free_audio_v3")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_free_audio_v3")]
     public static extern void NDIlib_recv_free_audio_v3(
         IntPtr instance,
         ref NDIlib_audio_frame_v3_t audio_frame);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_set_tally")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_set_tally")]
     public static extern bool NDIlib_recv_set_tally(IntPtr instance, ref NDIlib_tally_t tally);
 
     // ── NDI PTZ ────────────────────────────────────────────────
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_ptz_is_supported")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_ptz_is_supported")]
     public static extern bool NDIlib_recv_ptz_is_supported(IntPtr instance);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_ptz_pan_tilt_speed")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_ptz_pan_tilt_speed")]
     public static extern bool NDIlib_recv_ptz_pan_tilt_speed(IntPtr instance, float pan_speed, float tilt_speed);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_ptz_zoom_speed")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_ptz_zoom_speed")]
     public static extern bool NDIlib_recv_ptz_zoom_speed(IntPtr instance, float zoom_speed);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_ptz_zoom")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_ptz_zoom")]
     public static extern bool NDIlib_recv_ptz_zoom(IntPtr instance, float zoom_value);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_ptz_auto_focus")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_ptz_auto_focus")]
     public static extern bool NDIlib_recv_ptz_auto_focus(IntPtr instance);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_ptz_focus_speed")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_ptz_focus_speed")]
     public static extern bool NDIlib_recv_ptz_focus_speed(IntPtr instance, float focus_speed);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_ptz_white_balance_auto")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_ptz_white_balance_auto")]
     public static extern bool NDIlib_recv_ptz_white_balance_auto(IntPtr instance);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_ptz_white_balance_indoor")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_ptz_white_balance_indoor")]
     public static extern bool NDIlib_recv_ptz_white_balance_indoor(IntPtr instance);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_ptz_white_balance_outdoor")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_ptz_white_balance_outdoor")]
     public static extern bool NDIlib_recv_ptz_white_balance_outdoor(IntPtr instance);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_ptz_white_balance_oneshot")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_ptz_white_balance_oneshot")]
     public static extern bool NDIlib_recv_ptz_white_balance_oneshot(IntPtr instance);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_ptz_exposure_auto")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_ptz_exposure_auto")]
     public static extern bool NDIlib_recv_ptz_exposure_auto(IntPtr instance);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_ptz_exposure_manual")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_ptz_exposure_manual")]
     public static extern bool NDIlib_recv_ptz_exposure_manual(IntPtr instance, float exposure_level);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_ptz_store_preset")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_ptz_store_preset")]
     public static extern bool NDIlib_recv_ptz_store_preset(IntPtr instance, int preset_no);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_recv_ptz_recall_preset")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_recv_ptz_recall_preset")]
     public static extern bool NDIlib_recv_ptz_recall_preset(IntPtr instance, int preset_no, float speed);
 
     // ── NDI Send (for preview relay) ───────────────────────
@@ -403,12 +403,12 @@ public static class NdiService
         [FieldOffset(17)] public byte clock_audio;     // bool
     }
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_send_create")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_send_create")]
     public static extern IntPtr NDIlib_send_create(ref NDIlib_send_create_t create_settings);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_send_destroy")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_send_destroy")]
     public static extern void NDIlib_send_destroy(IntPtr instance);
 
-    [DllImport("Processing.NDI.Lib.x64", EntryPoint = "NDIlib_send_send_video_v2")]
+    [DllImport(NdiDll, EntryPoint = "NDIlib_send_send_video_v2")]
     public static extern void NDIlib_send_send_video_v2(IntPtr instance, ref NDIlib_video_frame_v2_t video_frame);
 }

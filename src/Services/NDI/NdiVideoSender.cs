@@ -258,7 +258,7 @@ public sealed class NdiVideoSender : IDisposable
                     {
                         xres                 = w,
                         yres                 = h,
-                        FourCC               = 0x41524742,
+                        FourCC               = NdiService.FourCC_BGRA,
                         frame_rate_N         = fpsN,
                         frame_rate_D         = fpsD,
                         picture_aspect_ratio = aspect,
@@ -304,7 +304,7 @@ public sealed class NdiVideoSender : IDisposable
                     {
                         xres                 = w,
                         yres                 = h,
-                        FourCC               = 0x41524742,
+                        FourCC               = NdiService.FourCC_BGRA,
                         frame_rate_N         = 30_000,
                         frame_rate_D         = 1_000,
                         picture_aspect_ratio = aspect,
@@ -579,7 +579,7 @@ public sealed class NdiVideoSender : IDisposable
                     {
                         xres                   = w,
                         yres                   = h,
-                        FourCC                 = 0x41524742,
+                        FourCC                 = NdiService.FourCC_BGRA,
                         frame_rate_N           = fpsN,
                         frame_rate_D           = fpsD,
                         picture_aspect_ratio   = aspect,
