@@ -41,8 +41,7 @@ public sealed class PixelSacnOutputService : IDisposable
             var sockets = new List<UniverseSocket?>();
             foreach (var universeNum in strand.Universes)
             {
-                var sock = BuildUniverseSocket(universeNum, localNic);
-                sockets.Add(sock);
+                sockets.Add(BuildUniverseSocket(universeNum, localNic));
             }
 
             if (sockets.Any(s => s != null)) _strandSockets[strand.Id] = sockets;

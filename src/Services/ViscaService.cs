@@ -260,8 +260,7 @@ public static class ViscaService
         // Response: y0 50 0p 0p 0p 0p FF
         if (response != null && response.Length >= 7 && response[1] == 0x50)
         {
-            ushort zoom = (ushort)((response[2] << 12) | (response[3] << 8) | (response[4] << 4) | response[5]);
-            return zoom;
+            return (ushort)((response[2] << 12) | (response[3] << 8) | (response[4] << 4) | response[5]);
         }
 
         return null;

@@ -376,8 +376,7 @@ namespace CueDirector.Services
             int end = offset;
             while (end < data.Length && data[end] != 0) end++;
             var s = Encoding.ASCII.GetString(data, offset, end - offset);
-            int padded = PaddedLength(end - offset + 1);
-            offset += padded;
+            offset += PaddedLength(end - offset + 1);
             return s;
         }
 

@@ -144,8 +144,7 @@ public sealed class NdiVideoReceiver : IDisposable
                 try { NdiService.NDIlib_recv_free_video_v2(_recvInstance, ref videoFrame); } catch { }
                 videoFrame = new NdiService.NDIlib_video_frame_v2_t();
 
-                int capturedW = width, capturedH = height, capturedStride = stride;
-                _dispatcher.BeginInvoke(() => UpdateBitmap(pixels, capturedW, capturedH, capturedStride));
+                _dispatcher.BeginInvoke(() => UpdateBitmap(pixels, width, height, stride));
             }
             else if (frameType == NdiService.FrameTypeAudio && _captureAudio && audioFrame.p_data != IntPtr.Zero)
             {

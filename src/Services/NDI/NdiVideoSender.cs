@@ -241,7 +241,6 @@ public sealed class NdiVideoSender : IDisposable
 
         int   w      = _width;
         int   h      = _height;
-        int   s      = stride;
         float aspect = _aspectRatio > 0 ? _aspectRatio : (float)w / h;
         int   fpsN   = _fpsN > 0 ? _fpsN : 30 * 1000;
         int   fpsD   = _fpsD > 0 ? _fpsD : 1000;
@@ -265,7 +264,7 @@ public sealed class NdiVideoSender : IDisposable
                         frame_format_type    = 1,       // Progressive
                         timecode             = long.MinValue,
                         p_data               = handle.AddrOfPinnedObject(),
-                        line_stride_in_bytes = s,
+                        line_stride_in_bytes = stride,
                         p_metadata           = IntPtr.Zero,
                         timestamp            = 0L,
                     };
