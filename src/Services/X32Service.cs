@@ -80,7 +80,7 @@ namespace CueDirector.Services
             _listenCts = null;
             _udp?.Dispose();
             _udp = null;
-            lock (_lastSentMuteState) _lastSentMuteState.Clear();
+            lock (_lastOnState) _lastOnState.Clear();
             ConnectionStateChanged?.Invoke(false);
         }
 
@@ -114,20 +114,20 @@ namespace CueDirector.Services
 
         // Tracks last on state sent or received per channel — for duplicate detection.
         // Locked on itself: the listener thread writes it too.
-        private readonly Dictionary<string, bool> _lastSentMuteState =
+        private readonly Dictionary<string, bool> _lastOnState =
             new(StringComparer.OrdinalIgnoreCase);
 
         public void ApplyMuteState(IReadOnlyDictionary<string, bool> onState)
         {
             if (!IsConnected || !App.Current.IsLicensed) return;
-            lock (_lastSentMuteState)
+            lock (_lastOnState)
             {
-                foreach (var (channelId, muted) in onState)
+                foreach (var (channelId, on) in onState)
                 {
-                    if (!_lastSentMuteState.TryGetValue(channelId, out var last) || last != muted)
+                    if (!_lastOnState.TryGetValue(channelId, out var last) || last != on)
                     {
-                        SendInt($"/{channelId}/mix/on", muted ? 1 : 0);
-                        _lastSentMuteState[channelId] = muted;
+                        SendInt($"/{channelId}/mix/on", on ? 1 : 0);
+                        _lastOnState[channelId] = on;
                     }
                 }
             }
@@ -138,7 +138,7 @@ namespace CueDirector.Services
         {
             if (!IsConnected || !App.Current.IsLicensed) return;
             SendInt($"/{channelId}/mix/on", !muted ? 1 : 0);
-            lock (_lastSentMuteState) _lastSentMuteState[channelId] = !muted;
+            lock (_lastOnState) _lastOnState[channelId] = !muted;
         }
 
         public void SetFader(string channelId, float value)
@@ -343,7 +343,7 @@ namespace CueDirector.Services
                 {
                     int val = DecodeOscInt32BE(data, ref offset);
                     bool muted = val == 0;
-                    lock (_lastSentMuteState) _lastSentMuteState[chM] = !muted; // keep state in sync
+                    lock (_lastOnState) _lastOnState[chM] = !muted; // keep state in sync
                     MuteChanged?.Invoke(chM, muted);
                 }
                 // Meter blob — response to our /meters subscription.
