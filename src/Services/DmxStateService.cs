@@ -24,7 +24,7 @@ public static class DmxStateService
         return state;
     }
 
-    public static (string? v1, string? v2, byte l1, byte l2, byte i1, byte i2) ComputeInheritedVideo(
+    public static (string? Screen1File, string? Screen2File, byte Loop1, byte Loop2, byte Intensity1, byte Intensity2) ComputeInheritedVideo(
         IList<CompoundCue> cues, int upToIndex)
     {
         for (int i = upToIndex - 1; i >= 0; i--)

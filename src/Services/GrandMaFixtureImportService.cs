@@ -138,7 +138,7 @@ public static class GrandMaFixtureImportService
         // Sort channels by offset
         channelDefs = channelDefs.OrderBy(c => c.ChannelOffset).ToList();
 
-        var fixtureType_ = hasPan && hasTilt
+        var profileType = hasPan && hasTilt
                 ? (beamType.Contains("Wash", StringComparison.OrdinalIgnoreCase)
                     ? FixtureType.MovingHeadWash
                     : FixtureType.MovingHeadSpot)
@@ -152,7 +152,7 @@ public static class GrandMaFixtureImportService
             Manufacturer = mfr,
             ModeName    = mode,
             ChannelCount = channelDefs.Max(c => c.ChannelOffset),
-            FixtureType = fixtureType_,
+            FixtureType = profileType,
             Channels    = channelDefs,
             IsBuiltIn   = false
         };

@@ -341,9 +341,9 @@ public static class ViscaService
         try
         {
             using var udp = new UdpClient();
-            var ep7 = new IPEndPoint(IPAddress.Parse(ip), port);
-            var packet7 = WrapPacket(viscaPayload, 0x0100);
-            await udp.SendAsync(packet7, packet7.Length, ep7);
+            var ep = new IPEndPoint(IPAddress.Parse(ip), port);
+            var packet = WrapPacket(viscaPayload, 0x0100);
+            await udp.SendAsync(packet, packet.Length, ep);
             try
             {
                 udp.Client.ReceiveTimeout = 300;
