@@ -42,7 +42,7 @@ public static class DmxStateService
     public static FixtureProfile? ResolveProfile(FixtureInstance fi)
     {
         return BuiltInFixtures.FindByName(fi.ProfileName)
-            ?? ((App)System.Windows.Application.Current).CustomFixtures
+            ?? App.Current.CustomFixtures
                    .FirstOrDefault(p => string.Equals(p.Name, fi.ProfileName,
                        StringComparison.OrdinalIgnoreCase));
     }
