@@ -148,7 +148,7 @@ public partial class App : Application
             catch { }
         }
 
-        EnsureS2SFolders();
+        EnsureDocumentFolders();
 
         try { Task.Run(() => SaveSettingsAsync()).GetAwaiter().GetResult(); } catch { }
 
@@ -639,7 +639,7 @@ public partial class App : Application
             File.Copy(oldSetup, newSetup);
     }
 
-    private void EnsureS2SFolders()
+    private void EnsureDocumentFolders()
     {
         var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "CueDirector");
         foreach (var sub in new[] { "Audio", "Recordings", "PDF Scripts", "Show Files", "Settings", "Video", "Presentation", "Backup", Path.Combine("Video", "Screen-1"), Path.Combine("Video", "Screen-2") })
