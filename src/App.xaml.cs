@@ -361,16 +361,16 @@ public partial class App : Application
             if (!Directory.Exists(demoSrc)) return null;
             var docsBase = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "CueDirector");
             var docsShowDir = Path.Combine(docsBase, "Show Files");
-            var docsScript = Path.Combine(docsShowDir, "The Last Toast.cue");
+            var docsShow = Path.Combine(docsShowDir, "The Last Toast.cue");
             var docsPdf = Path.Combine(docsBase, "PDF Scripts", "The Last Toast.pdf");
             var docsVideo = Path.Combine(docsBase, "Video", "The Last Toast");
             var versionFile = Path.Combine(docsBase, "DemoContent.version");
             var docsAudio = DemoAudioDir;
             var savedVersion = File.Exists(versionFile) ? File.ReadAllText(versionFile).Trim() : "";
-            if (File.Exists(docsScript) && savedVersion == DemoContentVersion)
-                return docsScript; // already copied and up to date
+            if (File.Exists(docsShow) && savedVersion == DemoContentVersion)
+                return docsShow; // already copied and up to date
             // Clear any stale copies before re-copying
-            try { File.Delete(docsScript); } catch { }
+            try { File.Delete(docsShow); } catch { }
             try { File.Delete(docsPdf); } catch { }
             try { if (Directory.Exists(docsAudio)) Directory.Delete(docsAudio, true); } catch { }
             try { if (Directory.Exists(docsVideo)) Directory.Delete(docsVideo, true); } catch { }
@@ -381,20 +381,20 @@ public partial class App : Application
             CopyDemoTree(Path.Combine(demoSrc, "Audio"), Path.Combine(docsBase, "Audio"));
             CopyDemoTree(Path.Combine(demoSrc, "Video"), Path.Combine(docsBase, "Video"));
 
-            if (!File.Exists(docsScript)) return null;
+            if (!File.Exists(docsShow)) return null;
             try { File.WriteAllText(versionFile, DemoContentVersion); } catch { }
-            return docsScript;
+            return docsShow;
         }
         catch { return null; }
     }
     private void LaunchDemoMode()
     {
-        var scriptPath = EnsureDemoContentCopied();
-        if (scriptPath == null) return;
+        var showPath = EnsureDemoContentCopied();
+        if (showPath == null) return;
         Settings.AudioLibraryFolder = DemoAudioDir;
         Settings.VideoScreen1Folder = DemoScreen1Dir;
         try { Task.Run(() => SaveSettingsAsync()).GetAwaiter().GetResult(); } catch { }
-        LoadDemoShow(scriptPath);
+        LoadDemoShow(showPath);
     }
     private void LoadDemoShow(string path)
     {
