@@ -60,11 +60,11 @@ public partial class App : Application
         // Kill any other running instances before anything else
         KillOtherInstances();
 
-        DispatcherUnhandledException += (_, ex) =>
+        DispatcherUnhandledException += (_, args) =>
         {
-            MessageBox.Show($"Unhandled exception:\n\n{ex.Exception.GetType().Name}: {ex.Exception.Message}\n\n{ex.Exception.StackTrace}",
+            MessageBox.Show($"Unhandled exception:\n\n{args.Exception.GetType().Name}: {args.Exception.Message}\n\n{args.Exception.StackTrace}",
                 "CueDirector Error", MessageBoxButton.OK, MessageBoxImage.Error);
-            ex.Handled = true;
+            args.Handled = true;
         };
 
         MigrateFromScript2Stage();
