@@ -60,11 +60,11 @@ public partial class App : Application
         // Kill any other running instances before anything else
         KillOtherInstances();
 
-        DispatcherUnhandledException += (_, ex) =>
+        DispatcherUnhandledException += (_, args) =>
         {
-            MessageBox.Show($"Unhandled exception:\n\n{ex.Exception.GetType().Name}: {ex.Exception.Message}\n\n{ex.Exception.StackTrace}",
+            MessageBox.Show($"Unhandled exception:\n\n{args.Exception.GetType().Name}: {args.Exception.Message}\n\n{args.Exception.StackTrace}",
                 "CueDirector Error", MessageBoxButton.OK, MessageBoxImage.Error);
-            ex.Handled = true;
+            args.Handled = true;
         };
 
         MigrateFromScript2Stage();
@@ -148,7 +148,7 @@ public partial class App : Application
             catch { }
         }
 
-        EnsureS2SFolders();
+        EnsureDocumentFolders();
 
         try { Task.Run(() => SaveSettingsAsync()).GetAwaiter().GetResult(); } catch { }
 
@@ -361,16 +361,16 @@ public partial class App : Application
             if (!Directory.Exists(demoSrc)) return null;
             var docsBase = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "CueDirector");
             var docsShowDir = Path.Combine(docsBase, "Show Files");
-            var docsScript = Path.Combine(docsShowDir, "The Last Toast.cue");
+            var docsShow = Path.Combine(docsShowDir, "The Last Toast.cue");
             var docsPdf = Path.Combine(docsBase, "PDF Scripts", "The Last Toast.pdf");
             var docsVideo = Path.Combine(docsBase, "Video", "The Last Toast");
             var versionFile = Path.Combine(docsBase, "DemoContent.version");
             var docsAudio = DemoAudioDir;
             var savedVersion = File.Exists(versionFile) ? File.ReadAllText(versionFile).Trim() : "";
-            if (File.Exists(docsScript) && savedVersion == DemoContentVersion)
-                return docsScript; // already copied and up to date
+            if (File.Exists(docsShow) && savedVersion == DemoContentVersion)
+                return docsShow; // already copied and up to date
             // Clear any stale copies before re-copying
-            try { File.Delete(docsScript); } catch { }
+            try { File.Delete(docsShow); } catch { }
             try { File.Delete(docsPdf); } catch { }
             try { if (Directory.Exists(docsAudio)) Directory.Delete(docsAudio, true); } catch { }
             try { if (Directory.Exists(docsVideo)) Directory.Delete(docsVideo, true); } catch { }
@@ -381,20 +381,20 @@ public partial class App : Application
             CopyDemoTree(Path.Combine(demoSrc, "Audio"), Path.Combine(docsBase, "Audio"));
             CopyDemoTree(Path.Combine(demoSrc, "Video"), Path.Combine(docsBase, "Video"));
 
-            if (!File.Exists(docsScript)) return null;
+            if (!File.Exists(docsShow)) return null;
             try { File.WriteAllText(versionFile, DemoContentVersion); } catch { }
-            return docsScript;
+            return docsShow;
         }
         catch { return null; }
     }
     private void LaunchDemoMode()
     {
-        var scriptPath = EnsureDemoContentCopied();
-        if (scriptPath == null) return;
+        var showPath = EnsureDemoContentCopied();
+        if (showPath == null) return;
         Settings.AudioLibraryFolder = DemoAudioDir;
         Settings.VideoScreen1Folder = DemoScreen1Dir;
         try { Task.Run(() => SaveSettingsAsync()).GetAwaiter().GetResult(); } catch { }
-        LoadDemoShow(scriptPath);
+        LoadDemoShow(showPath);
     }
     private void LoadDemoShow(string path)
     {
@@ -639,7 +639,7 @@ public partial class App : Application
             File.Copy(oldSetup, newSetup);
     }
 
-    private void EnsureS2SFolders()
+    private void EnsureDocumentFolders()
     {
         var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "CueDirector");
         foreach (var sub in new[] { "Audio", "Recordings", "PDF Scripts", "Show Files", "Settings", "Video", "Presentation", "Backup", Path.Combine("Video", "Screen-1"), Path.Combine("Video", "Screen-2") })
