@@ -165,7 +165,7 @@ public sealed class PtzCameraPreviewPanel : UserControl
             VerticalAlignment = System.Windows.VerticalAlignment.Center
         };
 
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < CamCount; i++)
         {
             int idx = i;    // capture for lambda
             var outBtn = new Button
@@ -272,19 +272,19 @@ public sealed class PtzCameraPreviewPanel : UserControl
         recordingsPanel.Children.Add(_recordToggleBtn);
         recordingsPanel.Children.Add(_intermissionToggleBtn);
 
-        var selectorBarOutter = new Grid { Margin = new Thickness(0, 8, 0, 0) };
-        selectorBarOutter.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        selectorBarOutter.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        selectorBarOutter.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var selectorBarOuter = new Grid { Margin = new Thickness(0, 8, 0, 0) };
+        selectorBarOuter.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        selectorBarOuter.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        selectorBarOuter.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         Grid.SetColumn(selectorBar, 0);
         Grid.SetColumn(recordingsPanel, 2);
 
-        selectorBarOutter.Children.Add(selectorBar);
-        selectorBarOutter.Children.Add(recordingsPanel);
+        selectorBarOuter.Children.Add(selectorBar);
+        selectorBarOuter.Children.Add(recordingsPanel);
 
-        Grid.SetRow(selectorBarOutter, 1);
-        outputCameraPanel.Children.Add(selectorBarOutter);
+        Grid.SetRow(selectorBarOuter, 1);
+        outputCameraPanel.Children.Add(selectorBarOuter);
 
         // Row 2: 2×2 Live Camera Grid
         var camGrid = Build2x2CameraGrid();
@@ -400,8 +400,7 @@ public sealed class PtzCameraPreviewPanel : UserControl
         };
         _tiles[i] = outerBorder;
 
-        int idx = i;
-        outerBorder.MouseLeftButtonDown += (_, _) => SelectCamera(idx);
+        outerBorder.MouseLeftButtonDown += (_, _) => SelectCamera(i);
 
         var layout = new Grid();
         layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -544,7 +543,7 @@ public sealed class PtzCameraPreviewPanel : UserControl
         return outerBorder;
     }
 
-    private readonly Border[] _recOverlay = new Border[4];
+    private readonly Border[] _recOverlay = new Border[CamCount];
 
     // ── Build output viewer (large, top-left) ─────────────────────────────────
     private Border BuildOutputViewer()
@@ -684,15 +683,13 @@ public sealed class PtzCameraPreviewPanel : UserControl
         mainGrid.Children.Add(cameraLabelBorder);
         mainGrid.Children.Add(columnsScroll);
 
-        var border = new Border
+        return new Border
         {
             Background      = subtleSurf,
             BorderBrush     = borderBr,
             BorderThickness = new Thickness(0, 1, 0, 0),
             Child           = mainGrid,
         };
-
-        return border;
     }
 
     // ── Column 1: Pan / Tilt / Zoom / Speed ──────────────────────────────────
@@ -726,9 +723,9 @@ public sealed class PtzCameraPreviewPanel : UserControl
 
         // D-pad
         var gridDPad = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
-        const int btn = 80;
-        for (int i = 0; i < 3; i++) gridDPad.RowDefinitions.Add(new RowDefinition { Height = new GridLength(btn) });
-        for (int i = 0; i < 3; i++) gridDPad.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(btn) });
+        const int buttonSize = 80;
+        for (int i = 0; i < 3; i++) gridDPad.RowDefinitions.Add(new RowDefinition { Height = new GridLength(buttonSize) });
+        for (int i = 0; i < 3; i++) gridDPad.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(buttonSize) });
 
         AddDPadImageButton(gridDPad, "/Images/move_up.png", 0, 1, () => { SendPanTiltSpeed(0, _tiltReversed ? -1 : 1); RecordChange("Action", "Camera Movement"); });
         AddDPadImageButton(gridDPad, "/Images/move_down.png", 2, 1, () => { SendPanTiltSpeed(0, _tiltReversed ? 1 : -1); RecordChange("Action", "Camera Movement"); });
@@ -758,8 +755,8 @@ public sealed class PtzCameraPreviewPanel : UserControl
             BorderThickness     = new Thickness(0),
             Padding             = new Thickness(0),
             Cursor              = System.Windows.Input.Cursors.Hand,
-            Width               = btn,
-            Height              = btn,
+            Width               = buttonSize,
+            Height              = buttonSize,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment   = VerticalAlignment.Center,
             FocusVisualStyle    = null,
@@ -768,8 +765,8 @@ public sealed class PtzCameraPreviewPanel : UserControl
         var restImg = new Image
         {
             Source              = new System.Windows.Media.Imaging.BitmapImage(new Uri("/Images/move_center.png", UriKind.Relative)),
-            Width               = btn - 8,
-            Height              = btn - 8,
+            Width               = buttonSize - 8,
+            Height              = buttonSize - 8,
             Stretch             = Stretch.Uniform,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment   = VerticalAlignment.Center,
@@ -869,7 +866,7 @@ public sealed class PtzCameraPreviewPanel : UserControl
                 NdiService.NDIlib_recv_ptz_zoom_speed(recv.RecvHandle, effectiveSpeed);
             RecordChange("Action", "Camera Movement");
             // Track zoom value for cue storage
-            if (_selectedCamera >= 0 && _selectedCamera < 4)
+            if (_selectedCamera >= 0 && _selectedCamera < CamCount)
             {
                 float delta = effectiveSpeed < 0 ? -0.05f : 0.05f;
                 _currentZoom[_selectedCamera] = Math.Clamp(_currentZoom[_selectedCamera] + delta, 0f, 1f);
@@ -1208,7 +1205,7 @@ public sealed class PtzCameraPreviewPanel : UserControl
     public void SetOutputCamera(int i, bool addToPending = true)
     {
         // Unsubscribe from the previous output camera
-        if (_outputCameraIndex >= 0 && _outputCameraIndex < 4 && _receivers[_outputCameraIndex] != null)
+        if (_outputCameraIndex >= 0 && _outputCameraIndex < CamCount && _receivers[_outputCameraIndex] != null)
         {
             _receivers[_outputCameraIndex]!.RawFrameAvailable -= OnOutputCameraFrame;
         }
@@ -1219,13 +1216,13 @@ public sealed class PtzCameraPreviewPanel : UserControl
         RefreshTileBorders();
         
         // Subscribe to the new output camera
-        if (i >= 0 && i < 4 && _receivers[i] != null)
+        if (i >= 0 && i < CamCount && _receivers[i] != null)
         {
             _receivers[i]!.RawFrameAvailable += OnOutputCameraFrame;
         }
 
-        var settings2 = App.Current.Settings.Ptz;
-        string? cameraName = settings2.Cameras.Count > i ? settings2.Cameras[i].DisplayName : null;
+        var settings = App.Current.Settings.Ptz;
+        string? cameraName = settings.Cameras.Count > i ? settings.Cameras[i].DisplayName : null;
         if (string.IsNullOrWhiteSpace(cameraName)) cameraName = $"Camera {i + 1}";
         _outputLabel.Text = $"OUTPUT: {cameraName}";
 
@@ -1256,10 +1253,10 @@ public sealed class PtzCameraPreviewPanel : UserControl
 
     private void RefreshOutBtnStyles()
     {
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < CamCount; i++)
         {
-            if (_recOverlay[i] is { } rec0)
-                rec0.Visibility = (i == _outputCameraIndex && _isRecording) ? Visibility.Visible : Visibility.Collapsed;
+            if (_recOverlay[i] is { } badge)
+                badge.Visibility = (i == _outputCameraIndex && _isRecording) ? Visibility.Visible : Visibility.Collapsed;
 
             if (i >= _outputButtons.Length || _outputButtons[i] is null) continue;
             bool isOut = i == _outputCameraIndex;
@@ -1391,8 +1388,7 @@ public sealed class PtzCameraPreviewPanel : UserControl
                 Width = 22, Height = 22, FontSize = 11,
                 Padding = new Thickness(0), VerticalAlignment = VerticalAlignment.Center,
             };
-            var captured = row;
-            removeBtn.Click += (_, _) => { _pendingChanges.Remove(captured); RebuildChangesUI(); };
+            removeBtn.Click += (_, _) => { _pendingChanges.Remove(row); RebuildChangesUI(); };
             Grid.SetRow(removeBtn, gridRow); Grid.SetColumn(removeBtn, 3);
             _changesGrid.Children.Add(removeBtn);
             gridRow++;
@@ -1456,7 +1452,7 @@ public sealed class PtzCameraPreviewPanel : UserControl
                     App.Current.SaveSettingsAsync();
                     _debugStoreResults.Add($"Cam{row.CameraIndex+1} NDI preset slot {slot} => {(ok ? "OK" : "FAILED")}");
                     allChanges.Add(new PtzCameraChange { CameraIndex = row.CameraIndex, Field = "Action", Value = $"Preset P{slot + 1}" });
-                    if (row.CameraIndex >= 0 && row.CameraIndex < 4)
+                    if (row.CameraIndex >= 0 && row.CameraIndex < CamCount)
                         allChanges.Add(new PtzCameraChange { CameraIndex = row.CameraIndex, Field = "Zoom", Value = _currentZoom[row.CameraIndex].ToString("F3", System.Globalization.CultureInfo.InvariantCulture) });
                     if (row.Exposure!= "–") allChanges.Add(new PtzCameraChange { CameraIndex = row.CameraIndex, Field = "Exposure", Value = row.Exposure });
                     if (row.ShutterSpeed != "–") allChanges.Add(new PtzCameraChange { CameraIndex = row.CameraIndex, Field = "Shutter", Value = row.ShutterSpeed });
@@ -1529,8 +1525,8 @@ public sealed class PtzCameraPreviewPanel : UserControl
         {
             if (int.TryParse(ch.Value, out int outCamIdx))
             {
-                var settings2 = App.Current.Settings.Ptz;
-                string? cameraName = settings2.Cameras.Count > outCamIdx ? settings2.Cameras[outCamIdx].DisplayName : null;
+                var settings = App.Current.Settings.Ptz;
+                string? cameraName = settings.Cameras.Count > outCamIdx ? settings.Cameras[outCamIdx].DisplayName : null;
                 if (string.IsNullOrWhiteSpace(cameraName)) cameraName = $"Camera {outCamIdx + 1}";
                 _pendingChanges.Add(new CameraChangeRow
                 {
