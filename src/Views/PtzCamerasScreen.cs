@@ -394,14 +394,13 @@ namespace CueDirector.Views
             };
             Grid.SetColumn(_ndiSourceCombo[i], 0);
 
-            int capturedIdx = i;
             _ndiSourceCombo[i].SelectionChanged += (_, _) =>
             {
                 if (_suppressSelectionChanged) return;
-                if (_ndiSourceCombo[capturedIdx].SelectedItem is string sel && !string.IsNullOrEmpty(sel) && sel != _placeholderText)
+                if (_ndiSourceCombo[i].SelectedItem is string sel && !string.IsNullOrEmpty(sel) && sel != _placeholderText)
                 {
-                    _namebox[capturedIdx].Text = sel;
-                    ApplySourceChange(capturedIdx, sel);
+                    _namebox[i].Text = sel;
+                    ApplySourceChange(i, sel);
                 }
             };
 
@@ -428,13 +427,12 @@ namespace CueDirector.Views
             body.Children.Add(_namebox[i]);
             body.Children.Add(MakeSpacer(16));
 
-            int nameCi = i;
             _namebox[i].TextChanged += (_, _) =>
             {
-                var name = _namebox[nameCi].Text.Trim();
-                var displayName = name.Length > 0 ? name : $"Camera {nameCi + 1}";
+                var name = _namebox[i].Text.Trim();
+                var displayName = name.Length > 0 ? name : $"Camera {i + 1}";
                 title.Text = displayName;
-                _setupNameLabels[nameCi].Text = displayName;
+                _setupNameLabels[i].Text = displayName;
             };
 
             body.Children.Add(MakeFieldLabel("MANUAL IP OVERRIDE"));
@@ -448,14 +446,13 @@ namespace CueDirector.Views
             var viscaRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             _viscaIpBox[i] = MakeTextBox("e.g. 192.168.10.20");
             _viscaIpBox[i].Width = 200;
-            int viscaCi = i;
             _viscaIpBox[i].LostFocus += (_, _) =>
             {
-                var camCfg = App.Current.Settings.Ptz.Cameras.Count > viscaCi
-                    ? App.Current.Settings.Ptz.Cameras[viscaCi] : null;
-                if (camCfg != null && camCfg.ViscaIpAddress != _viscaIpBox[viscaCi].Text.Trim())
+                var camCfg = App.Current.Settings.Ptz.Cameras.Count > i
+                    ? App.Current.Settings.Ptz.Cameras[i] : null;
+                if (camCfg != null && camCfg.ViscaIpAddress != _viscaIpBox[i].Text.Trim())
                 {
-                    camCfg.ViscaIpAddress = _viscaIpBox[viscaCi].Text.Trim();
+                    camCfg.ViscaIpAddress = _viscaIpBox[i].Text.Trim();
                     App.Current.SaveSettingsAsync();
                 }
             };
@@ -476,9 +473,9 @@ namespace CueDirector.Views
             _viscaPortBox[i].Width = 70;
             _viscaPortBox[i].LostFocus += (_, _) =>
             {
-                var camCfg = App.Current.Settings.Ptz.Cameras.Count > viscaCi
-                    ? App.Current.Settings.Ptz.Cameras[viscaCi] : null;
-                if (camCfg != null && int.TryParse(_viscaPortBox[viscaCi].Text, out int port) && port > 0
+                var camCfg = App.Current.Settings.Ptz.Cameras.Count > i
+                    ? App.Current.Settings.Ptz.Cameras[i] : null;
+                if (camCfg != null && int.TryParse(_viscaPortBox[i].Text, out int port) && port > 0
                     && camCfg.ViscaPort != port)
                 {
                     camCfg.ViscaPort = port;
@@ -547,8 +544,7 @@ namespace CueDirector.Views
                 Margin            = new Thickness(10, 0, 0, 0),
                 MinWidth          = 36
             };
-            int ci = i;
-            _speedSlider[i].ValueChanged += (_, e) => _speedLabel[ci].Text = e.NewValue.ToString("F2");
+            _speedSlider[i].ValueChanged += (_, e) => _speedLabel[i].Text = e.NewValue.ToString("F2");
             speedRow.Children.Add(_speedSlider[i]);
             speedRow.Children.Add(_speedLabel[i]);
             body.Children.Add(speedRow);
@@ -561,7 +557,7 @@ namespace CueDirector.Views
         private UIElement BuildSetupPreviewPanel()
         {
             var bg = (System.Windows.Media.Brush)Application.Current.Resources["AppBackgroundBrush"];
-            var grid = _previewStack = new StackPanel { Background = bg, Margin = new Thickness(0) };
+            var stack = _previewStack = new StackPanel { Background = bg, Margin = new Thickness(0) };
             var cfg = App.Current.Settings.Ptz;
             for (int i = 0; i < 4; i++)
             {
@@ -651,13 +647,13 @@ namespace CueDirector.Views
                 Grid.SetRow(videoContainer, 1);
                 tileGrid.Children.Add(videoContainer);
 
-                grid.Children.Add(tileGrid);
+                stack.Children.Add(tileGrid);
             }
 
             var setupScroller = new ScrollViewer
             {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-                Content = grid
+                Content = stack
             };
 
             return new Border
@@ -749,10 +745,9 @@ namespace CueDirector.Views
             var tLabel = new TextBlock { Text = "T", FontSize = 10, Foreground = (Brush)Application.Current.Resources["TextMutedBrush"], VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 0, 0) };
 
             zoomPosSlider = new System.Windows.Controls.Slider { Minimum = 0, Maximum = 1.0, Value = 0.5, SmallChange = 0.01, LargeChange = 0.1 };
-            int zci = camIndex;
             zoomPosSlider.ValueChanged += (_, e) =>
             {
-                var r = _setupReceivers[zci];
+                var r = _setupReceivers[camIndex];
                 if (r?.RecvHandle != IntPtr.Zero && r != null)
                     NdiService.NDIlib_recv_ptz_zoom(r.RecvHandle, (float)e.NewValue);
             };
@@ -793,10 +788,9 @@ namespace CueDirector.Views
                 Style   = (Style)Application.Current.Resources["PrimaryButtonStyle"],
                 Padding = new Thickness(14, 8, 14, 8)
             };
-            int ci = camIndex;
             setHomeBtn.Click += async (_, _) =>
             {
-                var camCfg = App.Current.Settings.Ptz.Cameras[ci];
+                var camCfg = App.Current.Settings.Ptz.Cameras[camIndex];
 
                 // Prefer the VISCA pan-tilt + zoom position when a VISCA address is configured
                 if (!string.IsNullOrWhiteSpace(camCfg.ViscaIpAddress))
@@ -820,7 +814,7 @@ namespace CueDirector.Views
                 }
 
                 // Fallback: NDI store_preset to slot 99 (no VISCA configured or VISCA read failed)
-                var receiver = _setupReceivers[ci];
+                var receiver = _setupReceivers[camIndex];
                 if (receiver == null || receiver.RecvHandle == IntPtr.Zero) return;
 
                 NdiService.NDIlib_recv_ptz_store_preset(receiver.RecvHandle, 99);
@@ -847,7 +841,7 @@ namespace CueDirector.Views
             };
             clearHomeBtn.Click += (_, _) =>
             {
-                var camCfg = App.Current.Settings.Ptz.Cameras[ci];
+                var camCfg = App.Current.Settings.Ptz.Cameras[camIndex];
                 camCfg.HomePreset = -1;
                 camCfg.HomeZoom = -1;
                 camCfg.HomeViscaPosition = string.Empty;
@@ -888,10 +882,9 @@ namespace CueDirector.Views
                 Cursor          = System.Windows.Input.Cursors.Hand
             };
 
-            int capturedCi = camIndex;
             btn.PreviewMouseLeftButtonDown += (_, _) =>
             {
-                var receiver = _setupReceivers[capturedCi];
+                var receiver = _setupReceivers[camIndex];
                 if (receiver?.RecvHandle == IntPtr.Zero || receiver == null) return;
                 bool invert = App.Current.Settings.Ptz.TiltReversed;
                 float spd = (float)(_setupSpeedSlider?.Value ?? 0.5);
@@ -920,12 +913,11 @@ namespace CueDirector.Views
                 MinWidth = 50
             };
 
-            int capturedCi = camIndex;
             btn.PreviewMouseLeftButtonDown += (_, _) =>
             {
                 float spd = (float)(_setupSpeedSlider?.Value ?? 0.5);
                 float zoomSpd = isWide ? -spd : spd;
-                var receiver = _setupReceivers[capturedCi];
+                var receiver = _setupReceivers[camIndex];
                 if (receiver?.RecvHandle != IntPtr.Zero && receiver != null)
                     NdiService.NDIlib_recv_ptz_zoom_speed(receiver.RecvHandle, zoomSpd);
             };
