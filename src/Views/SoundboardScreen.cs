@@ -462,10 +462,10 @@ public class SoundboardScreen : UserControl
         _dcaUserLabelBox.MinWidth = 150;
         _dcaUserLabelBox.TextChanged += (_, _) =>
         {
-            var u = App.Current.Settings.X32Dcas.FirstOrDefault(d => d.DcaNumber == 7);
-            if (u is not null)
+            var userDca = App.Current.Settings.X32Dcas.FirstOrDefault(d => d.DcaNumber == 7);
+            if (userDca is not null)
             {
-                u.DcaLabel = _dcaUserLabelBox.Text;
+                userDca.DcaLabel = _dcaUserLabelBox.Text;
                 if (_dcaSelector.Items[6] is ComboBoxItem comboItem)
                     comboItem.Content = $"DCA 7 — {_dcaUserLabelBox.Text}";
                 Save();
@@ -545,8 +545,6 @@ public class SoundboardScreen : UserControl
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(80) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            var capturedMic = mic;
-
             var cb = new CheckBox
             {
                 IsChecked = dca.ChannelIds.Contains(mic.ChannelId),
@@ -555,13 +553,13 @@ public class SoundboardScreen : UserControl
             };
             cb.Checked += (_, _) =>
             {
-                if (!dca.ChannelIds.Contains(capturedMic.ChannelId))
-                    dca.ChannelIds.Add(capturedMic.ChannelId);
+                if (!dca.ChannelIds.Contains(mic.ChannelId))
+                    dca.ChannelIds.Add(mic.ChannelId);
                 Save();
             };
             cb.Unchecked += (_, _) =>
             {
-                dca.ChannelIds.Remove(capturedMic.ChannelId);
+                dca.ChannelIds.Remove(mic.ChannelId);
                 Save();
             };
 
