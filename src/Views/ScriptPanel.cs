@@ -199,8 +199,7 @@ namespace CueDirector.Views
         private void ViewModeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (ViewModeCombo.SelectedItem is not ComboBoxItem item) return;
-            bool pageView = (string)item.Tag == "PageView";
-            _pageViewMode = pageView;
+            _pageViewMode = (string)item.Tag == "PageView";
             ApplyViewModeZoom();
         }
 
@@ -506,12 +505,12 @@ namespace CueDirector.Views
             flagControl.EditRequested += (_, editedCue) => CueEditRequested?.Invoke(this, editedCue);
             flagControl.DeleteRequested += (_, deletedCue) =>
             {
-                if (_flagControls.TryGetValue(deletedCue.Id, out var entry2))
+                if (_flagControls.TryGetValue(deletedCue.Id, out var entry))
                 {
-                    entry2.Canvas.Children.Remove(entry2.Line);
-                    entry2.Canvas.Children.Remove(entry2.Square);
-                    foreach (var icon in entry2.Icons) entry2.Canvas.Children.Remove(icon);
-                    entry2.Canvas.Children.Remove(entry2.Flag);
+                    entry.Canvas.Children.Remove(entry.Line);
+                    entry.Canvas.Children.Remove(entry.Square);
+                    foreach (var icon in entry.Icons) entry.Canvas.Children.Remove(icon);
+                    entry.Canvas.Children.Remove(entry.Flag);
                     _flagControls.Remove(deletedCue.Id);
                 }
                 CueDeleted?.Invoke(this, deletedCue);
@@ -708,10 +707,10 @@ namespace CueDirector.Views
             newShow.ScriptPath = dlg.FileName;
 
             // Ensure asset subfolders exist for the new show and wire up settings paths
-            var docsCD  = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "CueDirector");
-            var audioRoot  = System.IO.Path.Combine(docsCD, "Audio");
-            var videoRoot  = System.IO.Path.Combine(docsCD, "Video");
-            var creditRoot = System.IO.Path.Combine(docsCD, "Credit");
+            var docsDir  = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "CueDirector");
+            var audioRoot  = System.IO.Path.Combine(docsDir, "Audio");
+            var videoRoot  = System.IO.Path.Combine(docsDir, "Video");
+            var creditRoot = System.IO.Path.Combine(docsDir, "Credit");
 
             var audioShow    = System.IO.Path.Combine(audioRoot,  name);
             var videoShow    = System.IO.Path.Combine(videoRoot,  name);
