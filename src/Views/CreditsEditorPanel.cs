@@ -128,14 +128,14 @@ public sealed class CreditsEditorPanel : UserControl
 		if (footer is not null)
 			column.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-		var heading_ = new TextBlock
+		var headingLabel = new TextBlock
 		{
 			Text = heading,
 			Style = (Style)Application.Current.Resources["LabelStyle"],
 			Margin = new Thickness(12, 10, 12, 8),
 		};
-		Grid.SetRow(heading_, 0);
-		column.Children.Add(heading_);
+		Grid.SetRow(headingLabel, 0);
+		column.Children.Add(headingLabel);
 
 		var scroller = new ScrollViewer
 		{

@@ -375,14 +375,14 @@ namespace CueDirector.Views
 
         private async Task RunRestoreAsync(Button btn)
         {
-            string driveBase = App.Current.Settings.BackupFolder;
+            string backupFolder = App.Current.Settings.BackupFolder;
 
             var openDialog = new OpenFileDialog
             {
                 Title      = "Select Backup to Restore",
                 Filter     = "Backup archives (*.zip)|*.zip",
-                InitialDirectory = !string.IsNullOrWhiteSpace(driveBase) && Directory.Exists(driveBase)
-                    ? driveBase : null
+                InitialDirectory = !string.IsNullOrWhiteSpace(backupFolder) && Directory.Exists(backupFolder)
+                    ? backupFolder : null
             };
 
             if (openDialog.ShowDialog() != true) return;

@@ -293,7 +293,7 @@ namespace CueDirector.Views
                 return null;
 
             var file = Directory.EnumerateFiles(folder)
-                .FirstOrDefault(f => MediaFileItem.ParseName(Path.GetFileNameWithoutExtension(f)).Item2 == val);
+                .FirstOrDefault(f => MediaFileItem.ParseName(Path.GetFileNameWithoutExtension(f)).number == val);
 
             if (file is not null)
                 return Path.GetFileNameWithoutExtension(file);

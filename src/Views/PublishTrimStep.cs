@@ -255,7 +255,7 @@ public sealed class PublishTrimStep : UserControl
 
     private static Path BuildPlayIcon()
     {
-        var p = new Path
+        return new Path
         {
             Data    = Geometry.Parse("M0,0 L10,6 L0,12 Z"),
             Fill    = (Brush)Application.Current.Resources["TextPrimaryBrush"],
@@ -263,12 +263,11 @@ public sealed class PublishTrimStep : UserControl
             Height  = 16,
             Stretch = Stretch.Uniform,
         };
-        return p;
     }
 
     private static Path BuildPauseIcon()
     {
-        var p = new Path
+        return new Path
         {
             Data    = Geometry.Parse("M0,0 L3,0 L3,12 L0,12 Z M6,0 L9,0 L9,12 L6,12 Z"),
             Fill    = (Brush)Application.Current.Resources["TextPrimaryBrush"],
@@ -276,7 +275,6 @@ public sealed class PublishTrimStep : UserControl
             Height  = 16,
             Stretch = Stretch.Uniform,
         };
-        return p;
     }
 
     private static TextBlock MakeReadout() => new TextBlock
