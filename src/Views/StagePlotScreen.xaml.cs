@@ -48,7 +48,7 @@ public partial class StagePlotScreen : UserControl
         public string TypeKey    { get; init; } = "";
         public string Label      { get; init; } = "";
         public string PackUri    { get; init; } = "";
-        public double BaseSize   { get; init; } = 64;
+        public double BaseSize   { get; init; } = BasePlotSize;
     }
 
     // Size in logical pixels of each icon at scale 1.0
@@ -1900,9 +1900,9 @@ public partial class StagePlotScreen : UserControl
         FixtureTypePicker.SelectionChanged += FixtureTypePicker_SelectionChanged;
     }
 
-    private void BtnScaleUp_Click(object sender, RoutedEventArgs e) => ScalePlotSelection(+0.25);
+    private void BtnScaleUp_Click(object sender, RoutedEventArgs e) => ScalePlotSelection(+ScaleStep);
 
-    private void BtnScaleDown_Click(object sender, RoutedEventArgs e) => ScalePlotSelection(-0.25);
+    private void BtnScaleDown_Click(object sender, RoutedEventArgs e) => ScalePlotSelection(-ScaleStep);
 
     private void ScalePlotSelection(double delta)
     {
@@ -1912,7 +1912,7 @@ public partial class StagePlotScreen : UserControl
         {
             var el = App.Current.Settings.PlotElements.FirstOrDefault(p => p.Id == id);
             if (el == null) continue;
-            el.Scale = Math.Clamp(el.Scale + delta, 0.25, 4.0);
+            el.Scale = Math.Clamp(el.Scale + delta, MinScale, MaxScale);
             if (_plotTokens.TryGetValue(id, out var b))
                 ApplyPlotTransform(b, el);
         }
