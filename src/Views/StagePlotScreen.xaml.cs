@@ -1011,12 +1011,12 @@ public partial class StagePlotScreen : UserControl
 
         var gridPen = new SolidColorBrush(Color.FromArgb(77, 255, 255, 255));
 
-        double stepTo20 = Math.Ceiling(-200.0 / _gridSpacing) * _gridSpacing;
-        for (double gx = stepTo20; gx <= 1000 + 200; gx += _gridSpacing)
+        double firstX = Math.Ceiling(-200.0 / _gridSpacing) * _gridSpacing;
+        for (double gx = firstX; gx <= 1000 + 200; gx += _gridSpacing)
             GridCanvas.Children.Add(new System.Windows.Shapes.Line { X1 = gx + 200, Y1 = 0, X2 = gx + 200, Y2 = 650 + 400, Stroke = gridPen, StrokeThickness = 0.5, IsHitTestVisible = false });
 
-        double stepTo20y = Math.Ceiling(-200.0 / _gridSpacing) * _gridSpacing;
-        for (double gy = stepTo20y; gy <= 650 + 200; gy += _gridSpacing)
+        double firstY = Math.Ceiling(-200.0 / _gridSpacing) * _gridSpacing;
+        for (double gy = firstY; gy <= 650 + 200; gy += _gridSpacing)
             GridCanvas.Children.Add(new System.Windows.Shapes.Line { X1 = 0, Y1 = gy + 200, X2 = 1000 + 400, Y2 = gy + 200, Stroke = gridPen, StrokeThickness = 0.5, IsHitTestVisible = false });
     }
 
@@ -1595,9 +1595,9 @@ public partial class StagePlotScreen : UserControl
                     plotMousePos.X - Canvas.GetLeft(selToken),
                     plotMousePos.Y - Canvas.GetTop(selToken));
         }
-        bool cde = _selectedIds.Count > 0 && _plotSelectedIds.Count > 0;
-        _mixedDrag = cde;
-        if (cde)
+        bool mixed = _selectedIds.Count > 0 && _plotSelectedIds.Count > 0;
+        _mixedDrag = mixed;
+        if (mixed)
         {
             _multiDragOffsets.Clear();
             foreach (var selId in _selectedIds)
@@ -2034,16 +2034,16 @@ public partial class StagePlotScreen : UserControl
             if (el != null)
             {
                 double norm = ((el.Rotation % 360) + 360) % 360;
-                RotateAngleLabel.Text = $"{norm:0}°";
+                RotateAngleBox.Text = $"{norm:0}°";
                 return;
             }
         }
-        RotateAngleLabel.Text = "";
+        RotateAngleBox.Text = "";
     }
 
     private void ApplyAngleInput()
     {
-        string text = RotateAngleLabel.Text.TrimEnd('°', ' ');
+        string text = RotateAngleBox.Text.TrimEnd('°', ' ');
         if (_plotSelectedIds.Count == 1 && double.TryParse(text, out double angle))
         {
             var el = App.Current.Settings.PlotElements.FirstOrDefault(p => p.Id == _plotSelectedIds.First());
