@@ -8,7 +8,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using CueDirector.Models;
 using CueDirector.Services;
-using WpfMediaElement = System.Windows.Controls.MediaElement;
 
 namespace CueDirector.Views;
 
@@ -844,9 +843,8 @@ public partial class FixtureCanvasPanel : UserControl
 
                 // A dimmer channel, when present, scales the blended colour.
                 byte rr = r2, gg = g2, bb = b2;
-                bool treatAsDim = hasDimmer;
 
-                double f = treatAsDim ? dim / 255.0 : 1.0;
+                double f = hasDimmer ? dim / 255.0 : 1.0;
                 rr = (byte)(rr * f); gg = (byte)(gg * f); bb = (byte)(bb * f);
                 circle.Fill = rr == 0 && gg == 0 && bb == 0
                     ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x28, 0x28, 0x28))
@@ -1077,7 +1075,7 @@ public partial class FixtureCanvasPanel : UserControl
         _panOriginScreen = e.GetPosition(CanvasScrollViewer);
         _panStartX = CanvasPan.X;
         _panStartY = CanvasPan.Y;
-        ((UIElement)CanvasScrollViewer).CaptureMouse();
+        CanvasScrollViewer.CaptureMouse();
         CanvasScrollViewer.Cursor = Cursors.ScrollAll;
         e.Handled = true;
     }
@@ -1097,7 +1095,7 @@ public partial class FixtureCanvasPanel : UserControl
         if (!_isPanning) return;
         if (e.MiddleButton != MouseButtonState.Released && e.LeftButton != MouseButtonState.Released) return;
         _isPanning = false;
-        ((UIElement)CanvasScrollViewer).ReleaseMouseCapture();
+        CanvasScrollViewer.ReleaseMouseCapture();
         CanvasScrollViewer.Cursor = null;
         ViewChanged?.Invoke(this, EventArgs.Empty);
     }
@@ -1130,11 +1128,11 @@ public partial class FixtureCanvasPanel : UserControl
     // currFG = the element currently visible to the viewer; it holds the current cue's video.
     // currBG = the hidden element; it pre-loads the NEXT cue's video to eliminate black frames
     //          when advancing. SetScreenVideo keeps the two elements in the right roles.
-    private WpfMediaElement ScreenFront(int screen) =>
+    private MediaElement ScreenFront(int screen) =>
         screen == 1 ? (_scr1UsingA ? VideoPreviewA : VideoPreviewB)
                     : (_scr2UsingA ? VideoPreview2A : VideoPreview2B);
 
-    private WpfMediaElement ScreenBack(int screen) =>
+    private MediaElement ScreenBack(int screen) =>
         screen == 1 ? (_scr1UsingA ? VideoPreviewB : VideoPreviewA)
                     : (_scr2UsingA ? VideoPreview2B : VideoPreview2A);
 
@@ -2014,7 +2012,7 @@ public partial class FixtureCanvasPanel : UserControl
 
     private void VideoPreview_MediaOpened(object sender, RoutedEventArgs e)
     {
-        var mel = (WpfMediaElement)sender;
+        var mel = (MediaElement)sender;
         mel.Play();
         // A zero-opacity element is the pre-buffered back element. Pause immediately after
         // Play() so the decoder pre-fetches the first frame without playing on.
@@ -2028,7 +2026,7 @@ public partial class FixtureCanvasPanel : UserControl
 
     private void VideoPreview_MediaEnded(object sender, RoutedEventArgs e)
     {
-        var mel = (WpfMediaElement)sender;
+        var mel = (MediaElement)sender;
         // A zero-opacity element is the hidden pre-buffered one; leave it alone.
         if (mel.Opacity == 0) return;
 
