@@ -1546,7 +1546,7 @@ public partial class FixtureCanvasPanel : UserControl
 
         var fadePlayer = new System.Windows.Media.MediaPlayer { Volume = startVol };
         _overlayAudioPlayers.Add(fadePlayer);
-        void FadeOpenedHandler(object? _, EventArgs _2)
+        void FadeOpenedHandler(object? sender, EventArgs e)
         {
             fadePlayer.Position = startPos;
             fadePlayer.Play();
@@ -1811,13 +1811,13 @@ public partial class FixtureCanvasPanel : UserControl
     // had a video file. Returns null if none found (first cue / all blackouts).
     private CompoundCue? FindInheritedVideo(CompoundCue cue)
     {
-        var shows = _lookAheadShow?.Cues ?? App.Current.CurrentShow?.Cues;
-        if (shows == null) return null;
-        int idx = shows.IndexOf(cue);
+        var cues = _lookAheadShow?.Cues ?? App.Current.CurrentShow?.Cues;
+        if (cues == null) return null;
+        int idx = cues.IndexOf(cue);
         if (idx <= 0) return null;
         for (int i = idx - 1; i >= 0; i--)
         {
-            var prev = shows[i];
+            var prev = cues[i];
             if (!string.IsNullOrWhiteSpace(prev.VideoFileName)
                 || prev.VideoScreen1Blackout || prev.VideoScreen2Blackout || prev.VideoBlackout)
                 return prev;
@@ -1973,8 +1973,8 @@ public partial class FixtureCanvasPanel : UserControl
             int ci = _lookAheadShow.Cues.IndexOf(cue);
             if (ci >= 0 && ci + 1 < _lookAheadShow.Cues.Count)
             {
-                var playing = _lookAheadShow.Cues[ci + 1];
-                (nextN1Path, nextN2Path) = ResolveCueStartingVideo(playing);
+                var nextCue = _lookAheadShow.Cues[ci + 1];
+                (nextN1Path, nextN2Path) = ResolveCueStartingVideo(nextCue);
             }
         }
         if (src1 != null) SetScreenVideo(1, src1, nextN1Path);
