@@ -822,7 +822,7 @@ public class DmxOutputScreen : UserControl
 
     private static TextBlock MakeSectionHeading(string text)
     {
-        var tb = new TextBlock
+        return new TextBlock
         {
             Text       = text,
             Style      = (Style)Application.Current.Resources["LabelStyle"],
@@ -831,7 +831,6 @@ public class DmxOutputScreen : UserControl
             Foreground = (Brush)Application.Current.Resources["TextMutedBrush"],
             FontWeight = FontWeights.SemiBold,
         };
-        return tb;
     }
 
     private static Border MakeDivider() => new()

@@ -414,7 +414,7 @@ public sealed class EulaWindow : Window
 
     private static Button MakeXButton()
     {
-        Button b = new()
+        return new Button
         {
             Content = "✕",
             Width = 32,
@@ -425,12 +425,11 @@ public sealed class EulaWindow : Window
             FontSize = 14,
             Cursor = System.Windows.Input.Cursors.Hand
         };
-        return b;
     }
 
     private static Button MakePrimaryButton(string label, SolidColorBrush bg)
     {
-        Button b = new()
+        return new Button
         {
             Content = label,
             Padding = new Thickness(20, 8, 20, 8),
@@ -443,12 +442,11 @@ public sealed class EulaWindow : Window
             Cursor = System.Windows.Input.Cursors.Hand,
             Margin = new Thickness(10, 0, 0, 0)
         };
-        return b;
     }
 
     private static Button MakeSecondaryButton(string label, SolidColorBrush bg)
     {
-        Button b = new()
+        return new Button
         {
             Content = label,
             Padding = new Thickness(20, 8, 20, 8),
@@ -460,6 +458,5 @@ public sealed class EulaWindow : Window
             Cursor = System.Windows.Input.Cursors.Hand,
             Margin = new Thickness(10, 0, 0, 0)
         };
-        return b;
     }
 }

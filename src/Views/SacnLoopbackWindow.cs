@@ -407,13 +407,12 @@ public sealed class SacnLoopbackWindow : Window
     // to the UI dispatcher before any control mutations.
     private void OnDataReceived(int universe, byte[] dmx512)
     {
-        var dmx = dmx512;
         Dispatcher.InvokeAsync(() =>
         {
             if (universe == _u1Num)
-                MarkReceivedChannels(_u1Cells, _u1Received, ref _u1RecvCount, dmx);
+                MarkReceivedChannels(_u1Cells, _u1Received, ref _u1RecvCount, dmx512);
             else if (universe == _u2Num)
-                MarkReceivedChannels(_u2Cells, _u2Received, ref _u2RecvCount, dmx);
+                MarkReceivedChannels(_u2Cells, _u2Received, ref _u2RecvCount, dmx512);
             UpdateStats();
         });
     }
