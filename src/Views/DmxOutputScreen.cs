@@ -19,7 +19,7 @@ namespace CueDirector.Views;
 public class DmxOutputScreen : UserControl
 {
     // ── sACN tab state ────────────────────────────────────────────────────────
-    private readonly CheckBox _enabledCb;
+    private readonly CheckBox _sacnEnabledCb;
     private readonly TextBox _sourceNameBox;
     private readonly TextBox _priorityBox;
     private readonly ComboBox _nicCombo;
@@ -62,7 +62,7 @@ public class DmxOutputScreen : UserControl
         var s = App.Current.Settings;
 
         // ── sACN controls ────────────────────────────────────────────────────
-        _enabledCb      = new CheckBox { IsChecked = s.SacnEnabled };
+        _sacnEnabledCb  = new CheckBox { IsChecked = s.SacnEnabled };
         _sourceNameBox  = MakeTextBox(s.SacnSourceName);
         _priorityBox    = MakeTextBox(s.SacnPriority.ToString());
         _nicCombo       = MakeNicCombo(s.SacnNetworkAdapter);
@@ -71,13 +71,13 @@ public class DmxOutputScreen : UserControl
         _artNetEnabledCb = new CheckBox { IsChecked = s.ArtNetEnabled };
         _artNetNicCombo  = MakeNicCombo(s.ArtNetNetworkAdapter);
 
-        _enabledCb.Checked += (_, _) =>
+        _sacnEnabledCb.Checked += (_, _) =>
         {
             if (_artNetEnabledCb.IsChecked == true) _artNetEnabledCb.IsChecked = false;
         };
         _artNetEnabledCb.Checked += (_, _) =>
         {
-            if (_enabledCb.IsChecked == true) _enabledCb.IsChecked = false;
+            if (_sacnEnabledCb.IsChecked == true) _sacnEnabledCb.IsChecked = false;
         };
 
         // ── Enttec controls ───────────────────────────────────────────────────
@@ -161,7 +161,7 @@ public class DmxOutputScreen : UserControl
 
         // ── Enable ────────────────────────────────────────────────────────────
         sacnBody.Children.Add(MakeSectionHeading("ENABLE"));
-        sacnBody.Children.Add(MakeCheckRow("Enable sACN", _enabledCb));
+        sacnBody.Children.Add(MakeCheckRow("Enable sACN", _sacnEnabledCb));
         sacnBody.Children.Add(MakeDivider());
 
         // ── Source ────────────────────────────────────────────────────────────
@@ -537,7 +537,7 @@ public class DmxOutputScreen : UserControl
         var settings = App.Current.Settings;
 
         // sACN
-        settings.SacnEnabled       = _enabledCb.IsChecked == true;
+        settings.SacnEnabled       = _sacnEnabledCb.IsChecked == true;
         settings.SacnSourceName    = string.IsNullOrWhiteSpace(_sourceNameBox.Text) ? "CueDirector" : _sourceNameBox.Text.Trim();
         settings.SacnPriority      = byte.TryParse(_priorityBox.Text, out var p) ? (byte)Math.Clamp((int)p, 1, 200) : (byte)100;
         settings.SacnNetworkAdapter = ((_nicCombo.SelectedItem as NicEntry)?.IpAddress) ?? string.Empty;
