@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using CueDirectorImaging           = System.Windows.Media.Imaging;
+using System.Windows.Media.Imaging;
 using CueDirector.Services;
 
 namespace CueDirector.Views;
@@ -101,7 +101,7 @@ public sealed class LicenseGateDialog : Window
         // Logo
         var logo = new System.Windows.Controls.Image
         {
-            Source              = new CueDirectorImaging.BitmapImage(
+            Source              = new BitmapImage(
                                     new Uri("pack://application:,,,/Images/CueDirector.png")),
             Width               = 260,
             HorizontalAlignment = HorizontalAlignment.Center,
