@@ -96,7 +96,7 @@ public partial class DmxPatchListPanel : UserControl
             int idx = profileNames.FindIndex(n =>
                 string.Equals(n, fi.ProfileName, StringComparison.OrdinalIgnoreCase));
             var accent = idx >= 0 ? colors[idx % colors.Length] : System.Windows.Media.Color.FromRgb(100, 100, 100);
-            var imType = allProfiles.FirstOrDefault(p =>
+            var fixtureType = allProfiles.FirstOrDefault(p =>
                 string.Equals(p.Name, fi.ProfileName, StringComparison.OrdinalIgnoreCase))?.FixtureType;
             _rows.Add(new PatchRowVM
             {
@@ -106,7 +106,7 @@ public partial class DmxPatchListPanel : UserControl
                 FixtureName   = fi.ProfileName,
                 AccentBrush   = new SolidColorBrush(accent),
                 Location      = fi.Location,
-                IsGelCapable  = imType is FixtureType.Fresnel or FixtureType.Ellipsoidal or FixtureType.Spot,
+                IsGelCapable  = fixtureType is FixtureType.Fresnel or FixtureType.Ellipsoidal or FixtureType.Spot,
                 GelColor      = fi.GelColor,
             });
         }
@@ -122,8 +122,8 @@ public partial class DmxPatchListPanel : UserControl
         var fi = App.Current.Settings.Fixtures.FirstOrDefault(f => f.Id == id);
         if (fi == null) return;
         fi.Location = tb.Text;
-        var allTbProfiles = BuiltInFixtures.All.Cast<FixtureProfile>().Concat(App.Current.CustomFixtures);
-        _ = DmxPatchExporter.ExportAsync(allTbProfiles);
+        var allProfiles = BuiltInFixtures.All.Cast<FixtureProfile>().Concat(App.Current.CustomFixtures);
+        _ = DmxPatchExporter.ExportAsync(allProfiles);
     }
 
     private void GelColorButton_Click(object sender, RoutedEventArgs e)
