@@ -8,7 +8,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using CueDirector.Models;
 using CueDirector.Services;
-using WpfMediaElement = System.Windows.Controls.MediaElement;
 
 namespace CueDirector.Views;
 
@@ -844,9 +843,8 @@ public partial class FixtureCanvasPanel : UserControl
 
                 // A dimmer channel, when present, scales the blended colour.
                 byte rr = r2, gg = g2, bb = b2;
-                bool treatAsDim = hasDimmer;
 
-                double f = treatAsDim ? dim / 255.0 : 1.0;
+                double f = hasDimmer ? dim / 255.0 : 1.0;
                 rr = (byte)(rr * f); gg = (byte)(gg * f); bb = (byte)(bb * f);
                 circle.Fill = rr == 0 && gg == 0 && bb == 0
                     ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x28, 0x28, 0x28))
@@ -1077,7 +1075,7 @@ public partial class FixtureCanvasPanel : UserControl
         _panOriginScreen = e.GetPosition(CanvasScrollViewer);
         _panStartX = CanvasPan.X;
         _panStartY = CanvasPan.Y;
-        ((UIElement)CanvasScrollViewer).CaptureMouse();
+        CanvasScrollViewer.CaptureMouse();
         CanvasScrollViewer.Cursor = Cursors.ScrollAll;
         e.Handled = true;
     }
@@ -1097,7 +1095,7 @@ public partial class FixtureCanvasPanel : UserControl
         if (!_isPanning) return;
         if (e.MiddleButton != MouseButtonState.Released && e.LeftButton != MouseButtonState.Released) return;
         _isPanning = false;
-        ((UIElement)CanvasScrollViewer).ReleaseMouseCapture();
+        CanvasScrollViewer.ReleaseMouseCapture();
         CanvasScrollViewer.Cursor = null;
         ViewChanged?.Invoke(this, EventArgs.Empty);
     }
@@ -1130,11 +1128,11 @@ public partial class FixtureCanvasPanel : UserControl
     // currFG = the element currently visible to the viewer; it holds the current cue's video.
     // currBG = the hidden element; it pre-loads the NEXT cue's video to eliminate black frames
     //          when advancing. SetScreenVideo keeps the two elements in the right roles.
-    private WpfMediaElement ScreenFront(int screen) =>
+    private MediaElement ScreenFront(int screen) =>
         screen == 1 ? (_scr1UsingA ? VideoPreviewA : VideoPreviewB)
                     : (_scr2UsingA ? VideoPreview2A : VideoPreview2B);
 
-    private WpfMediaElement ScreenBack(int screen) =>
+    private MediaElement ScreenBack(int screen) =>
         screen == 1 ? (_scr1UsingA ? VideoPreviewB : VideoPreviewA)
                     : (_scr2UsingA ? VideoPreview2B : VideoPreview2A);
 
@@ -1548,7 +1546,7 @@ public partial class FixtureCanvasPanel : UserControl
 
         var fadePlayer = new System.Windows.Media.MediaPlayer { Volume = startVol };
         _overlayAudioPlayers.Add(fadePlayer);
-        void FadeOpenedHandler(object? _, EventArgs _2)
+        void FadeOpenedHandler(object? sender, EventArgs e)
         {
             fadePlayer.Position = startPos;
             fadePlayer.Play();
@@ -1813,13 +1811,13 @@ public partial class FixtureCanvasPanel : UserControl
     // had a video file. Returns null if none found (first cue / all blackouts).
     private CompoundCue? FindInheritedVideo(CompoundCue cue)
     {
-        var shows = _lookAheadShow?.Cues ?? App.Current.CurrentShow?.Cues;
-        if (shows == null) return null;
-        int idx = shows.IndexOf(cue);
+        var cues = _lookAheadShow?.Cues ?? App.Current.CurrentShow?.Cues;
+        if (cues == null) return null;
+        int idx = cues.IndexOf(cue);
         if (idx <= 0) return null;
         for (int i = idx - 1; i >= 0; i--)
         {
-            var prev = shows[i];
+            var prev = cues[i];
             if (!string.IsNullOrWhiteSpace(prev.VideoFileName)
                 || prev.VideoScreen1Blackout || prev.VideoScreen2Blackout || prev.VideoBlackout)
                 return prev;
@@ -1975,8 +1973,8 @@ public partial class FixtureCanvasPanel : UserControl
             int ci = _lookAheadShow.Cues.IndexOf(cue);
             if (ci >= 0 && ci + 1 < _lookAheadShow.Cues.Count)
             {
-                var playing = _lookAheadShow.Cues[ci + 1];
-                (nextN1Path, nextN2Path) = ResolveCueStartingVideo(playing);
+                var nextCue = _lookAheadShow.Cues[ci + 1];
+                (nextN1Path, nextN2Path) = ResolveCueStartingVideo(nextCue);
             }
         }
         if (src1 != null) SetScreenVideo(1, src1, nextN1Path);
@@ -2014,7 +2012,7 @@ public partial class FixtureCanvasPanel : UserControl
 
     private void VideoPreview_MediaOpened(object sender, RoutedEventArgs e)
     {
-        var mel = (WpfMediaElement)sender;
+        var mel = (MediaElement)sender;
         mel.Play();
         // A zero-opacity element is the pre-buffered back element. Pause immediately after
         // Play() so the decoder pre-fetches the first frame without playing on.
@@ -2028,7 +2026,7 @@ public partial class FixtureCanvasPanel : UserControl
 
     private void VideoPreview_MediaEnded(object sender, RoutedEventArgs e)
     {
-        var mel = (WpfMediaElement)sender;
+        var mel = (MediaElement)sender;
         // A zero-opacity element is the hidden pre-buffered one; leave it alone.
         if (mel.Opacity == 0) return;
 

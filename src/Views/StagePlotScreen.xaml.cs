@@ -48,7 +48,7 @@ public partial class StagePlotScreen : UserControl
         public string TypeKey    { get; init; } = "";
         public string Label      { get; init; } = "";
         public string PackUri    { get; init; } = "";
-        public double BaseSize   { get; init; } = 64;
+        public double BaseSize   { get; init; } = BasePlotSize;
     }
 
     // Size in logical pixels of each icon at scale 1.0
@@ -1011,12 +1011,12 @@ public partial class StagePlotScreen : UserControl
 
         var gridPen = new SolidColorBrush(Color.FromArgb(77, 255, 255, 255));
 
-        double stepTo20 = Math.Ceiling(-200.0 / _gridSpacing) * _gridSpacing;
-        for (double gx = stepTo20; gx <= 1000 + 200; gx += _gridSpacing)
+        double firstX = Math.Ceiling(-200.0 / _gridSpacing) * _gridSpacing;
+        for (double gx = firstX; gx <= 1000 + 200; gx += _gridSpacing)
             GridCanvas.Children.Add(new System.Windows.Shapes.Line { X1 = gx + 200, Y1 = 0, X2 = gx + 200, Y2 = 650 + 400, Stroke = gridPen, StrokeThickness = 0.5, IsHitTestVisible = false });
 
-        double stepTo20y = Math.Ceiling(-200.0 / _gridSpacing) * _gridSpacing;
-        for (double gy = stepTo20y; gy <= 650 + 200; gy += _gridSpacing)
+        double firstY = Math.Ceiling(-200.0 / _gridSpacing) * _gridSpacing;
+        for (double gy = firstY; gy <= 650 + 200; gy += _gridSpacing)
             GridCanvas.Children.Add(new System.Windows.Shapes.Line { X1 = 0, Y1 = gy + 200, X2 = 1000 + 400, Y2 = gy + 200, Stroke = gridPen, StrokeThickness = 0.5, IsHitTestVisible = false });
     }
 
@@ -1595,9 +1595,9 @@ public partial class StagePlotScreen : UserControl
                     plotMousePos.X - Canvas.GetLeft(selToken),
                     plotMousePos.Y - Canvas.GetTop(selToken));
         }
-        bool cde = _selectedIds.Count > 0 && _plotSelectedIds.Count > 0;
-        _mixedDrag = cde;
-        if (cde)
+        bool mixed = _selectedIds.Count > 0 && _plotSelectedIds.Count > 0;
+        _mixedDrag = mixed;
+        if (mixed)
         {
             _multiDragOffsets.Clear();
             foreach (var selId in _selectedIds)
@@ -1900,9 +1900,9 @@ public partial class StagePlotScreen : UserControl
         FixtureTypePicker.SelectionChanged += FixtureTypePicker_SelectionChanged;
     }
 
-    private void BtnScaleUp_Click(object sender, RoutedEventArgs e) => ScalePlotSelection(+0.25);
+    private void BtnScaleUp_Click(object sender, RoutedEventArgs e) => ScalePlotSelection(+ScaleStep);
 
-    private void BtnScaleDown_Click(object sender, RoutedEventArgs e) => ScalePlotSelection(-0.25);
+    private void BtnScaleDown_Click(object sender, RoutedEventArgs e) => ScalePlotSelection(-ScaleStep);
 
     private void ScalePlotSelection(double delta)
     {
@@ -1912,7 +1912,7 @@ public partial class StagePlotScreen : UserControl
         {
             var el = App.Current.Settings.PlotElements.FirstOrDefault(p => p.Id == id);
             if (el == null) continue;
-            el.Scale = Math.Clamp(el.Scale + delta, 0.25, 4.0);
+            el.Scale = Math.Clamp(el.Scale + delta, MinScale, MaxScale);
             if (_plotTokens.TryGetValue(id, out var b))
                 ApplyPlotTransform(b, el);
         }
@@ -2034,16 +2034,16 @@ public partial class StagePlotScreen : UserControl
             if (el != null)
             {
                 double norm = ((el.Rotation % 360) + 360) % 360;
-                RotateAngleLabel.Text = $"{norm:0}°";
+                RotateAngleBox.Text = $"{norm:0}°";
                 return;
             }
         }
-        RotateAngleLabel.Text = "";
+        RotateAngleBox.Text = "";
     }
 
     private void ApplyAngleInput()
     {
-        string text = RotateAngleLabel.Text.TrimEnd('°', ' ');
+        string text = RotateAngleBox.Text.TrimEnd('°', ' ');
         if (_plotSelectedIds.Count == 1 && double.TryParse(text, out double angle))
         {
             var el = App.Current.Settings.PlotElements.FirstOrDefault(p => p.Id == _plotSelectedIds.First());
