@@ -1,0 +1,3 @@
+namespace CueDirector.Views;
+
+public enum MediaCategory { Music, SoundEffects, Other }
