@@ -10,7 +10,7 @@ using CueDirector.Services;
 
 namespace CueDirector.Views
 {
-    // Step 1: Title Card.
+    // Step 2: Title Card.
     public sealed class PublishTitleStep : UserControl
     {
         private readonly string _titleImagePath;
@@ -134,7 +134,7 @@ namespace CueDirector.Views
         }
     }
 
-    // Step 2: Credits. Rolls top-to-bottom over a fixed 16:9 window, matching the final render's
+    // Step 3: Credits. Rolls top-to-bottom over a fixed 16:9 window, matching the final render's
     // crawl feel (fixed scroll speed, viewport clipped to the window) so the preview reads the same.
     public sealed class PublishCreditsStep : UserControl
     {
@@ -301,7 +301,7 @@ namespace CueDirector.Views
         }
     }
 
-    // Step 3: Review & Publish. Summarizes what's included, lets the user pick the output path,
+    // Step 4: Review & Publish. Summarizes what's included, lets the user pick the output path,
     // and renders.
     public sealed class PublishReviewStep : UserControl
     {
