@@ -47,7 +47,7 @@ public partial class FixtureCanvasPanel : UserControl
     private readonly Dictionary<Guid, FrameworkElement> _pixelStrandTokens = [];
     private readonly Random _strobeRandom = new();
 
-    // Off brush computed once at startup (CatalogLoader has run by then)
+    // Off brush computed once at startup
     private static readonly System.Windows.Media.SolidColorBrush OffBrush =
         new(System.Windows.Media.Color.FromRgb(0x28, 0x28, 0x28));
 
